@@ -4,3 +4,4 @@ using System.Runtime.InteropServices;
 
 [assembly: CLSCompliant(false)]
 [assembly: ComVisible(false)]
+[assembly: InternalsVisibleTo("PowerTool.Tests")]

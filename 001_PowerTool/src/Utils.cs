@@ -13,6 +13,23 @@ public static class Utils
     public static byte HiByte(ushort word) { return (byte)((word & 0xFF00) >> 8); }
     public static byte LoByte(ushort word) { return (byte)(word & 0xFF); }
 
+    public static void Swap<T>(ref T a, ref T b)
+    {
+        T t = a;
+        a = b;
+        b = t;
+    }
+
+    /// <summary>
+    /// How far a counter has moved from an earlier reading, counted modulo 2^64, so a counter
+    /// that wrapped past its maximum since then still gives the forward distance; e.g.
+    /// WrapDiff(5, ulong.MaxValue) is 6.
+    /// </summary>
+    public static ulong WrapDiff(ulong current, ulong previous)
+    {
+        return unchecked(current - previous);
+    }
+
     public static void Fill<T>(T[] array, T value)
     {
         for (int i = 0; i < array.Length; i++)

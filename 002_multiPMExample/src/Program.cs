@@ -26,7 +26,7 @@ namespace multiPMExample {
 
             uint count = 0;
             ushort[] serialNumber_list = null;
-            count = _automation.EnumerateDevices( ref serialNumber_list );
+            count = _automation.EnumerateDevices( out serialNumber_list );
             // The application is closed before the captures start, so each command-line capture
             // can connect to its own device.
             _automation.CloseApplication( false, false );

@@ -167,7 +167,7 @@ namespace PowerTool
 		/// Generate an empty missing observation, with all values set to Positive Infinity
 		/// </summary>
 		/// <param name="count">Number of missing samples this observation represents</param>
-		public static CalibratedObs Missing(ushort count)
+		public static CalibratedObs Missing(ushort count = 0)
 		{
 			// The result has every reading at positive infinity and isMissing set. The + operator
 			// treats it as a neutral element.
@@ -237,7 +237,7 @@ namespace PowerTool
 			float minAuxPower, float avgAuxPower, float maxAuxPower,
 			bool orMarker0, bool andMarker0,
 			bool orMarker1, bool andMarker1,
-			uint sampleCount, bool isMissing)
+			uint sampleCount, bool isMissing = false)
 		{
 			// No consistency between min, avg and max is checked here. The caller supplies values
 			// as they are.

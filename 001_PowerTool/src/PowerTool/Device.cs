@@ -2154,7 +2154,7 @@ namespace PowerTool
 
             lock (_DataQueue)
             {
-                Protocol.PacketType type = Protocol.GetPacketType(buf);
+                PacketType type = Protocol.GetPacketType(buf);
 
                 switch (type)
                 {

@@ -23,7 +23,8 @@ public enum SampleMode
 {
     Default,
     Fine,
-    Coarse
+    Coarse,
+    All
 }
 
 /// <summary>
@@ -34,7 +35,7 @@ public enum PacketType
 	/// <summary>
 	/// Unrecognized comes last and takes any packet that matches none of the other kinds.
 	/// </summary>
-	Status, Current, CalibZero, CalibRef, Unrecognized
+	Status, Current, CalibZero, CalibRef, Stopped, Unrecognized
 }
 
 #region RAW DATA FOR POWERTOOL
@@ -42,12 +43,13 @@ public enum PacketType
 public enum HardwareRevision : byte
 {
     /// <summary>
-    /// Numbering starts at 1, so 0 is no revision. Oldest and Newest alias A and D and must be
+    /// Numbering starts at 1, so 0 is no revision. Oldest and Newest alias A and F and must be
     /// moved if a revision is added.
     /// </summary>
-    A = 1, B, C, D,
+    A = 1, B, C, D, E, F,
+    B2 = B, PR3 = C, PR4 = D,
     Oldest = HardwareRevision.A,
-    Newest = HardwareRevision.D
+    Newest = HardwareRevision.F
 }
 
 /// <summary>

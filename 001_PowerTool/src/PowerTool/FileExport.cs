@@ -25,7 +25,7 @@ public class FileExport
 	/// gives the shown value: 2 s with the 0.001 entry prints as 2000, and 7200 s with the 3600
 	/// entry prints as 2.
 	/// </summary>
-	static double[] timeFactors = {1.0, 0.001, 0.000001, 60, 3600};
+	internal static double[] timeFactors = {1.0, 0.001, 0.000001, 60, 3600};
 	
 	/// <summary>
 	/// Writes the CSV without a debug column. It passes null for both debug arguments, so the

@@ -188,7 +188,7 @@ namespace PowerTool
             // In automation mode the voltage channel is left as it is. Firmware that fails
             // checkFirmwareRevision offers only Main or Aux, so a USB selection falls through to
             // Aux.
-            if (!this.automationMode)
+            if (!automationMode)
             {
                 if (g_device.checkFirmwareRevision)
                 {
@@ -288,7 +288,7 @@ namespace PowerTool
             }
             // When the user declines, the method returns with _isRunning cleared. beginSampling
             // still goes on with the rest of its steps afterwards.
-            if (!this.automationMode && !DataFileOperator.SufficientDiskSpace(g_setting.tempDirectory + @"\" + g_setting.serialNumber + @"\" + g_setting.tempFile, requiredSamples))
+            if (!automationMode && !DataFileOperator.SufficientDiskSpace(g_setting.tempDirectory + @"\" + g_setting.serialNumber + @"\" + g_setting.tempFile, requiredSamples))
             {
                 if (MessageBox.Show("Available disk space may not be enough for capture/trigger settings!\n\nContinue anyway?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.No)
                 {
@@ -335,9 +335,9 @@ namespace PowerTool
             {
                 // _loadingFile is signalled before the file is replaced, so any wait on it is
                 // released.
-                if (this._loadingFile != null)
+                if (_loadingFile != null)
                 {
-                    this._loadingFile.Set();
+                    _loadingFile.Set();
                 }
                 g_setting.saveState = SaveState.TempSaved;
                 DataFileOperator.FillBinStruct(ref binData);
@@ -365,7 +365,7 @@ namespace PowerTool
                 }
                 this.Text = GlobalString.GS_FormTitle + " --" + g_setting.saveState.ToString() + "--";
                 this.toolStripStatusLabelState.Text = g_device.ToString() + g_device.Status.ToString() + " ... (" + g_setting.saveState.ToString() + ")";
-                this._loadingFile = null;
+                _loadingFile = null;
             }
             else
             {
@@ -465,7 +465,7 @@ namespace PowerTool
         /// </summary>
         private void stopDrawGraph()
         {
-            this.buttonStop.Enabled = (!this.automationMode && !this.automationMode) && false;
+            this.buttonStop.Enabled = (!automationMode && !automationMode) && false;
             if (g_setting._thread != null)
             {
                 // The thread is not joined. It ends by itself once it sees _bThreadExit is false.
@@ -509,7 +509,7 @@ namespace PowerTool
             }
             // A result of -1 means the disk is short of space; any other nonzero result is
             // reported as the FAT32 4 GB limit.
-            if ((writeResult != 0) && !this.automationMode)
+            if ((writeResult != 0) && !automationMode)
             {
                 string message = (writeResult == -1) ? "Please check avaliable disk space." : "Maximum file size on FAT32 disk is 4 Giga bytes.";
                 MessageBox.Show("Disk write error!\r\n" + message);
@@ -857,7 +857,7 @@ namespace PowerTool
                     this.labelInstPower.Text = "-.--";
                     if (g_device.checkFirmwareRevision)
                     {
-                        if (g_setting.voutEnable && this._updateStatus && !this.automationMode)
+                        if (g_setting.voutEnable && this._updateStatus && !automationMode)
                         {
                             this.labelVout.Text = (this.statsChannel == Channel.Main) ? FormPowerTool.statusFormat((float)this.getInstantVoltage()) : FormPowerTool.statusFormat(0.0);
                             this.labelInstPower.Text = FormPowerTool.statusFormat(0.0) + (this.bIsInstPower ? (" " + this.currentUnits()) : (" " + this.currentUnits()));

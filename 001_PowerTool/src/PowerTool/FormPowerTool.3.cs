@@ -11,11 +11,8 @@ using System.Diagnostics;
 using System.Management;
 using Microsoft.Win32;
 using System.Xml.Serialization;
-using PowerBox.Utility;
-using PowerBox.PlotData;
 using PowerBox.UIGraph;
-using PowerBox.myEventClass;
-using pmapi;
+using static PowerTool.pmapi;
 
 namespace PowerTool
 {
@@ -547,7 +544,7 @@ namespace PowerTool
 
 		private void checkForReflash()
 		{
-			g_device.UpdateStatus(PacketType.oldStatus);
+			g_device.UpdateStatus(pmapi.PacketType.oldStatus);
 			if(!_checkedFirmware && !automationMode)
 			{
 				_checkedFirmware = true;

@@ -635,7 +635,7 @@ namespace PowerTool
                 }
                 // Output is left as it is unless the user says No. In automation mode it is never
                 // changed here.
-                if (g_setting.voutEnable && !this.automationMode && MessageBox.Show("Vout is enabled.\nDo you want to leave it that way?", "Warning S/N: " + g_device.SerialNumber, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No)
+                if (g_setting.voutEnable && !automationMode && MessageBox.Show("Vout is enabled.\nDo you want to leave it that way?", "Warning S/N: " + g_device.SerialNumber, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No)
                 {
                     if (g_device.checkFirmwareRevision) {
                         g_device.SetHvVout(0);
@@ -672,7 +672,7 @@ namespace PowerTool
             instance = null;
             // Outside automation mode, the process is ended here, right after settings are
             // written, so threads left alive after a Join timeout cannot keep it running.
-            if (this.automationMode == false) {
+            if (automationMode == false) {
                 try {
                     Win32.TerminateProcess(Win32.GetCurrentProcess(), 0);
                 }
@@ -878,7 +878,7 @@ namespace PowerTool
                         // to read it.
                         if (((g_device._statusPacket.pmStatus & (0x01 << 1)) != 0 || //  PM_STATUS_PARAM_FAULT (bit 1 of pmStatus in status packet)
                             (g_device._statusPacket.leds & (0x01 << 1)) != 0) &&     //  MAIN_FAULT (bit 1 of leds in the status packet)
-                            this.automationMode == false
+                            automationMode == false
                             )
                         {
                             MessageBox.Show(
@@ -975,7 +975,7 @@ namespace PowerTool
         {
             if (g_setting.saveState == SaveState.NoData)
             {
-                if (!this.automationMode) {
+                if (!automationMode) {
                     MessageBox.Show("No captured data save to a file.", "Warning S/N: " + g_device.SerialNumber, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
@@ -1069,7 +1069,7 @@ namespace PowerTool
                 {
                     e.Cancel = true;
                 }
-                if (!this.automationMode)
+                if (!automationMode)
                 {
                     MessageBox.Show("Invalid data format of current offset", "Warning S/N: " + g_device.SerialNumber, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }

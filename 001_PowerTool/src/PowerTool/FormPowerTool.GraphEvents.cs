@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows.Forms;
 
 using PowerBox.UIGraph;
-using GraphForms;
 using MathNet.Numerics.Statistics;
 
 

@@ -24,7 +24,7 @@ namespace PowerTool
         private void InitDevice()
         {
             // Fill DeviceTool with select device sub-menu.
-            FillDeviceMenu(showDeviceTextOnToolStrip: false);
+            FillDeviceMenu(LVonly: false);
 
             // Automation mode is decided once here and then gates the dialogs, the control
             // enabling and the window style.
@@ -98,7 +98,7 @@ namespace PowerTool
             try
             {
                 //clear previous temp file
-                List<string> lstFullNames = DataFileOperator.SearchDataFile(folder, "PowerBox*.pt3");
+                string[] lstFullNames = DataFileOperator.SearchDataFile(folder, "PowerBox*.pt3");
                 foreach (string fileFullName in lstFullNames)
                 {
                     File.Delete(fileFullName);
@@ -134,7 +134,7 @@ namespace PowerTool
                 g_setting.tempFile = "PowerBox_" + g_setting.serialNumber + "_" + DateTime.Now.ToBinary().ToString() + ".pt5";
                 if (!String.IsNullOrEmpty(g_setting.serialNumber))
                 {
-                    List<string> lstFullNames = DataFileOperator.SearchDataFile(folder,
+                    string[] lstFullNames = DataFileOperator.SearchDataFile(folder,
                                 "PowerBox_" + g_setting.serialNumber + "_*.pt5");
                     foreach (string fileFullName in lstFullNames)
                     {
@@ -483,17 +483,17 @@ namespace PowerTool
            }
         }
 
-        private string statusFormat(double dValue, bool bAllowNeg)
+        private static string statusFormat(double dValue, bool bAllowNeg)
         {
             return statusFormat(dValue, "F", bAllowNeg);
         }
 
-        private string statusFormat(double dValue)
+        private static string statusFormat(double dValue)
         {
             return statusFormat(dValue, "F", true);
         }
 
-        private string statusFormat(double dValue, string format, bool bAllowNeg)
+        private static string statusFormat(double dValue, string format, bool bAllowNeg)
         {
             if (!bAllowNeg)
             {

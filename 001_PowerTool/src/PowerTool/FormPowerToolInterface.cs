@@ -854,7 +854,7 @@ namespace PowerTool
 					this.uiGraph.MainPane.XTimeAxis.StartPoint = 0.0;
 					this.textBOffsetTime.Text = "0.00";
 					this.ChangeTime();
-					FormPowerTool.SetCaptureMask(ref this.g_setting.captureDataMask, ref this.g_setting.fieldCount);
+					this.SetCaptureMask(ref this.g_setting.captureDataMask, ref this.g_setting.fieldCount);
 					this.uiGraph.MainPane.ZoomSelRect = null;
 					this.g_setting.newCurBuffer = new newDataFileBuffer();
 					this.g_setting.dataFile.pt4sampleSize = pt4sampleSize;

@@ -169,6 +169,20 @@ namespace PowerTool
 	public delegate void OnUnhandledExceptionEventHandler(Exception e);
 
 	/// <summary>
+	/// The COM source interface of Automation's events: one method per event, named as the event.
+	/// </summary>
+	[Guid("3B0E6A52-8C1D-4F27-9A64-2D5E7C910B48")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	[ComVisible(true)]
+	public interface IAutomationEvents
+	{
+		void OnSampleStopped();
+		void OnDeviceDisconnected();
+		void OnUnhandledException(Exception e);
+		void OnApplicationClosed(ExitCode exitCode);
+	}
+
+	/// <summary>
 	/// A dual interface, reachable both by IDispatch late binding and by vtable. The Guid and the
 	/// member order define its binary contract, so reordering, inserting or retyping members
 	/// changes what compiled COM clients call.
@@ -419,7 +433,8 @@ namespace PowerTool
 		/// </summary>
 		TempDirectoryDoesNotExist = 15,
 		SaveFileError = 16,
-		ExitRequested = 17
+		ExitRequested = 17,
+		LoadFileFailureTestMinMaxPower = TestMinMaxPowerFailuerInFileData
 	}
 
 	[ComVisible(true)]
@@ -448,7 +463,10 @@ namespace PowerTool
 		On,
 		Auto,
 		Trigger,
-		Sync
+		Sync,
+		Triggered2to0,
+		Triggered3to0,
+		Error = 0xFF
 	}
 
 	/// <summary>
@@ -544,7 +562,7 @@ namespace PowerTool
 	}
 	public enum RunMode
 	{
-		NoGUI, GUI
+		NoGUI, GUI, normal = GUI
 	}
 	public enum VoutSetting
 	{
@@ -601,7 +619,14 @@ namespace PowerTool
 		RunningCapturing = 3,
 		RunningZoomWhenRun = 4,
 		RunningZoomWhenStop = 5,
-		Config = 6
+		Config = 6,
+		RunningCaptureFile = 7,
+		Finished = 8,
+		Initial = 9,
+		None = 10,
+		NotRunning = Stopped,
+		Stop = Stopped,
+		Stoping = Stopped
 	}
 
 	public enum YAxisType
@@ -615,7 +640,9 @@ namespace PowerTool
 		UnSaved = 1, /* Set internally when new unsaved data in memory. */
 		Saved = 2, /* Set by Save and SaveStart. */
 		NoData = 3, /* Set by internal New. No potential change to save. */
-		TempSaved = 4 /* Set by internal PerformTempSave. */
+		TempSaved = 4, /* Set by internal PerformTempSave. */
+		New = 5,
+		Recovery = 6
 	}
 
 	/// <summary>
@@ -637,6 +664,8 @@ namespace PowerTool
 		InvalidPacketLength,
 		test1,
 		test2,
-		test3
+		test3,
+		Idle = Null,
+		OK = Null
 	}
 }

@@ -26,6 +26,25 @@ namespace PowerTool
 	internal sealed class Protocol
 	{
 		/// <summary>
+		/// The kinds GetPacketType returns, by the names the device code uses.
+		/// </summary>
+		public static class PacketType
+		{
+			public const global::PowerTool.PacketType MainStatus = global::PowerTool.PacketType.Status, Status = MainStatus,
+				Current = global::PowerTool.PacketType.Current, CalibZero = global::PowerTool.PacketType.CalibZero,
+				CalibRef = global::PowerTool.PacketType.CalibRef, Unrecognized = global::PowerTool.PacketType.Unrecognized;
+		}
+
+		/// <summary>
+		/// Bits of a sample packet's info byte above the two sample type bits.
+		/// </summary>
+		public enum InfoFieldMask : byte
+		{
+			MainVoltage = 0x04,
+			MeasurementSet = 0x08
+		}
+
+		/// <summary>
 		/// Calculate a checksum off of a packet
 		/// </summary>
 		public static byte CalcChecksum(byte[] buf, int size)
@@ -113,7 +132,7 @@ namespace PowerTool
 		/// <summary>
 		/// Given a packet, get the packet type
 		/// </summary>
-		public static PacketType GetPacketType(byte[] packet)
+		public static global::PowerTool.PacketType GetPacketType(byte[] packet)
 		{
 			try
 			{

@@ -1,5 +1,5 @@
 using System;
-using static pmapi;
+using static PowerTool.pmapi;
 using System.Collections;
 using System.Linq;
 
@@ -606,11 +606,11 @@ namespace PowerTool
 
             // The status packet must be refreshed before it is copied here. Every resistor,
             // voltage and revision value below is read from that copy.
-            _d.UpdateStatus(PacketType.oldStatus);
+            _d.UpdateStatus(pmapi.PacketType.oldStatus);
             _statusPacket = _d._statusPacket;
             if (_d.checkFirmwareRevision)
             {
-                _d.UpdateStatus(PacketType.nonVolatileSettings);
+                _d.UpdateStatus(pmapi.PacketType.nonVolatileSettings);
             }
 
             _trackCalStatus = trackingCalStatus;

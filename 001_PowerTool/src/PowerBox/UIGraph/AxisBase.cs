@@ -64,6 +64,8 @@ namespace PowerBox.UIGraph
 
         public double MinScale { get { return minScale; } set { minScale = value; } }
         public double MaxScale { get { return maxScale; } set { maxScale = value; } }
+        /// <summary>How many times the visible span fits in the full scale.</summary>
+        public double ZoomValue { get { return (maxScale - minScale) / (endVal - startVal); } }
 
         #region Constructors
 

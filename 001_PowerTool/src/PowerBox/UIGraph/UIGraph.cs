@@ -208,7 +208,7 @@ namespace PowerBox.UIGraph
 				return cursorBlue.Visible;
 			}
 		}
-		public event CursorMoveHandler CursorMove;
+		public event CursorMoveHandler CursorMove = delegate { };	// a paint can come before the form subscribes
 		public double BlueTime
 		{
 			get { return blueTime; }

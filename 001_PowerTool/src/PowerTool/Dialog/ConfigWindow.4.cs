@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using PowerTool.Dialog;
 using System.Windows.Forms.DataVisualization.Charting;
-using PowerTool.MPMDevice;
 using System.Management;
 
 namespace PowerTool.Dialog

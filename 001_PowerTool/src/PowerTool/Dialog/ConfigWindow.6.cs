@@ -4,8 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using PowerTool.Debug;
-using PowerTool.Dialog.Debug;
 using System.Management;
 using System.DirectoryServices.ActiveDirectory;
 using MathNet.Numerics;

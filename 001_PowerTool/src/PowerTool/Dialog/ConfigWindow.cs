@@ -1,6 +1,6 @@
 using MathNet.Numerics.Statistics;
 using PowerTool.Properties;
-using pmapi;
+using static PowerTool.pmapi;
 using System;
 using System.Collections;
 using System.ComponentModel;
@@ -475,7 +475,7 @@ namespace PowerTool.Dialog
             // The old-style status is refreshed before the DAC, resistor, scale and offset fields
             // are read below. The two DAC boxes at the top are filled from the packet as it was
             // before this refresh.
-            g_device.UpdateStatus(PacketType.oldStatus);
+            g_device.UpdateStatus(pmapi.PacketType.oldStatus);
             DacCalLowTbox.Text = g_device._statusPacket.dacCalLow.ToString("X");
             DacCalHighTbox.Text = g_device._statusPacket.dacCalHigh.ToString("X");
             // Shunt resistance is 0.05 plus the stored offset times 0.0001. For example, an offset
