@@ -56,7 +56,8 @@ namespace PowerTool.Tests
                 Thread.Sleep(50);
 
             Assert.True(observations.Count >= 2000);
-            Assert.InRange(observations.Average(o => o.avgMainCurrent), 0.399f, 0.401f);
+            // 4 V over 10 ohm; the engine gives milliamps.
+            Assert.InRange(observations.Average(o => o.avgMainCurrent), 399.5f, 400.5f);
             Assert.InRange(observations.Average(o => o.avgMainVoltage), 3.99f, 4.01f);
         }
 
@@ -88,6 +89,8 @@ namespace PowerTool.Tests
                 block = stream.ToArray();
             }
             writer.CloseFile();
+            File.Delete(file);
+            File.Delete(DataFileOperator.cd5_from_pt5(file));
             Assert.Equal(buf.Take(length), block.Take(length));
             Assert.Equal(status, pmapi.MakeStatusPacket(block));
 

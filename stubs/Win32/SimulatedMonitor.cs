@@ -428,14 +428,14 @@ public sealed class SimulatedMonitor
 
     /// <summary>
     /// The ADC reading for a current: the zero reading plus the span scaled by the current over the
-    /// current that gives the reference reading (35.946 A fine, 3103.4 A coarse through a 0.05 ohm
+    /// current that gives the reference reading (35.946 mA fine, 3103.4 mA coarse through a 0.05 ohm
     /// shunt). The fine reading saturates.
     /// </summary>
     int CurrentCounts(double amps, bool coarse)
     {
         double shunt = 0.05 + 0.0001 * registers[coarse ? Request.MainCoarseResistorOffset : Request.MainFineResistorOffset];
-        double reference = (coarse ? 3103.4 : 35.946) * 0.05 / shunt;
-        return (int)Math.Min(short.MaxValue, Math.Round(Zero + amps / reference * Span));
+        double referenceMilliamps = (coarse ? 3103.4 : 35.946) * 0.05 / shunt;
+        return (int)Math.Min(short.MaxValue, Math.Round(Zero + amps * 1000 / referenceMilliamps * Span));
     }
 
     void StartSampling(int calibrationInterval, uint count)

@@ -59,8 +59,8 @@ namespace PowerTool
 		float fPixelCount;
 		long lCountOfPoint;
 		newDataFilePoint capturePoint;
-		float[] captureValue = new float[16];
-		int[] captureCount = new int[16];
+		float[] captureValue = new float[GlobalSetting.GetSettings().fieldMask.Length];
+		int[] captureCount = new int[GlobalSetting.GetSettings().fieldMask.Length];
 		List<ushort> fieldMasks = new List<ushort>();
 		List<string> fieldNames = new List<string>();
 
