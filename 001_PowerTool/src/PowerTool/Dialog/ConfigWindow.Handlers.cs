@@ -324,8 +324,9 @@ namespace PowerTool.Dialog
 
         /// <summary>
         /// Runs AutoCal for one range: it measures at the test voltages, moves the scale and zero
-        /// offset until the readings match the load, and certifies the result. Values that pass
-        /// are written to the monitor.
+        /// offset until the readings match the load, and certifies the result. The new values are
+        /// shown in the range's boxes and used by this window's readings; Manual or Save Settings
+        /// writes them to the monitor.
         /// </summary>
         private void autoCalibrateRange(Channel channel, bool coarse)
         {
@@ -360,7 +361,6 @@ namespace PowerTool.Dialog
                 g_setting._certList = new certificate[6 * CertSlotsPerRange];
             }
             _certIndex = rangeIndex(channel, coarse) * CertSlotsPerRange;
-            _CertComplete = false;
             _running = true;
             enableControls();
             try
@@ -368,10 +368,6 @@ namespace PowerTool.Dialog
                 selectRange(channel, coarse);
                 AutoCal(loadTbox, resistorTbox, ref rangeResistor(channel, coarse), ref voltage, ref current,
                         resistorLoopGain(channel, coarse), group, zeroCal, refCal, scaleTbox);
-                if (_CertComplete)
-                {
-                    writeRangeCalibration(channel, coarse);
-                }
             }
             catch (Exception ex)
             {
@@ -598,8 +594,8 @@ namespace PowerTool.Dialog
 
         /// <summary>
         /// Writes the scales and zero offsets of all six ranges to the monitor. In the factory
-        /// setting a finished certificate is then printed to its file, which clears _CertComplete.
-        /// enableControls puts the button text back.
+        /// setting a finished certificate is then printed to its file, which clears _CertComplete,
+        /// and further copies can be printed. enableControls puts the button text back.
         /// </summary>
         private void SaveSettingsButton_Click(object sender, EventArgs e)
         {
@@ -610,9 +606,10 @@ namespace PowerTool.Dialog
                     return;
                 }
             }
-            if (_CertComplete)
+            if (g_setting.isFactory && _CertComplete)
             {
                 printCertificate();
+                btnSaveCertCopy.Visible = true;
             }
             SaveSettingsButton.Text = "Settings Saved";
         }
