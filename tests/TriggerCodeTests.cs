@@ -1,3 +1,4 @@
+using System.Reflection;
 using PowerTool;
 using Xunit;
 
@@ -52,6 +53,21 @@ namespace PowerTool.Tests
             Assert.Equal("DIC0.5A500TD20BA500X10", code);
             Assert.Equal(t.start, back.start);
             Assert.Equal(t.stop, back.stop);
+        }
+
+        [Fact]
+        public void TypedCodeWithoutExportClearsTheExportBox()
+        {
+            // As the Code button fills the form from one code and then another.
+            TriggerSettings form = new TriggerSettings();
+            MethodInfo fill = typeof(TriggerSettings).GetMethod("setting", BindingFlags.NonPublic | BindingFlags.Instance);
+            MethodInfo read = typeof(TriggerSettings).GetMethod("GetSettings", BindingFlags.NonPublic | BindingFlags.Instance);
+            fill.Invoke(form, new object[] { "ETC20000X10" });
+            fill.Invoke(form, new object[] { "ETC20000" });
+
+            TriggerSetting t = (TriggerSetting)read.Invoke(form, null);
+
+            Assert.Equal("ETC20000", TriggerCodeAnalyzer.TriggerSettingToCode(t));
         }
 
         [Theory]

@@ -1,6 +1,8 @@
 // Stand-in for the power monitor hardware behind the device calls of Win32.cs: simulated monitors
 // with their registers, the control requests and framed packets they answer, and the 64-byte
-// sample packets they stream on the bulk IN pipe while sampling.
+// sample packets they stream on the bulk IN pipe while sampling. The attached monitors are listed
+// as Win32_PnPEntity instances of the WMI stand-in, so its device-change watcher sees them come
+// and go; one sent to its bootloader is served by SimulatedBootloader.cs until it starts again.
 //
 // Setting (read again at each enumeration):
 //   POWERTOOL_SIM_MONITORS   serial numbers of the attached monitors, separated by commas
@@ -14,6 +16,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Management;
 using System.Threading;
 
 public sealed class SimulatedMonitor
@@ -67,6 +70,13 @@ public sealed class SimulatedMonitor
     /// <summary>Set by the reset-to-bootloader request; such a monitor is no longer a monitor device.</summary>
     public bool InBootloader { get; set; }
     public int Resets { get; private set; }
+    /// <summary>The bootloader, from the first time the monitor enters it.</summary>
+    internal SimulatedBootloader Bootloader { get; private set; }
+
+    static SimulatedMonitor()
+    {
+        ManagementProviders.Register("Win32_PnPEntity", PnPEntities);
+    }
 
     SimulatedMonitor(ushort serial)
     {
@@ -135,11 +145,29 @@ public sealed class SimulatedMonitor
                 m.Attached = true;
                 attached.Add(m);
             }
+            // An unplugged monitor loses power, so it starts as a monitor again when plugged in.
             foreach (SimulatedMonitor m in monitors.Values)
                 if (!m.Attached)
+                {
                     m.Detach();
+                    m.InBootloader = false;
+                }
         }
         return attached;
+    }
+
+    /// <summary>
+    /// The attached monitors as USB devices: on the monitor's own driver, or in the bootloader.
+    /// </summary>
+    static IEnumerable<IDictionary<string, object>> PnPEntities()
+    {
+        foreach (SimulatedMonitor m in Refresh())
+        {
+            if (m.Connected)
+                yield return new Dictionary<string, object> { { "DeviceID", @"USB\VID_FFFF&PID_0001\" + m.Serial }, { "Name", "Power monitor" }, { "Service", "WinUSB" } };
+            else if (m.Bootloader != null)
+                yield return m.Bootloader.PnPEntity();
+        }
     }
 
     public static IEnumerable<string> DeviceNames()
@@ -175,6 +203,21 @@ public sealed class SimulatedMonitor
     {
         sampling = false;
         In.FailAll(IoQueue.STATUS_DEVICE_NOT_CONNECTED);
+        if (Bootloader != null)
+            Bootloader.Leave();
+    }
+
+    /// <summary>
+    /// The bootloader's reset: the monitor starts again as a monitor device.
+    /// </summary>
+    internal void LeaveBootloader()
+    {
+        Bootloader.Leave();
+        lock (sync)
+        {
+            InBootloader = false;
+            PowerOn();
+        }
     }
 
     public int Register(string name)
@@ -275,6 +318,8 @@ public sealed class SimulatedMonitor
                 case Request.ResetToBootloader:
                     InBootloader = true;
                     Detach();
+                    if (Bootloader == null)
+                        Bootloader = new SimulatedBootloader(this);
                     break;
                 case Request.Handshake:
                     In.Put(Reply(HandshakePacket, StatusReply()[21]));

@@ -208,7 +208,8 @@ namespace PowerTool
         public WindowState WindowState
         {
             get {
-            	if (!_isGUI) { throw new Exception(); }
+            	// With no GUI there is no window: it throws, or gives -1 when exceptions are off.
+            	if (!_isGUI) { if (_isExceptionEnabled) { throw new Exception(); } return (PowerTool.WindowState)(-1); }
             	// -1 is used when the form is unavailable; it matches no defined window state.
             	System.Windows.Forms.FormWindowState val = (System.Windows.Forms.FormWindowState)(-1);
             	if (EF) { val = FormPowerTool.instance.WindowState; }
@@ -287,10 +288,10 @@ namespace PowerTool
                 s.MainCoarseZeroOffset = MainCoarseZeroOffset;
                 s.UsbFineZeroOffset = UsbFineZeroOffset;
                 s.UsbCoarseZeroOffset = UsbCoarseZeroOffset;
-                // The voltage bounds depend only on the hardware model: 2.0 to 4.55 V on one
-                // model, 0.8 to 13.5 V on the other.
-                s.minVoltage = _device.checkHardwareModel ? 2.0f : 0.8f;
-                s.maxVoltage = _device.checkHardwareModel ? 4.55f : 13.5f;
+                // The voltage bounds depend only on the hardware model: 0.8 to 13.5 V on the HV
+                // model (checkHardwareModel), 2.0 to 4.55 V on the other, as the setter checks.
+                s.minVoltage = _device.checkHardwareModel ? 0.8f : 2.0f;
+                s.maxVoltage = _device.checkHardwareModel ? 13.5f : 4.55f;
                 s.TriggerSetting = TriggerSetting;
                 s.VoltageChannel = VoltageChannel;
                 s.CaptureMainCurrent = CaptureMainCurrent;
@@ -828,7 +829,7 @@ namespace PowerTool
         public bool StopSampling(uint waitLimit)
         {
             bool status=false;
-            if (!_isGUI) { _controller.StopSampling(); }
+            if (!_isGUI) { _controller.StopSampling(); status=true; }
             else
             {
                 LogMessage("StopSampling(waitLimit=" + waitLimit.ToString() + ") called");
@@ -898,7 +899,8 @@ namespace PowerTool
             if (!_isGUI)
             {
                 _controller.WriteCSVFile(fileName, lowIndex, highIndex, granularity);
-                status=File.Exists(fileName);
+                // The controller writes fileName with ".csv" appended.
+                status=File.Exists(fileName + ".csv");
             }
             else if (AutomationIsEnabled && ApplicationIsOpen && !SampleIsRunning && HasData && lowIndex < TotalSampleCount && highIndex <= TotalSampleCount && lowIndex <= highIndex)
             {

@@ -69,7 +69,11 @@ namespace PowerTool
                 }
                 PowerToolBinData infoConfig = new PowerToolBinData();
                 _setting.dataFile.ReadConfigSectionPt5(ref infoConfig);
+                // ReadConfig rebuilds the mask without its channel bits (for fieldCount), so the
+                // file's mask is restored, as StartWithTrigger does.
+                ushort stashMask = _setting.captureDataMask;
                 DataFileOperator.ReadConfig(ref infoConfig);
+                _setting.captureDataMask = stashMask;
 
                 ulong totalSize = infoConfig.totalCount;
                 _setting.lCurBufferPos = 0;
@@ -1194,11 +1198,11 @@ namespace PowerTool
                 {
                     newDataFilePoint point = buffer.GetPoint(index);
                     float powerAvg = 0;
-                    // The column is found by matching against the ordered field list. If several
-                    // match, the last one wins. If none match, powerAvg stays 0.
+                    // The column is found by matching the main channel's average power against the
+                    // ordered field list. If it is not captured, powerAvg stays 0.
                     for (int j = 0; j < fieldMasks.Count; j++)
                     {
-                        if ((ushort)fieldMasks[j] == _setting.fieldAvgPwr)
+                        if ((ushort)fieldMasks[j] == (ushort)(_setting.chanMain | _setting.fieldAvgPwr))
                         {
                             powerAvg = point.Point[j];
                         }

@@ -142,6 +142,7 @@ namespace PowerTool
                             prms.progressDialog = dlg;
 
                             Thread thrd = new Thread(pt5_to_cd5_thread);
+                            _writingCD5.Reset();
                             thrd.Start(prms);
                             _writingCD5.WaitOne();
                         }
@@ -2226,8 +2227,8 @@ namespace PowerTool
             }
         }
         /// <summary>
-        /// This event is static and never reset in the code shown. After one compression has
-        /// finished, later waits return at once.
+        /// Reset before each compression starts and set when it ends, so the constructor waits
+        /// for every compression, not only the first one.
         /// </summary>
         public static ManualResetEvent _writingCD5 = new ManualResetEvent(false);
 
@@ -2409,7 +2410,9 @@ namespace PowerTool
                 wr.Write((Int32)data.currentField);
                 wr.Write((Int32)data.voutField);
                 wr.Write(data.captureSetting);
-                wr.Write(data.swVersion);
+                // The readers trim the version; padded to its 9 characters, the fields after it
+                // stay at the fixed offsets (totalCount at 136, the mask at 158).
+                wr.Write(data.swVersion.PadRight(9));
                 wr.Write((Int32)data.runMode);
                 wr.Write(data.exitCode);
                 wr.Write(data.totalCount);
@@ -2484,7 +2487,9 @@ namespace PowerTool
                 wr.Write((Int32)data.currentField);
                 wr.Write((Int32)data.voutField);
                 wr.Write(data.captureSetting);
-                wr.Write(data.swVersion);
+                // The readers trim the version; padded to its 9 characters, the fields after it
+                // stay at the fixed offsets (totalCount at 136, the mask at 158).
+                wr.Write(data.swVersion.PadRight(9));
                 wr.Write((Int32)data.runMode);
                 wr.Write(data.exitCode);
                 wr.Write(data.totalCount);
@@ -2671,7 +2676,9 @@ namespace PowerTool
                     // Samples are always appended at the end of the file, whatever the writer
                     // position is; the position is restored afterwards.
                     pt5Writer.BaseStream.Seek(0, SeekOrigin.End);
-                    if (_device._HVPMProtcol)
+                    // A .pt3 file holds framed packets of the older protocol (ReadPt3Packet), so
+                    // they go to ProcessPacket whatever monitor is connected.
+                    if (_device._HVPMProtcol && pt3Reader == null)
                     {
                         byte[] buffer = _device.SwizzleUSB(buf);
                         if (_device.checkHardwareModel)
@@ -2720,10 +2727,10 @@ namespace PowerTool
                                             _setting.selectionData.sumAuxVoltage += obs.avgAuxVoltage;
 
                                         }
-                                        // sampleCount grows by inputSamples for every observation,
+                                        // sampleCount grows by one for every observation,
                                         // including missing ones; a missing observation also
                                         // raises missingCount unless checkFirmwareRevision is set.
-                                        _setting.selectionData.sampleCount += inputSamples;
+                                        _setting.selectionData.sampleCount++;
                                     }
                                     if ((_setting.captureDataMask & _setting.chanMain)!=0)
                                     {
@@ -2871,6 +2878,54 @@ namespace PowerTool
                 UpdatePt5SampleCount(obsCount);
             }
             
+        }
+
+        /// <summary>
+        /// The counterpart of ReadSamplesBuffer: appends every point of the buffer as one pt5
+        /// sample, the average current of each captured channel, then the voltage word of the
+        /// voltage channel with the two markers. A missing point writes the missing codes. Returns
+        /// 0, or -1 (-2 off NTFS) when the file cannot be written, as ModifyConfigTotalCount does.
+        /// </summary>
+        public int WriteSamplesBuffer(newDataFileBuffer buffer)
+        {
+            ArrayList fields = Controller.GetFieldMaskUint16Array();
+            ushort voltChannel = (_device._statusPacket.leds & 8) != 0 ? _setting.chanAux : _setting.chanMain;
+            // The inverse of SimplePt5Point: one count of the word is 500 µV, or 250 µV (500 µV
+            // from hardware revision 2) in files written before the voltage conversion changed.
+            float voltsPerCount = _setting.convertVoltage ? ((_device._statusPacket.hardwareRevision >= 2) ? 500e-6f : 250e-6f) : 500e-6f;
+            try
+            {
+                pt5Writer.BaseStream.Seek(0, SeekOrigin.End);
+                for (int i = 0; i < buffer.PointCount; i++)
+                {
+                    float[] values = buffer.GetPoint(i).Point;
+                    foreach (ushort channel in new ushort[] { _setting.chanMain, _setting.chanUSB, _setting.chanAux })
+                    {
+                        if ((_setting.captureDataMask & channel) != 0)
+                        {
+                            int k = fields.IndexOf((ushort)(channel | _setting.fieldAvgCurr));
+                            pt5Writer.Write(CalFromCurrent(k < 0 ? float.PositiveInfinity : values[k]));
+                        }
+                    }
+                    int v = fields.IndexOf((ushort)(voltChannel | _setting.fieldAvgVolt));
+                    int m0 = fields.IndexOf((ushort)(_setting.chanMarker | _setting.fieldMarker0));
+                    int m1 = fields.IndexOf((ushort)(_setting.chanMarker | _setting.fieldMarker1));
+                    UInt16 word = 65535;
+                    if (v >= 0 && Math.Abs(values[v]) < 1E+20)
+                    {
+                        word = (UInt16)((UInt16)(Math.Max(0f, values[v]) / voltsPerCount + 0.5f) & 0xFFFC);
+                        if (m0 >= 0 && values[m0] != 0) word |= 1;
+                        if (m1 >= 0 && values[m1] != 0) word |= 2;
+                    }
+                    pt5Writer.Write(word);
+                }
+                pt5Writer.Flush();
+            }
+            catch (IOException)
+            {
+                return bIsNTFS ? -1 : -2;
+            }
+            return 0;
         }
 
         public int ModifyConfigTotalCount(ulong lastPos, ulong countOfLastPos)

@@ -162,8 +162,8 @@ public class FileExport
 		var timeFormats = new string[] {
 			"f4", "f2", "f0", "f6", "f8",
 			};
-		// Decimal places chosen by f % 3. Given the valueFields order, this gives current f6,
-		// power f3 and voltage f0.
+		// Decimal places by the unit chosen for the field: f6 for A, W and V, f3 for the milli
+		// units and f0 for the micro units, so every unit keeps down to about 1 micro unit.
 		var unitIndexFormats = new string[] {
 			"f6", "f3", "f0"
 			};
@@ -408,7 +408,8 @@ public class FileExport
 					calValue =
 					Math.Round(calValue, 4);
 
-					string uif = unitIndexFormats[f % 3];
+					string uif = unitIndexFormats[((valueFields[f] & g_setting.fieldCurrMask) != 0) ? Params.currentIndex
+						: ((valueFields[f] & g_setting.fieldPwrMask) != 0) ? Params.powerIndex : Params.voltIndex];
 									sw.Write("," + calValue.ToString(uif,
 								System.Globalization.CultureInfo.InvariantCulture));
 									}

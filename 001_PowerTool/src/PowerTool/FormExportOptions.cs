@@ -135,6 +135,7 @@ namespace PowerTool
             // 
             // granularityCombo
             // 
+            this.granularityCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.granularityCombo.FormattingEnabled = true;
             this.granularityCombo.Items.AddRange(new object[] {
             "All Samples",
@@ -169,6 +170,7 @@ namespace PowerTool
             // 
             // timeRangeCombo
             // 
+            this.timeRangeCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.timeRangeCombo.FormattingEnabled = true;
             this.timeRangeCombo.Items.AddRange(new object[] {
             "Entire time range",

@@ -274,9 +274,10 @@ namespace PowerTool
             long requiredSamples = 0L;
             if (g_setting.triggerSettingStruct.stop.timeNum > 0L)
             {
-                // A time limit is converted to samples at the hardware rate. For example, 10 at
-                // 5000 per second is 50000 samples.
-                requiredSamples += g_setting.triggerSettingStruct.stop.timeNum * g_setting.hwSampleRate;
+                // A time limit is converted to samples at the hardware rate. For example, 10 s
+                // at 5000 per second is 50000 samples, and 10 ms is 50.
+                requiredSamples += g_setting.triggerSettingStruct.stop.timeNum * g_setting.hwSampleRate
+                    / ((g_setting.triggerSettingStruct.stop.timeScale == TimeScale.B) ? 1000 : 1);
             }
             if (g_setting.triggerSettingStruct.stop.samplesNum > 0L)
             {
@@ -517,8 +518,12 @@ namespace PowerTool
             if (g_setting.dataFile != null)
             {
                 // The first argument is true here, unlike in SavePacketsToFileThread, which passes
-                // false.
-                g_setting.dataFile.WritePackets(true, false);
+                // false. A stop trigger calls this while the save thread may still be writing;
+                // both lock the file so that their packets are not written into each other.
+                lock (g_setting.dataFile)
+                {
+                    g_setting.dataFile.WritePackets(true, false);
+                }
             }
             Controller.CalTriggerClass(ref g_setting.trggStart, ref g_setting.trggStop, g_setting.triggerSettingStruct);
         }
@@ -532,7 +537,10 @@ namespace PowerTool
         {
             if (g_setting.dataFile != null)
             {
-                g_setting.dataFile.WritePackets(false, false);
+                lock (g_setting.dataFile)
+                {
+                    g_setting.dataFile.WritePackets(false, false);
+                }
             }
         }
 
@@ -729,12 +737,10 @@ namespace PowerTool
                     g_setting.selectionData.instPower = g_setting.selectionData.instMainPower;
                     g_setting.selectionData.instCurrent = g_setting.selectionData.instMainCurrent;
                     g_setting.selectionData.instVoltage = g_setting.selectionData.instMainVoltage;
-                    // Only the Main channel divides by sampleCount at this point. USB and Aux keep
-                    // the raw sums, and all three are then divided by the valid count further
-                    // down.
-                    g_setting.selectionData.avgPower = g_setting.selectionData.sumMainPower / g_setting.selectionData.sampleCount;
-                    g_setting.selectionData.avgCurrent = g_setting.selectionData.sumMainCurrent / g_setting.selectionData.sampleCount;
-                    g_setting.selectionData.avgVoltage = g_setting.selectionData.sumMainVoltage / g_setting.selectionData.sampleCount;
+                    // The sums are kept here and divided by the valid count further down.
+                    g_setting.selectionData.avgPower = g_setting.selectionData.sumMainPower;
+                    g_setting.selectionData.avgCurrent = g_setting.selectionData.sumMainCurrent;
+                    g_setting.selectionData.avgVoltage = g_setting.selectionData.sumMainVoltage;
                     break;
 
                 case Channel.USB:
@@ -850,7 +856,9 @@ namespace PowerTool
                     break;
 
                 case RunState.Stopped:
-                    if (!this.buttonRun.Enabled)
+                    // Under Mono a modal dialog disables this form, so every button reads as
+                    // disabled until it closes; EnableControls would then set the rest from that.
+                    if (!this.buttonRun.Enabled && this.Enabled)
                     {
                         this.EnableControls();
                     }

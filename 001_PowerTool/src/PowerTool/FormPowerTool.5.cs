@@ -561,7 +561,7 @@ namespace PowerTool
                         HandleData(g_device, totalCount);
                         Win32.ResetEvent(g_setting._event);
                         if (g_setting.runState == RunState.Stopped)
-                            buttonStop_Click(this, null);
+                            StopRun();
                     }
                 }
             }

@@ -69,7 +69,7 @@ namespace PowerTool
 		object fillDeviceMenuLock = new object();
 		volatile bool _newDeviceConnected = true;
 		bool deviceDropDownOpened;
-		uint refreshDeviceMenuCount = 1000;
+		uint refreshDeviceMenuCount = 1;
 		uint _deviceCount;
 		ushort[] deviceSerialNumbers = new ushort[32];
 		uint[] deviceInstances = new uint[32];

@@ -138,7 +138,7 @@ namespace PowerTool
                                 "PowerBox_" + g_setting.serialNumber + "_*.pt5");
                     foreach (string fileFullName in lstFullNames)
                     {
-                        string shortName = fileFullName.Substring(fileFullName.LastIndexOf('\\') + 1);
+                        string shortName = Path.GetFileName(fileFullName);
                         // Offset 9 is the length of "PowerBox_". For "PowerBox_SN1_123.pt5",
                         // IndexOf('_') is 8 and LastIndexOf('_') is 12, so the length is 12 - 8 -
                         // 1 = 3 and the serial is "SN1". Using the last underscore keeps

@@ -456,10 +456,11 @@ namespace PowerTool
 				sf.fromValue = 0f;
 				sf.toValue = (float)this.g_setting.selectionData.sampleCount;
 			}
-			if (this.g_setting.saveState == SaveState.TempSaved ||this.g_setting.saveState == SaveState.New)
+			// A file recovered at startup is an opened file like a New one, so it is copied too.
+			if (this.g_setting.saveState == SaveState.TempSaved ||this.g_setting.saveState == SaveState.New || this.g_setting.saveState == SaveState.Recovery)
 			{
 				string text;
-				if (this.g_setting.saveState == SaveState.New)
+				if (this.g_setting.saveState != SaveState.TempSaved)
 				{
 					text = this.g_setting.dataFile.FileName;
 				}
@@ -552,11 +553,17 @@ namespace PowerTool
 			if (filter.rangeType == 0 && filter.sampleType == SampleType.Original)
 			{
 				DataFileOperator.CopyFileTo(sourceFile, targetFile);
+				// The compressed companion goes along, as SaveFile copies it for a save without a
+				// filter.
+				string cd5File = DataFileOperator.cd5_from_pt5(DataFileOperator.pt5_from_pt4(sourceFile));
+				if (File.Exists(cd5File))
+				{
+					DataFileOperator.CopyFileTo(cd5File, DataFileOperator.cd5_from_pt5(targetFile));
+				}
 				return;
 			}
-			// The shared data file is closed before the source is reopened through a separate
-			// operator.
-			this.g_setting.dataFile.CloseFile();
+			// The source is read through a separate operator. The shared data file stays open,
+			// because the graph, a later save and the export go on reading it.
 			DataFileOperator dataFileOperator = new DataFileOperator(sourceFile, FileMode.Open, false, false);
 			PowerToolBinData powerToolBinData = default(PowerToolBinData);
 			dataFileOperator.ReadConfigSectionPt5(ref powerToolBinData);
@@ -576,8 +583,8 @@ namespace PowerTool
 				}
 				else if (filter.rangeUnit == TimeUnit.us)
 				{
-					filter.fromValueLong = Convert.ToUInt64(filter.fromValue / (1f / powerToolBinData.softwareRate));
-					filter.toValueLong = Convert.ToUInt64(filter.toValue / (1f / powerToolBinData.softwareRate));
+					filter.fromValueLong = Convert.ToUInt64(filter.fromValue / (1E+06f / powerToolBinData.softwareRate));
+					filter.toValueLong = Convert.ToUInt64(filter.toValue / (1E+06f / powerToolBinData.softwareRate));
 				}
 				else if (filter.rangeUnit == TimeUnit.ms)
 				{
@@ -586,8 +593,8 @@ namespace PowerTool
 				}
 				else if (filter.rangeUnit == TimeUnit.second)
 				{
-					filter.fromValueLong = Convert.ToUInt64(filter.fromValue / (1E+06f / powerToolBinData.softwareRate));
-					filter.toValueLong = Convert.ToUInt64(filter.toValue / (1E+06f / powerToolBinData.softwareRate));
+					filter.fromValueLong = Convert.ToUInt64(filter.fromValue / (1f / powerToolBinData.softwareRate));
+					filter.toValueLong = Convert.ToUInt64(filter.toValue / (1f / powerToolBinData.softwareRate));
 				}
 			}
 			uint num = 1u;
@@ -607,7 +614,7 @@ namespace PowerTool
 				newDataFileBuffer bufferw = new newDataFileBuffer(0uL, buffer.FieldCount);
 				bool flag = false;
 				ulong num4 = filter.fromValueLong - num2;
-				ulong num5 = Math.Min(num2 + (ulong)buffer.PointCount, filter.toValueLong);
+				ulong num5 = Math.Min((ulong)buffer.PointCount, filter.toValueLong - num2);
 				ulong num6 = 1uL;
 				if (filter.sampleType == SampleType.Compress)
 				{
@@ -628,7 +635,7 @@ namespace PowerTool
 						if (bufferw.PointCount >= checked(10000uL))
 						{
 							bufferw.PointCount = bufferw.PointCount;
-							num7 = 0;
+							num7 = dataFileOperator2.WriteSamplesBuffer(bufferw);
 							if (num7 != 0)
 							{
 								break;
@@ -669,7 +676,7 @@ namespace PowerTool
 				bufferw.PointCount = bufferw.PointCount;
 				if (bufferw.PointCount > 0u)
 				{
-					num7 = 0;
+					num7 = dataFileOperator2.WriteSamplesBuffer(bufferw);
 				}
 				if (num7 != 0)
 				{
@@ -688,6 +695,8 @@ namespace PowerTool
 			powerToolBinData.totalCount = num3;
 			dataFileOperator2.ModifyConfigTotalCount(0uL, powerToolBinData.totalCount);
 			dataFileOperator2.ModifyConfigSWSampleRate(filter.sampleValue);
+			// The new file's compressed companion, created empty with it, is built from its samples.
+			dataFileOperator2.pt5_to_cd5(null);
 			dataFileOperator.CloseFile();
 			dataFileOperator2.CloseFile();
 		}
@@ -853,7 +862,11 @@ namespace PowerTool
 					this.InitForm();
 					this.uiGraph.MainPane.XTimeAxis.StartPoint = 0.0;
 					this.textBOffsetTime.Text = "0.00";
+					// The graph is mapped once the first buffer is read below. ChangeTime must not
+					// wake the mapping thread before that, or both threads read the file at once.
+					this.mappingEvent = false;
 					this.ChangeTime();
+					this.mappingEvent = true;
 					this.SetCaptureMask(ref this.g_setting.captureDataMask, ref this.g_setting.fieldCount);
 					this.uiGraph.MainPane.ZoomSelRect = null;
 					this.g_setting.newCurBuffer = new newDataFileBuffer();

@@ -180,7 +180,7 @@ namespace PowerTool
         #region Files and folders
         public string myDocumentsFolder;
         public string tempDirectory;
-        public string tempFile;
+        public string tempFile = "PowerToolTemp.pt5";
         public string lastSaveDirectory = "";
         public string lastOpenDirectory = "";
         public string lastExportDirectory = "";

@@ -755,6 +755,7 @@ namespace PowerTool
             checkBStartCaptureBefore.Checked = false;
             checkBStartCaptureDelay.Checked = false;
             checkBStopCapSam.Checked = false;
+            checkBoxExportCsv.Checked = false;
 
             // Index 1 is "Avg Pwr". Setting it fires the field handler, which puts "mW" on the
             // unit label.

@@ -203,13 +203,14 @@ namespace PowerTool
             float compareValue = -1;
             // Points hold only the enabled fields, packed in field order, so the index is the
             // number of enabled fields up to and including _type, minus one. For example, with
-            // fields 0 and 2 enabled and _type = 2, the offset is 1.
-            if ((gs.captureDataMask & gs.fieldMask[(int)_type]) != 0)
+            // fields 0 and 2 enabled and _type = 2, the offset is 1. A field is enabled when both
+            // its channel bit and its statistic bit are in the mask, as points are packed.
+            if (IsCaptured(gs, (int)_type))
             {
                 int offset = -1;
                 for (int i = 0; i <= (int)_type; i++)
                 {
-                    if ((gs.captureDataMask & gs.fieldMask[i]) != 0)
+                    if (IsCaptured(gs, i))
                         offset++;
                 }
                 compareValue = (float)dfp.Point[offset];
@@ -251,6 +252,12 @@ namespace PowerTool
             if (bFlag)
                 gs.selectionData.triggerStart = gs.selectionData.sampleCount;
             return bFlag;
+        }
+
+        private static bool IsCaptured(GlobalSetting gs, int field)
+        {
+            ushort key = gs.fieldMask[field];
+            return ((gs.captureDataMask & key & gs.chanMask) != 0) && ((gs.captureDataMask & key & ~gs.chanMask) != 0);
         }
     }
 

@@ -998,7 +998,12 @@ namespace PowerBox.UIGraph
 				// zoom out
 				// restore origin axis
 				if (mainPane.ZoomingSave != null)
+				{
 					mainPane.ZoomingSave.GetZoomingState(mainPane, FormPowerTool.instance);
+					// The restore turns the change events off, so the data of the restored view
+					// is mapped here, as SetUIGraphAxis does after a zoom in.
+					Win32.SetEvent(FormPowerTool.instance.hEventStartMapping);
+				}
 				if (ZoomInSelEvent != null) ZoomInSelEvent(this);
 				mainPane.IsZoomIn = false;
 				Refresh();

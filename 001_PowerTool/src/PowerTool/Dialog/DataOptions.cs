@@ -145,6 +145,7 @@ namespace PowerTool
             this.radioRange.AutoSize = true;
             this.radioRange.Location = new System.Drawing.Point(10, 44);
             this.radioRange.Name = "radioRange";
+            this.radioRange.Size = new System.Drawing.Size(50, 17);
             this.radioRange.TabIndex = 1;
             this.radioRange.Text = "From";
             this.radioRange.UseVisualStyleBackColor = true;
@@ -215,6 +216,7 @@ namespace PowerTool
             this.radioCompress.AutoSize = true;
             this.radioCompress.Location = new System.Drawing.Point(10, 44);
             this.radioCompress.Name = "radioCompress";
+            this.radioCompress.Size = new System.Drawing.Size(76, 17);
             this.radioCompress.TabIndex = 1;
             this.radioCompress.Text = "Reduce to";
             this.radioCompress.UseVisualStyleBackColor = true;

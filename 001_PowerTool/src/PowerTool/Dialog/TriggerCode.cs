@@ -4,8 +4,9 @@ using System.Windows.Forms;
 namespace PowerTool
 {
     /// <summary>
-    /// Shows a trigger code string for copying or editing. The caller parses the edited Code when
-    /// DlgResult is OK and reopens the dialog while the code does not parse.
+    /// Shows a trigger code string for copying or editing. OK refuses a code that does not parse,
+    /// with a warning, and leaves it in the box to be corrected. The caller parses the edited Code
+    /// when DlgResult is OK and reopens the dialog while the code does not parse.
     /// </summary>
     public class TriggerCode : Form
     {
@@ -42,6 +43,15 @@ namespace PowerTool
 
         private void buttonOk_Click(object sender, EventArgs e)
         {
+            // An empty code is left to the caller, which keeps its setting.
+            if (Code != "" && TriggerCodeAnalyzer.CodeToTriggerSetting(Code) == null)
+            {
+                MessageBox.Show("Trigger code: [" + Code + "] is invalid.", "Warning",
+                                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                textCode.Focus();
+                textCode.SelectAll();
+                return;
+            }
             dlgResult = DialogResult.OK;
             this.Close();
         }
