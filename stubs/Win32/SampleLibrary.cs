@@ -2,7 +2,9 @@
 // through GetProcAddress: pointStartSampling reads 64-byte bulk packets from the monitor into a
 // 640000-byte ring, publishes the byte index of the next write and signals the caller's event
 // until stopSampling is called; getSamplePointer and getSampleIndexPointer give the ring and the
-// index.
+// index. A reader asks for the index pointer as it starts and reads from the ring's start, so the
+// index goes back to 0 there; it stays put when sampling stops, so a reader still running after
+// stopSampling finds nothing new rather than a wrap back over old packets.
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -22,7 +24,7 @@ internal static class SampleLibrary
     static readonly Win32.Stop stopSampling = StopSampling;
     static readonly Win32.pointStartSampling pointStartSampling = PointStartSampling;
     static readonly Win32.getSamplePtr getSamplePointer = () => ring;
-    static readonly Win32.getQueueIndex getSampleIndexPointer = () => index;
+    static readonly Win32.getQueueIndex getSampleIndexPointer = SampleIndexPointer;
 
     static SampleLibrary()
     {
@@ -55,6 +57,12 @@ internal static class SampleLibrary
         }
     }
 
+    static IntPtr SampleIndexPointer()
+    {
+        Marshal.WriteInt32(index, 0);
+        return index;
+    }
+
     static int StopSampling()
     {
         stopRequested = true;
@@ -62,20 +70,20 @@ internal static class SampleLibrary
     }
 
     /// <summary>
-    /// Blocks until stopSampling or a failed read. Returns the number of packets read. The index
-    /// goes back to 0 at the end, ready for the next run.
+    /// Blocks until stopSampling or a failed read. Returns the number of packets read. Writing goes
+    /// on from the published index, whichever reader set it last.
     /// </summary>
     static int PointStartSampling(IntPtr handle, byte pipeId, IntPtr dataEvent)
     {
         stopRequested = false;
         int packets = 0;
-        int at = 0;
         IntPtr overlapped = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Win32.OVERLAPPED)));
         IntPtr done = Win32.CreateEvent(IntPtr.Zero, true, false, IntPtr.Zero);
         try
         {
             while (!stopRequested)
             {
+                int at = Marshal.ReadInt32(index);
                 Win32.ResetEvent(done);
                 Marshal.StructureToPtr(new Win32.OVERLAPPED { hEvent = done }, overlapped, false);
                 uint read;
@@ -93,15 +101,13 @@ internal static class SampleLibrary
                 }
                 if (read == 0)
                     continue;
-                at = (at + RecordSize) % RingSize;
-                Marshal.WriteInt32(index, at);
+                Marshal.WriteInt32(index, (at + RecordSize) % RingSize);
                 packets++;
                 Win32.SetEvent(dataEvent);
             }
         }
         finally
         {
-            Marshal.WriteInt32(index, 0);
             Win32.CloseHandle(done);
             Marshal.FreeHGlobal(overlapped);
         }

@@ -8,7 +8,10 @@
 //   POWERTOOL_SIM_MONITORS   serial numbers of the attached monitors, separated by commas
 //                            ("20001,20002"; empty or "none" for no monitor; unset means one
 //                            monitor, 20001). "@path" reads the list from that file instead, so
-//                            monitors can be plugged and unplugged while the program runs.
+//                            monitors can be plugged and unplugged while the program runs. A
+//                            serial number followed by ":HV" is a high-voltage monitor (hardware
+//                            model 2), as in "20001,30001:HV"; without it, or with ":LV", the
+//                            monitor is a low-voltage one (hardware model 1).
 //   POWERTOOL_SIM_LOAD_OHMS  load resistance on the main output in ohms (default 10), read when
 //                            sampling starts.
 using System;
@@ -33,6 +36,11 @@ public sealed class SimulatedMonitor
     const short Zero = 100;               // calibration readings: zero, and zero plus the span at the reference
     const short Span = 30000;
     const double CountsPerVolt = 1 / 125e-6;
+    // High-voltage monitor: the currents that give the reference reading (36.5 mA fine, 6400 mA
+    // coarse, the scales the monitor holds from the factory), and the current limits 4.6 A and
+    // 0.5 A on its scale of 3840 + 61695 * amps / 15.625.
+    const double HvFineReferenceMilliamps = 36.5, HvCoarseReferenceMilliamps = 6400;
+    const int HvRunCurrentLimit = 22003, HvPowerUpCurrentLimit = 5814;
 
     // Control request and set-packet codes, the same numbers the host side uses.
     enum Request : byte
@@ -66,6 +74,8 @@ public sealed class SimulatedMonitor
     ushort droppedObservations;
 
     public readonly ushort Serial;
+    /// <summary>Hardware model 2: currents in unsigned words, 250 uV counts of the main voltage.</summary>
+    public readonly bool HighVoltage;
     public bool Attached { get; private set; }
     /// <summary>Set by the reset-to-bootloader request; such a monitor is no longer a monitor device.</summary>
     public bool InBootloader { get; set; }
@@ -78,15 +88,16 @@ public sealed class SimulatedMonitor
         ManagementProviders.Register("Win32_PnPEntity", PnPEntities);
     }
 
-    SimulatedMonitor(ushort serial)
+    SimulatedMonitor(ushort serial, bool highVoltage)
     {
         Serial = serial;
+        HighVoltage = highVoltage;
         foreach (Request r in Enum.GetValues(typeof(Request)))
             registers[r] = 0;
         registers[Request.SerialNumber] = serial;
         registers[Request.FirmwareVersion] = 30;
         registers[Request.ProtocolVersion] = 26;
-        registers[Request.HardwareModel] = 1;
+        registers[Request.HardwareModel] = highVoltage ? 2 : 1;
         registers[Request.HardwareRevision] = 5;
         registers[Request.MainFineScale] = 36500;
         registers[Request.MainCoarseScale] = 6400;
@@ -96,8 +107,8 @@ public sealed class SimulatedMonitor
         registers[Request.AuxCoarseScale] = 51;
         registers[Request.TemperatureLimit] = 60 << 8;
         registers[Request.PowerupTime] = 20;
-        registers[Request.RunCurrentLimit] = 434;        // 4.6 A
-        registers[Request.PowerUpCurrentLimit] = 959;    // 0.5 A
+        registers[Request.RunCurrentLimit] = highVoltage ? HvRunCurrentLimit : 434;         // 4.6 A
+        registers[Request.PowerUpCurrentLimit] = highVoltage ? HvPowerUpCurrentLimit : 959; // 0.5 A
         registers[Request.DacCalLow] = 0xE000;
         registers[Request.DacCalHigh] = 0xC800;
         PowerOn();
@@ -136,12 +147,19 @@ public sealed class SimulatedMonitor
                 m.Attached = false;
             foreach (string item in text.Split(new[] { ',', ';', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
+                string[] parts = item.Split(':');
                 ushort serial;
-                if (!ushort.TryParse(item, out serial))
+                if (parts.Length > 2 || !ushort.TryParse(parts[0], out serial))
                     continue;
+                bool highVoltage = parts.Length == 2 && parts[1].Equals("HV", StringComparison.OrdinalIgnoreCase);
                 SimulatedMonitor m;
-                if (!monitors.TryGetValue(serial, out m))
-                    monitors[serial] = m = new SimulatedMonitor(serial);
+                // Another model under the same serial number is another monitor.
+                if (!monitors.TryGetValue(serial, out m) || m.HighVoltage != highVoltage)
+                {
+                    if (m != null)
+                        m.Detach();
+                    monitors[serial] = m = new SimulatedMonitor(serial, highVoltage);
+                }
                 m.Attached = true;
                 attached.Add(m);
             }
@@ -295,7 +313,7 @@ public sealed class SimulatedMonitor
                 case Request.HardwareRevision:
                     return false;
                 case Request.MainVoltageSetting:
-                    registers[Request.MainVoltage] = (value & 0xFF) == 0 ? 0 : (int)((2 + (value & 0xFF) / 100.0) * 0x100000);
+                    registers[Request.MainVoltage] = (value & 0xFF) == 0 ? 0 : (int)Math.Round((2 + (value & 0xFF) / 100.0) * 0x100000);
                     break;
                 case Request.RunCurrentLimitLow:
                 case Request.PowerUpCurrentLimitLow:
@@ -337,8 +355,8 @@ public sealed class SimulatedMonitor
                     In.Put(StatusReply());
                     break;
                 case Request.Measurements:
-                    int volts = (int)Math.Min(65535, MainVolts() * 2 * CountsPerVolt);
-                    int usb = (int)(UsbVolts() * CountsPerVolt);
+                    int volts = VoltageCounts(MainVolts() * 2);
+                    int usb = VoltageCounts(UsbVolts());
                     int hv = registers[Request.MainVoltage];
                     In.Put(Reply(MeasurementPacket, (byte)volts, (byte)(volts >> 8), (byte)usb, (byte)(usb >> 8), 0, 0,
                         (byte)hv, (byte)(hv >> 8), (byte)(hv >> 16), (byte)(hv >> 24), (byte)(usb > 0 ? 0x10 : 0)));
@@ -394,6 +412,14 @@ public sealed class SimulatedMonitor
         packet[offset + 1] = (byte)(value >> 8);
     }
 
+    /// <summary>
+    /// The reading of a voltage word: the nearest count, up to the top of the word.
+    /// </summary>
+    static int VoltageCounts(double volts)
+    {
+        return (int)Math.Min(65535, Math.Round(volts * CountsPerVolt));
+    }
+
     double MainVolts()
     {
         return registers[Request.MainVoltage] / (double)0x100000;
@@ -421,9 +447,9 @@ public sealed class SimulatedMonitor
             for (int range = 0; range < 2; range++)
             {
                 Put16(p, 4 + 8 * range, CurrentCounts(amps, range == 1) - Zero);
-                Put16(p, 10 + 8 * range, (int)Math.Min(65535, volts * CountsPerVolt));
+                Put16(p, 10 + 8 * range, VoltageCounts(volts));
             }
-            p[20] = (byte)(volts == 0 ? 0 : Math.Round((volts - 2) * 100));
+            p[20] = (byte)(volts == 0 ? 0 : Math.Min(255, Math.Round((volts - 2) * 100)));
             p[21] = (byte)(registers[Request.VoltageChannel] == 1 ? 0x08 : 0);
             p[22] = (byte)((volts == 0 ? 0x01 : 0) | 0x04);
             Put16(p, 23, registers[Request.RunCurrentLimit]);
@@ -440,7 +466,7 @@ public sealed class SimulatedMonitor
             p[37] = (byte)registers[Request.FactoryAuxFineResistorOffset];
             p[38] = (byte)registers[Request.UsbFineResistorOffset];
             p[39] = (byte)registers[Request.AuxFineResistorOffset];
-            Put16(p, 40, (int)(UsbVolts() * CountsPerVolt));
+            Put16(p, 40, VoltageCounts(UsbVolts()));
             p[44] = (byte)registers[Request.HardwareRevision];
             Put16(p, 45, registers[Request.DacCalLow]);
             p[47] = (byte)registers[Request.MainCoarseResistorOffset];
@@ -474,13 +500,18 @@ public sealed class SimulatedMonitor
     /// <summary>
     /// The ADC reading for a current: the zero reading plus the span scaled by the current over the
     /// current that gives the reference reading (35.946 mA fine, 3103.4 mA coarse through a 0.05 ohm
-    /// shunt). The fine reading saturates.
+    /// shunt; on a high-voltage monitor its own references, in unsigned words). The fine reading
+    /// saturates.
     /// </summary>
     int CurrentCounts(double amps, bool coarse)
     {
-        double shunt = 0.05 + 0.0001 * registers[coarse ? Request.MainCoarseResistorOffset : Request.MainFineResistorOffset];
-        double referenceMilliamps = (coarse ? 3103.4 : 35.946) * 0.05 / shunt;
-        return (int)Math.Min(short.MaxValue, Math.Round(Zero + amps * 1000 / referenceMilliamps * Span));
+        double referenceMilliamps = coarse ? HvCoarseReferenceMilliamps : HvFineReferenceMilliamps;
+        if (!HighVoltage)
+        {
+            double shunt = 0.05 + 0.0001 * registers[coarse ? Request.MainCoarseResistorOffset : Request.MainFineResistorOffset];
+            referenceMilliamps = (coarse ? 3103.4 : 35.946) * 0.05 / shunt;
+        }
+        return (int)Math.Min(HighVoltage ? ushort.MaxValue : short.MaxValue, Math.Round(Zero + amps * 1000 / referenceMilliamps * Span));
     }
 
     void StartSampling(int calibrationInterval, uint count)
@@ -498,6 +529,8 @@ public sealed class SimulatedMonitor
         In.Clear();
         lock (sync)
         {
+            // The count of dropped observations starts again with each run.
+            droppedObservations = 0;
             sampling = true;
             sampler = new Thread(() => Sample(Math.Max(1, calibrationInterval), count)) { IsBackground = true, Name = "monitor " + Serial };
             sampler.Start();
@@ -564,7 +597,7 @@ public sealed class SimulatedMonitor
     /// <summary>
     /// One observation: main coarse and fine, USB coarse and fine, aux fine and coarse, main and USB
     /// voltage, then the status byte (0x10 zero calibration, 0x30 reference calibration) and a gain
-    /// byte.
+    /// byte. A high-voltage monitor's main voltage word counts 250 uV rather than 125 uV.
     /// </summary>
     void Observation(byte[] packet, int offset, byte status, double volts, double amps)
     {
@@ -573,8 +606,8 @@ public sealed class SimulatedMonitor
         Put16(packet, offset + 2, status == 0 ? CurrentCounts(amps, false) : zero);
         for (int i = 2; i < 6; i++)
             Put16(packet, offset + 2 * i, zero);
-        Put16(packet, offset + 12, registers[Request.VoltageChannel] == 0 ? (int)Math.Min(65535, volts * CountsPerVolt) : 0);
-        Put16(packet, offset + 14, (int)(UsbVolts() * CountsPerVolt));
+        Put16(packet, offset + 12, registers[Request.VoltageChannel] == 0 ? VoltageCounts(HighVoltage ? volts / 2 : volts) : 0);
+        Put16(packet, offset + 14, VoltageCounts(UsbVolts()));
         packet[offset + 16] = status;
     }
 

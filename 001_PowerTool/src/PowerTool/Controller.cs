@@ -510,6 +510,11 @@ namespace PowerTool
             // set trigger
             TriggerSetting ts = _setting.triggerSettingStruct;
             CalTriggerClass(ref _setting.trggStart, ref _setting.trggStop, ts);
+            // /ISTART (or start type E) arms a manual start at once, as RUN does in the window.
+            if (_setting.immediateStart && _setting.trggStart is TrggManual)
+            {
+                _setting.trggStart.CurState = true;
+            }
 
             // This is a manual-reset handle, initially unsignalled. WaitForCompleted blocks on it
             // until a stop trigger, a power-limit failure, a device status error or the exit file

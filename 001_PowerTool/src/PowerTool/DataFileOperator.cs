@@ -2682,9 +2682,9 @@ namespace PowerTool
                     {
                         byte[] buffer = _device.SwizzleUSB(buf);
                         if (_device.checkHardwareModel)
-                            inputSamples = (ulong)pt5Engine.processUSBPacket(buffer);
+                            pt5Engine.processUSBPacket(buffer);
                         else
-                            inputSamples = (ulong)pt5Engine.processLVUSBPacket(buffer);
+                            pt5Engine.processLVUSBPacket(buffer);
                     }
                     else
                         pt5Engine.ProcessPacket(buf);
