@@ -14,20 +14,13 @@ namespace PowerTool.Tests
     {
         private static Automation NewAutomation()
         {
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_MONITORS", "20001");
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_LOAD_OHMS", "10");
+            Fresh.Monitor(open: false);
             GlobalSetting set = GlobalSetting.GetSettings();
-            if (set.dataFile != null)
-            {
-                set.dataFile.CloseFile();
-                set.dataFile = null;
-            }
             set.serialNumber = "";
             set.loadFileName = null;
             set.noPowerBox = false;
             set.tempDirectory = Path.Combine(set.myDocumentsFolder, "PowerTool");
             set.exitCode = ExitCode.Success;
-            set.selectionData = new SelectionData();
             set.captureDataMask = 0x1777;
             set.keepPower = false;
             set.runMode = RunMode.GUI;

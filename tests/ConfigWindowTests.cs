@@ -17,10 +17,7 @@ namespace PowerTool.Tests
 
         private static ConfigWindow OpenWindow()
         {
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_MONITORS", "20001");
-            Device device = Device.Instance();
-            device.Refresh(true);
-            device.OpenDevice("20001");
+            Fresh.Monitor();
             return new ConfigWindow();
         }
 

@@ -14,27 +14,23 @@ using Xunit;
 namespace PowerTool.Tests
 {
     /// <summary>
-    /// The device link on the simulated monitor 20001 with a 10 ohm load.
+    /// The device link on the simulated monitor 20001 (a high-voltage one where named) with a 10
+    /// ohm load.
     /// </summary>
     public class DeviceTests
     {
-        private static Device OpenMonitor()
+        private static Device OpenMonitor(string monitor = "20001")
         {
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_MONITORS", "20001");
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_LOAD_OHMS", "10");
-            Device device = Device.Instance();
-            if (!device.IsOpened)
-            {
-                device.Refresh();
-                Assert.True(device.OpenDevice("20001"));
-            }
-            return device;
+            return Fresh.Monitor(monitor);
         }
 
-        [Fact]
-        public void CaptureGivesTheCurrentOfTheLoad()
+        [Theory]
+        [InlineData("20001")]
+        [InlineData("30001:HV")]
+        public void CaptureGivesTheCurrentOfTheLoad(string monitor)
         {
-            Device device = OpenMonitor();
+            Device device = OpenMonitor(monitor);
+            Assert.Equal(monitor.EndsWith(":HV"), device.checkHardwareModel);
             Assert.True(device.SetHvVout(4 * 0x100000));
 
             device.StartCapture(0);
@@ -43,8 +39,14 @@ namespace PowerTool.Tests
             {
                 List<byte[]> packets = new List<byte[]>();
                 device.GetDataFromQueue(ref packets);
+                // As the window reads them: high-voltage packets in their own form.
                 foreach (byte[] packet in packets)
-                    device._engine.processLVUSBPacket(device.SwizzleUSB(packet));
+                {
+                    if (device.checkHardwareModel)
+                        device._engine.processUSBPacket(device.SwizzleUSB(packet));
+                    else
+                        device._engine.processLVUSBPacket(device.SwizzleUSB(packet));
+                }
                 ArrayList list = device._engine.GetCalObsList();
                 if (list != null)
                     observations.AddRange(list.Cast<CalibratedObs>().Where(o => !o.isMissing));

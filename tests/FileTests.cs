@@ -46,17 +46,9 @@ namespace PowerTool.Tests
         /// </summary>
         private void Capture(string fileName)
         {
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_MONITORS", "20001");
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_LOAD_OHMS", "10");
-            Device device = Device.Instance();
-            if (!device.IsOpened)
-            {
-                device.Refresh();
-                Assert.True(device.OpenDevice("20001"));
-            }
+            Device device = Fresh.Monitor();
             Assert.True(device.SetHvVout((int)(3.5 * 0x100000)));
             setting.captureDataMask = 0x1777;
-            setting.selectionData = new SelectionData();
             PowerToolBinData header = new PowerToolBinData();
             DataFileOperator.FillBinStruct(ref header);
             DataFileOperator file = new DataFileOperator(fileName, FileMode.Create, false, false);

@@ -64,13 +64,7 @@ namespace PowerTool.Tests
         [Fact]
         public void BootloaderWritesAndVerifiesAnImageAndStartsTheMonitorAgain()
         {
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_MONITORS", "20001");
-            Device device = Device.Instance();
-            if (!device.IsOpened)
-            {
-                device.Refresh();
-                Assert.True(device.OpenDevice("20001"));
-            }
+            Device device = Fresh.Monitor();
             Assert.True(pmapi.PM_USBResetToBootloader(device));
             device.CloseDevice();
 

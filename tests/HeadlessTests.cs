@@ -30,8 +30,8 @@ namespace PowerTool.Tests
         /// </summary>
         private static int Run(params string[] args)
         {
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_MONITORS", "20001");
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_LOAD_OHMS", "10");
+            // As a new process finds it: the monitor closed and not stopping.
+            Device device = Fresh.Monitor(open: false);
             GlobalSetting set = GlobalSetting.GetSettings();
             set.exitCode = ExitCode.Success;
             set.noPowerBox = false;
@@ -45,13 +45,6 @@ namespace PowerTool.Tests
             set.testMaxMainPower = float.MaxValue;
             set.hwSampleRate = 5000;
             set.swSampleRate = 5000f;
-            // As a new process finds it: the monitor closed and not stopping.
-            Device device = Device.Instance();
-            if (device.IsOpened)
-            {
-                device.CloseDevice();
-            }
-            device._stopping = false;
             int exitCode = Program.Main(new[] { "/NOGUI", "/NOEXITWAIT" }.Concat(args).ToArray());
             // The monitor's read thread reports its stop a little after the run returns.
             Thread reader = (Thread)typeof(Device).GetField("_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
@@ -77,7 +70,8 @@ namespace PowerTool.Tests
             file.CloseFile();
 
             Assert.Equal(0x1777, GlobalSetting.GetSettings().captureDataMask);
-            Assert.InRange(header.totalCount, 5000ul, 6000ul);
+            // The samples that come while the run stops are saved as well.
+            Assert.InRange(header.totalCount, 5000ul, 10000ul);
             Assert.Equal(header.totalCount, buffer.PointCount);
             // Point order: min, avg, max power, then current, then voltage.
             Assert.InRange(buffer.GetPoint(100).Point[4], 399.5f, 400.5f);

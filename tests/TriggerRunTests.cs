@@ -15,19 +15,12 @@ namespace PowerTool.Tests
     {
         private readonly GlobalSetting setting = GlobalSetting.GetSettings();
         private readonly FormPowerTool form = new FormPowerTool();
-        private readonly Device device = Device.Instance();
+        private readonly Device device = Fresh.Monitor();
 
         public TriggerRunTests()
         {
             // The window's controls as Restore Defaults sets them; the form is never shown.
             typeof(FormPowerTool).GetMethod("DefaultSettings", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_MONITORS", "20001");
-            Environment.SetEnvironmentVariable("POWERTOOL_SIM_LOAD_OHMS", "10");
-            if (!device.IsOpened)
-            {
-                device.Refresh();
-                Assert.True(device.OpenDevice("20001"));
-            }
             Assert.True(device.SetHvVout((int)(3.7 * 0x100000)));
             setting.tempDirectory = Path.GetTempPath();
             setting.tempFile = "TriggerRunTests_" + Guid.NewGuid().ToString("N") + ".pt5";

@@ -4,7 +4,8 @@
 // until stopSampling is called; getSamplePointer and getSampleIndexPointer give the ring and the
 // index. A reader asks for the index pointer as it starts and reads from the ring's start, so the
 // index goes back to 0 there; it stays put when sampling stops, so a reader still running after
-// stopSampling finds nothing new rather than a wrap back over old packets.
+// stopSampling finds nothing new rather than a wrap back over old packets. stopSampling returns
+// once the sampling loop has ended, and that leaves the caller's event reset: no data is pending.
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -19,6 +20,8 @@ internal static class SampleLibrary
     static readonly IntPtr index = Marshal.AllocHGlobal(sizeof(int));
     static int loads;
     static volatile bool stopRequested;
+    static readonly object gate = new object();
+    static int running;
 
     // The exports stay referenced so that their function pointers stay valid.
     static readonly Win32.Stop stopSampling = StopSampling;
@@ -66,6 +69,11 @@ internal static class SampleLibrary
     static int StopSampling()
     {
         stopRequested = true;
+        lock (gate)
+        {
+            while (running > 0)
+                Monitor.Wait(gate);
+        }
         return 1;
     }
 
@@ -75,7 +83,11 @@ internal static class SampleLibrary
     /// </summary>
     static int PointStartSampling(IntPtr handle, byte pipeId, IntPtr dataEvent)
     {
-        stopRequested = false;
+        lock (gate)
+        {
+            stopRequested = false;
+            running++;
+        }
         int packets = 0;
         IntPtr overlapped = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Win32.OVERLAPPED)));
         IntPtr done = Win32.CreateEvent(IntPtr.Zero, true, false, IntPtr.Zero);
@@ -110,6 +122,12 @@ internal static class SampleLibrary
         {
             Win32.CloseHandle(done);
             Marshal.FreeHGlobal(overlapped);
+            Win32.ResetEvent(dataEvent);
+            lock (gate)
+            {
+                running--;
+                Monitor.PulseAll(gate);
+            }
         }
         return packets;
     }

@@ -270,6 +270,11 @@ public sealed class SimulatedMonitor
             StartSampling(value, count);
             return length;
         }
+        if (r == Request.Stop)
+        {
+            StopSampling();
+            return 0;
+        }
         return Apply(r, value | (index << 16)) ? 0 : -1;
     }
 
@@ -295,7 +300,7 @@ public sealed class SimulatedMonitor
                     StartSampling(BitConverter.ToUInt16(packet, 7), BitConverter.ToUInt32(packet, 3));
                 break;
             case StopPacket:
-                sampling = false;
+                StopSampling();
                 In.Put(StatusReply());
                 break;
         }
@@ -535,6 +540,23 @@ public sealed class SimulatedMonitor
             sampler = new Thread(() => Sample(Math.Max(1, calibrationInterval), count)) { IsBackground = true, Name = "monitor " + Serial };
             sampler.Start();
         }
+    }
+
+    /// <summary>
+    /// Ends a run. The sample packets the host has not read yet go with it, so the next read finds
+    /// the reply to what the host sends next.
+    /// </summary>
+    void StopSampling()
+    {
+        Thread previous;
+        lock (sync)
+        {
+            sampling = false;
+            previous = sampler;
+        }
+        if (previous != null && previous != Thread.CurrentThread)
+            previous.Join();
+        In.Clear();
     }
 
     /// <summary>

@@ -325,6 +325,10 @@ namespace PowerTool
             if (_device != null)
             {
                 _device.StopCapture();
+                if (_device.checkFirmwareRevision)
+                {
+                    ((Win32.Stop)Marshal.GetDelegateForFunctionPointer(Win32.GetProcAddress(_device._MonsoonDll.gethandle(), "stopSampling"), typeof(Win32.Stop)))();
+                }
                 if (_setting._thread != null)
                 {
                     _setting._bThreadExit = false;
