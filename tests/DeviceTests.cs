@@ -19,17 +19,12 @@ namespace PowerTool.Tests
     /// </summary>
     public class DeviceTests
     {
-        private static Device OpenMonitor(string monitor = "20001")
-        {
-            return Fresh.Monitor(monitor);
-        }
-
         [Theory]
         [InlineData("20001")]
         [InlineData("30001:HV")]
         public void CaptureGivesTheCurrentOfTheLoad(string monitor)
         {
-            Device device = OpenMonitor(monitor);
+            Device device = Fresh.Monitor(monitor);
             Assert.Equal(monitor.EndsWith(":HV"), device.checkHardwareModel);
             Assert.True(device.SetHvVout(4 * 0x100000));
 
@@ -66,7 +61,7 @@ namespace PowerTool.Tests
         [Fact]
         public void StatusPacketIsFramedAndReadsBackFromTheFileBlock()
         {
-            Device device = OpenMonitor();
+            Device device = Fresh.Monitor();
             byte[] buf = new byte[128];
             pmapi.Purge(device._handle);
             Assert.Equal(0, pmapi.GetPacket(device._handle, buf, 50));
@@ -103,7 +98,7 @@ namespace PowerTool.Tests
         [Fact]
         public void SetterFailsWhenTheReadBackDiffers()
         {
-            Device device = OpenMonitor();
+            Device device = Fresh.Monitor();
             Assert.True(device.setDacCalLow(0xE100));
             // The register holds 16 bits, so the value does not come back.
             Assert.False(device.setDacCalLow(0x1E200));
