@@ -489,7 +489,12 @@ namespace PowerTool
                 g_setting.newCurBuffer.PointCount = g_setting.newCurBuffer.PointCount;
                 try
                 {
-                    writeResult = g_setting.dataFile.ModifyConfigTotalCount(g_setting.lCurBufferPos, g_setting.newCurBuffer.PointCount);
+                    // The save thread may still be appending samples: the count is written under
+                    // the same lock, so the header write never moves its position.
+                    lock (g_setting.dataFile)
+                    {
+                        writeResult = g_setting.dataFile.ModifyConfigTotalCount(g_setting.lCurBufferPos, g_setting.newCurBuffer.PointCount);
+                    }
                 }
                 catch
                 {
@@ -504,7 +509,10 @@ namespace PowerTool
             {
                 // With no current buffer, only the samples already written are counted. If
                 // lCurBufferPos is 0, the unsigned subtraction wraps around.
-                writeResult = g_setting.dataFile.ModifyConfigTotalCount(g_setting.lCurBufferPos, 0UL);
+                lock (g_setting.dataFile)
+                {
+                    writeResult = g_setting.dataFile.ModifyConfigTotalCount(g_setting.lCurBufferPos, 0UL);
+                }
                 this.uiGraph.XMaxScroll = (float)(g_setting.lCurBufferPos - 1UL) * g_setting.RangeOfMinTime;
                 this.uiGraph.XMinScroll = 0.0;
             }

@@ -165,7 +165,10 @@ namespace PowerTool
                     {
                         for (int i = 0; i < uiGraph.MainPane.CurveMuster.Count; i++)
                         {
-                            uiGraph.MainPane.CurveMuster[i].Points.Clear();
+                            lock (uiGraph.MainPane.CurveMuster[i].Points)
+                            {
+                                uiGraph.MainPane.CurveMuster[i].Points.Clear();
+                            }
                         }
                     }
 
@@ -465,7 +468,10 @@ namespace PowerTool
                                 int deleteCount = Math.Min((int)CurStep, uiGraph.MainPane.CurveMuster[i].Points.Count);
                                 if (deleteCount > 0)
                                 {
-                                    uiGraph.MainPane.CurveMuster[i].Points.RemoveRange(iIndex, deleteCount);
+                                    lock (uiGraph.MainPane.CurveMuster[i].Points)
+                                    {
+                                        uiGraph.MainPane.CurveMuster[i].Points.RemoveRange(iIndex, deleteCount);
+                                    }
                                 }
                             }
                         }
@@ -477,7 +483,10 @@ namespace PowerTool
                                 int deleteCount = Math.Min(addPointCount, uiGraph.MainPane.CurveMuster[i].Points.Count);
                                 if (deleteCount > 0)
                                 {
-                                    uiGraph.MainPane.CurveMuster[i].Points.RemoveRange(iIndex, deleteCount);
+                                    lock (uiGraph.MainPane.CurveMuster[i].Points)
+                                    {
+                                        uiGraph.MainPane.CurveMuster[i].Points.RemoveRange(iIndex, deleteCount);
+                                    }
                                 }
                             }
                         }
@@ -491,7 +500,10 @@ namespace PowerTool
                             if (backupPoints != null)
                             {
                                 //  清除已经作过的数据。
-                                uiGraph.MainPane.CurveMuster[i].Points.Clear();
+                                lock (uiGraph.MainPane.CurveMuster[i].Points)
+                                {
+                                    uiGraph.MainPane.CurveMuster[i].Points.Clear();
+                                }
 
                                 ArrayList ArrList = new ArrayList();
                                 for (int iPoins = 0; iPoins < backupPoints[i].Count; iPoins++)

@@ -655,7 +655,7 @@ namespace PowerTool
             if (captureDate == DateTime.MinValue)
                 captureDate = DateTime.Now;
 
-            toolStripStatusLabelDate.Text = GlobalString.GS_CAPTUREDATE + " " + captureDate.ToString();
+            OnWindowThread(delegate { toolStripStatusLabelDate.Text = GlobalString.GS_CAPTUREDATE + " " + captureDate.ToString(); });
             g_setting.captureDate = captureDate.ToBinary();
 
             List<byte[]> ltmp = new List<byte[]>();
@@ -819,10 +819,10 @@ namespace PowerTool
                         // The stop marker goes at the current sample count, which is one past the
                         // last captured point.
                         uiGraph.MainPane.XTimeAxis.markerArray.Add(g_setting.curvePointCount * g_setting.RangeOfMinTime);
-                        buttonStop_Click(null, null);
+                        StopRun();
 
                         // Attempt to ensure last point is graphed.
-                        uiGraph.Invalidate();
+                        OnWindowThread(uiGraph.Invalidate);
 
                         // Returning early skips the prePos update at the end of the method. The
                         // partly filled buffer is left to the stop handler.
@@ -871,9 +871,12 @@ namespace PowerTool
                 {
                     GetGraphDataFromBuffer(g_setting.newCurBuffer, (ulong)g_setting.prePos, Convert.ToUInt64(g_setting.curvePointCount));
                 }
-                textBOffsetTime.Text = uiGraph.MainPane.XTimeAxis.StartPoint.ToString(CultureInfo.InvariantCulture);
-                uiGraph.ChangeScale();
-                uiGraph.Invalidate();
+                OnWindowThread(delegate
+                {
+                    textBOffsetTime.Text = uiGraph.MainPane.XTimeAxis.StartPoint.ToString(CultureInfo.InvariantCulture);
+                    uiGraph.ChangeScale();
+                    uiGraph.Invalidate();
+                });
                 bIsFresh = !bIsFresh;
             }
 
@@ -881,6 +884,18 @@ namespace PowerTool
 
             g_setting.prePos = (long)g_setting.curvePointCount;
             ltmp.Clear();
+        }
+
+        /// <summary>
+        /// HandleData runs on the reader thread: its control updates are posted to the window's
+        /// thread, and the data work goes on without waiting for them.
+        /// </summary>
+        private void OnWindowThread(MethodInvoker update)
+        {
+            if (this.InvokeRequired)
+                this.BeginInvoke(update);
+            else
+                update();
         }
 
         #region show message & reconnect device functions
