@@ -537,6 +537,8 @@ namespace PowerTool
                     newButton.TextDirection = ToolStripTextDirection.Horizontal;
                     newButton.DisplayStyle = ToolStripItemDisplayStyle.Text;
                     newButton.ToolTipText = "Connect to device #" + newButton.Text;
+                    // Mono raises no DropDownItemClicked for these items, only their Click.
+                    newButton.Click += (sender, e) => toolStripDropDownButtonSN_DropDownItemClicked(sender, new ToolStripItemClickedEventArgs((ToolStripItem)sender));
                     newDropDown.Items.Add(newButton);
                 }
             }
