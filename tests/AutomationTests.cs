@@ -7,14 +7,15 @@ using Xunit;
 namespace PowerTool.Tests
 {
     /// <summary>
-    /// The program driven through its Automation API, as another program does, on the simulated
-    /// monitor 20001 at 4.0 V over 10 ohm.
+    /// The program driven through its Automation API, as another program does, on simulated
+    /// monitors over 10 ohm.
     /// </summary>
     public class AutomationTests
     {
-        private static Automation NewAutomation()
+        private static Automation NewAutomation(string monitors = "20001")
         {
-            Fresh.Monitor(open: false);
+            // The monitors as a start enumerates them.
+            Fresh.Monitor(monitors, open: false).Refresh();
             GlobalSetting set = GlobalSetting.GetSettings();
             set.serialNumber = "";
             set.loadFileName = null;
@@ -36,31 +37,44 @@ namespace PowerTool.Tests
         }
 
         [Fact]
-        public void NoGuiSessionStartsStopsAndReadsSamples()
+        public void NoGuiSessionOnTheSecondOfTwoMonitorsRunsTwoCaptures()
         {
-            Automation automation = NewAutomation();
-            bool stopped = false;
+            Automation automation = NewAutomation("20001,20002");
+            int stops = 0;
+            bool disconnected = false;
             bool closed = false;
-            automation.OnSampleStopped += () => stopped = true;
+            automation.OnSampleStopped += () => stops++;
+            automation.OnDeviceDisconnected += () => disconnected = true;
             automation.OnApplicationClosed += exitCode => closed = true;
             try
             {
                 Assert.True(automation.OpenApplication(false, 60u, false));
-                Assert.True(automation.ConnectDevice(20001));
-                automation.MainOutputVoltageSetting = 4.0f;
-                automation.EnableMainOutputVoltage = true;
+                Assert.True(automation.ConnectDevice(20002));
                 automation.TriggerSetting = "ATA";
-                Assert.True(automation.StartSampling(0u));
-                Thread.Sleep(2000);
-                Assert.True(automation.StopSampling(0u));
-                for (Stopwatch watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 5000 && !stopped; )
-                    Thread.Sleep(50);
-                Assert.True(stopped);
+                ulong start = 0;
+                foreach (float volts in new[] { 3.7f, 4.2f })
+                {
+                    automation.MainOutputVoltageSetting = volts;
+                    automation.EnableMainOutputVoltage = true;
+                    int stopsBefore = stops;
+                    Assert.True(automation.StartSampling(0u));
+                    Thread.Sleep(2000);
+                    Assert.True(automation.SampleIsRunning);
+                    Assert.True(automation.StopSampling(0u));
+                    for (Stopwatch watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 5000 && stops == stopsBefore; )
+                        Thread.Sleep(50);
+                    Assert.Equal(stopsBefore + 1, stops);
 
-                Sample[] samples;
-                Assert.True(automation.GetSamples(1000, 10, out samples));
-                Assert.InRange(samples[5].mainCurrent, 399.5f, 400.5f);
-                Assert.InRange(samples[5].mainVoltage, 3.99f, 4.01f);
+                    // Each capture adds its samples after the ones before, at volts over 10 ohm.
+                    Sample[] samples;
+                    Assert.True(automation.GetSamples(start + 1000, 10, out samples));
+                    Assert.InRange(samples[5].mainCurrent, volts * 100 - 0.5f, volts * 100 + 0.5f);
+                    Assert.InRange(samples[5].mainVoltage, volts - 0.01f, volts + 0.01f);
+                    start = automation.TotalSampleCount;
+                }
+                Assert.Contains(@"PowerTool\20002\", automation.FileName);
+                Assert.False(disconnected);
+                Assert.True(automation.DisconnectDevice());
             }
             finally
             {

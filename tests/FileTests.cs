@@ -127,6 +127,24 @@ namespace PowerTool.Tests
         }
 
         [Fact]
+        public void ExportAndOpenGiveTheSamplesBeforeTheEnd()
+        {
+            string target = TempName(".pt5");
+            Open(captureFile);
+            ulong end = capturedCount / 2;
+
+            // As Export and Automation.SaveFile call it: the end is one past the last sample.
+            form.ExportPTFile(target, 0, end, setting);
+            Open(target);
+
+            Assert.Equal(end, setting.selectionData.sampleCount);
+            CalibratedObs last = (CalibratedObs)Assert.Single(setting.dataFile.GetPt5Points((long)end - 1, 2));
+            Assert.False(last.isMissing);
+            Assert.InRange(last.avgMainCurrent, 349.5f, 350.5f);
+            setting.dataFile.CloseFile();
+        }
+
+        [Fact]
         public void SaveWithOptionsWritesTheRangeAtTheReducedRate()
         {
             string target = TempName(".pt5");

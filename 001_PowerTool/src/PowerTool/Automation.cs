@@ -208,8 +208,7 @@ namespace PowerTool
         public WindowState WindowState
         {
             get {
-            	// With no GUI there is no window: it throws, or gives -1 when exceptions are off.
-            	if (!_isGUI) { if (_isExceptionEnabled) { throw new Exception(); } return (PowerTool.WindowState)(-1); }
+            	if (!_isGUI) { throw new Exception(); }
             	// -1 is used when the form is unavailable; it matches no defined window state.
             	System.Windows.Forms.FormWindowState val = (System.Windows.Forms.FormWindowState)(-1);
             	if (EF) { val = FormPowerTool.instance.WindowState; }
@@ -650,8 +649,9 @@ namespace PowerTool
                         // Both wait phases share one counter, so waitLimit bounds the total number
                         // of polls across them, each poll sleeping WaitInterval ms. Forever
                         // (0xFFFFFFFF) removes the bound. A waitLimit of 0 skips waiting, and the
-                        // open is then reported as successful.
-                        for (; waitLimit > 0 && (waitLimit == Forever || count < waitLimit); count++) { if (_appThread.ThreadState == System.Threading.ThreadState.Running && ApplicationIsOpen) break; System.Threading.Thread.Sleep((int)_waitTime); }
+                        // open is then reported as successful. The hidden main window still loads
+                        // here and sets the device state, so the first phase waits for it.
+                        for (; waitLimit > 0 && (waitLimit == Forever || count < waitLimit); count++) { if (_appThread.ThreadState == System.Threading.ThreadState.Running && FormPowerTool.instance != null) break; System.Threading.Thread.Sleep((int)_waitTime); }
                         // The second phase waits for the application to settle in the NotRunning
                         // state after startup.
                         for (; waitLimit > 0 && (waitLimit == Forever || count < waitLimit); count++) { if (_setting.runState == RunState.NotRunning && ApplicationIsOpen) break; System.Threading.Thread.Sleep((int)_waitTime); }
@@ -739,7 +739,7 @@ namespace PowerTool
             bool connected = false;
             if (DeviceIsConnected) {  DisconnectDevice(); }
             if (AutomationIsEnabled && !DeviceIsConnected) {
-				connected= _device.OpenDevice (serialNumber.ToString ());
+				connected= _device.OpenDevice (_setting.serialNumber = serialNumber.ToString ());
 				// Opening is retried every 100 ms until it succeeds, so this call does not return
 				// while the unit cannot be opened.
 				while (!connected)

@@ -347,7 +347,10 @@ namespace PowerTool
             System.Threading.Thread.Sleep(1000);
             if (!_setting.keepPower)
             {
-                _device.SetVout(0);
+                if (_device.checkFirmwareRevision)
+                    _device.SetHvVout(0);
+                else
+                    _device.SetVout(0);
             }
 
             return rtn;

@@ -1032,7 +1032,7 @@ public class FileExport
 				double auxVoltSum = 0;
 				double auxCurrSum = 0;
 
-				while (writeRemaining-- >= 0) {
+				while (writeRemaining-- > 0) {
 					try {
 						if (g_setting.dataFile.FileName.EndsWith("pt4")) {
 							g_setting.dataFile.GetPt4Sample(sampleNumber++,
@@ -1181,7 +1181,7 @@ public class FileExport
 				double auxVoltSum = 0;
 				double auxCurrSum = 0;
 
-				while (writeRemaining-- >= 0) {
+				while (writeRemaining-- > 0) {
 					try {
 						if (g_setting.dataFile.FileName.EndsWith("pt4")) {
 							g_setting.dataFile.GetPt4Sample(sampleNumber++,
