@@ -3,6 +3,8 @@
 // sample packets they stream on the bulk IN pipe while sampling. The attached monitors are listed
 // as Win32_PnPEntity instances of the WMI stand-in, so its device-change watcher sees them come
 // and go; one sent to its bootloader is served by SimulatedBootloader.cs until it starts again.
+// A reset takes the monitor off the bus for a moment; it comes back powered on (Vout off), which
+// the watcher sees as an unplug and a replug.
 //
 // Setting (read again at each enumeration):
 //   POWERTOOL_SIM_MONITORS   serial numbers of the attached monitors, separated by commas
@@ -12,8 +14,13 @@
 //                            serial number followed by ":HV" is a high-voltage monitor (hardware
 //                            model 2), as in "20001,30001:HV"; without it, or with ":LV", the
 //                            monitor is a low-voltage one (hardware model 1).
-//   POWERTOOL_SIM_LOAD_OHMS  load resistance on the main output in ohms (default 10), read when
-//                            sampling starts.
+// Settings read when sampling starts (a load of 0 is none):
+//   POWERTOOL_SIM_LOAD_OHMS      load resistance on the main output in ohms (default 10).
+//   POWERTOOL_SIM_USB_LOAD_OHMS  load on the USB passthrough in ohms (default none); it sees 5 V
+//                                unless passthrough is off.
+//   POWERTOOL_SIM_AUX_VOLTS      voltage at the aux input (default: the main output's, which is
+//                                how the Config window's aux calibration wires it).
+//   POWERTOOL_SIM_AUX_LOAD_OHMS  load on the aux channel in ohms (default none).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -26,6 +33,9 @@ public sealed class SimulatedMonitor
 {
     public const string MonitorsVariable = "POWERTOOL_SIM_MONITORS";
     public const string LoadVariable = "POWERTOOL_SIM_LOAD_OHMS";
+    public const string UsbLoadVariable = "POWERTOOL_SIM_USB_LOAD_OHMS";
+    public const string AuxVoltsVariable = "POWERTOOL_SIM_AUX_VOLTS";
+    public const string AuxLoadVariable = "POWERTOOL_SIM_AUX_LOAD_OHMS";
     public const byte InPipe = 0x81;
     public const byte OutPipe = 0x01;
 
@@ -41,6 +51,15 @@ public sealed class SimulatedMonitor
     // 0.5 A on its scale of 3840 + 61695 * amps / 15.625.
     const double HvFineReferenceMilliamps = 36.5, HvCoarseReferenceMilliamps = 6400;
     const int HvRunCurrentLimit = 22003, HvPowerUpCurrentLimit = 5814;
+    // The currents that give the reference reading, fine and coarse, of the USB channel of a
+    // high-voltage monitor (a low-voltage one's are those of its main channel) and of the aux
+    // channel, the scales the monitor holds from the factory; and the reading the decoders take
+    // as the aux reference.
+    const double HvUsbFineReferenceMilliamps = 14, HvUsbCoarseReferenceMilliamps = 600;
+    const double AuxFineReferenceMilliamps = 1.289, AuxCoarseReferenceMilliamps = 51;
+    const int AuxReference = 30000;
+    // How long a reset keeps the monitor off the bus; the device-change watcher looks every 500 ms.
+    const int ResetMilliseconds = 2000;
 
     // Control request and set-packet codes, the same numbers the host side uses.
     enum Request : byte
@@ -70,7 +89,8 @@ public sealed class SimulatedMonitor
     internal readonly IoQueue In = new IoQueue(4096);
     Thread sampler;
     volatile bool sampling;
-    double loadOhms;
+    double loadOhms, usbLoadOhms, auxLoadOhms, auxInputVolts;
+    DateTime offBusUntil;
     ushort droppedObservations;
 
     public readonly ushort Serial;
@@ -160,8 +180,10 @@ public sealed class SimulatedMonitor
                         m.Detach();
                     monitors[serial] = m = new SimulatedMonitor(serial, highVoltage);
                 }
-                m.Attached = true;
-                attached.Add(m);
+                // A monitor that has just reset is off the bus for a moment, as if unplugged.
+                m.Attached = DateTime.UtcNow >= m.offBusUntil;
+                if (m.Attached)
+                    attached.Add(m);
             }
             // An unplugged monitor loses power, so it starts as a monitor again when plugged in.
             foreach (SimulatedMonitor m in monitors.Values)
@@ -331,9 +353,11 @@ public sealed class SimulatedMonitor
                 case Request.Calibrate:
                     break;
                 case Request.Reset:
-                    sampling = false;
                     Resets++;
                     PowerOn();
+                    offBusUntil = DateTime.UtcNow.AddMilliseconds(ResetMilliseconds);
+                    Attached = false;
+                    Detach();
                     break;
                 case Request.Stop:
                     sampling = false;
@@ -435,6 +459,11 @@ public sealed class SimulatedMonitor
         return registers[Request.PassthroughMode] == 0 ? 0 : 5.0;
     }
 
+    double AuxVolts()
+    {
+        return double.IsNaN(auxInputVolts) ? MainVolts() : auxInputVolts;
+    }
+
     /// <summary>
     /// The 62-byte status packet.
     /// </summary>
@@ -444,14 +473,14 @@ public sealed class SimulatedMonitor
         {
             byte[] p = new byte[62];
             double volts = MainVolts();
-            double amps = Amps(volts);
+            double amps = Amps(volts, loadOhms);
             p[0] = 61;
             p[1] = StatusPacket;
             p[2] = (byte)registers[Request.FirmwareVersion];
             p[3] = (byte)registers[Request.ProtocolVersion];
             for (int range = 0; range < 2; range++)
             {
-                Put16(p, 4 + 8 * range, CurrentCounts(amps, range == 1) - Zero);
+                Put16(p, 4 + 8 * range, CurrentCounts(0, amps, range == 1) - Zero);
                 Put16(p, 10 + 8 * range, VoltageCounts(volts));
             }
             p[20] = (byte)(volts == 0 ? 0 : Math.Min(255, Math.Round((volts - 2) * 100)));
@@ -494,29 +523,40 @@ public sealed class SimulatedMonitor
     #region Sampling
 
     /// <summary>
-    /// Load current: the output voltage over the load, when the output is on and the voltage channel
-    /// is main.
+    /// Load current: the voltage over the load, when both are there.
     /// </summary>
-    double Amps(double volts)
+    static double Amps(double volts, double ohms)
     {
-        return volts > 0 && loadOhms > 0 && registers[Request.VoltageChannel] == 0 ? volts / loadOhms : 0;
+        return volts > 0 && ohms > 0 ? volts / ohms : 0;
     }
 
     /// <summary>
-    /// The ADC reading for a current: the zero reading plus the span scaled by the current over the
-    /// current that gives the reference reading (35.946 mA fine, 3103.4 mA coarse through a 0.05 ohm
-    /// shunt; on a high-voltage monitor its own references, in unsigned words). The fine reading
+    /// The ADC reading for a current of channel 0 (main), 1 (USB) or 2 (aux): the zero reading plus
+    /// the span scaled by the current over the current that gives the reference reading. Main and
+    /// USB: 35.946 mA fine, 3103.4 mA coarse through a 0.05 ohm shunt; on a high-voltage monitor
+    /// its own references, in unsigned words. Aux: its references over the span up to the aux
+    /// reference reading, through a 0.1 ohm shunt on a low-voltage monitor. The fine reading
     /// saturates.
     /// </summary>
-    int CurrentCounts(double amps, bool coarse)
+    int CurrentCounts(int channel, double amps, bool coarse)
     {
-        double referenceMilliamps = coarse ? HvCoarseReferenceMilliamps : HvFineReferenceMilliamps;
+        double referenceMilliamps = channel == 2 ? (coarse ? AuxCoarseReferenceMilliamps : AuxFineReferenceMilliamps)
+            : channel == 1 && HighVoltage ? (coarse ? HvUsbCoarseReferenceMilliamps : HvUsbFineReferenceMilliamps)
+            : HighVoltage ? (coarse ? HvCoarseReferenceMilliamps : HvFineReferenceMilliamps) : (coarse ? 3103.4 : 35.946);
         if (!HighVoltage)
         {
-            double shunt = 0.05 + 0.0001 * registers[coarse ? Request.MainCoarseResistorOffset : Request.MainFineResistorOffset];
-            referenceMilliamps = (coarse ? 3103.4 : 35.946) * 0.05 / shunt;
+            double nominal = channel == 2 ? 0.1 : 0.05;
+            double shunt = nominal + 0.0001 * registers[(Request)((int)Request.MainFineResistorOffset + 2 * channel + (coarse ? 1 : 0))];
+            referenceMilliamps *= nominal / shunt;
         }
-        return (int)Math.Min(HighVoltage ? ushort.MaxValue : short.MaxValue, Math.Round(Zero + amps * 1000 / referenceMilliamps * Span));
+        double span = channel == 2 ? AuxReference - Zero : Span;
+        return (int)Math.Min(HighVoltage && channel < 2 ? ushort.MaxValue : short.MaxValue, Math.Round(Zero + amps * 1000 / referenceMilliamps * span));
+    }
+
+    static double Setting(string variable, double unset)
+    {
+        double value;
+        return double.TryParse(Environment.GetEnvironmentVariable(variable), NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : unset;
     }
 
     void StartSampling(int calibrationInterval, uint count)
@@ -529,8 +569,10 @@ public sealed class SimulatedMonitor
         }
         if (previous != null && previous != Thread.CurrentThread)
             previous.Join();
-        double ohms;
-        loadOhms = double.TryParse(Environment.GetEnvironmentVariable(LoadVariable), NumberStyles.Float, CultureInfo.InvariantCulture, out ohms) ? ohms : 10;
+        loadOhms = Setting(LoadVariable, 10);
+        usbLoadOhms = Setting(UsbLoadVariable, 0);
+        auxInputVolts = Setting(AuxVoltsVariable, double.NaN);
+        auxLoadOhms = Setting(AuxLoadVariable, 0);
         In.Clear();
         lock (sync)
         {
@@ -580,7 +622,7 @@ public sealed class SimulatedMonitor
                 lock (sync)
                 {
                     double volts = MainVolts();
-                    double amps = Amps(volts);
+                    double amps = Amps(volts, loadOhms);
                     int mode = registers[Request.CalibrationOnlyMode];
                     for (int i = 0; i < ObservationsPerPacket; i++)
                     {
@@ -617,18 +659,23 @@ public sealed class SimulatedMonitor
     }
 
     /// <summary>
-    /// One observation: main coarse and fine, USB coarse and fine, aux fine and coarse, main and USB
-    /// voltage, then the status byte (0x10 zero calibration, 0x30 reference calibration) and a gain
-    /// byte. A high-voltage monitor's main voltage word counts 250 uV rather than 125 uV.
+    /// One observation: main coarse and fine, USB coarse and fine, aux coarse and fine (fine and
+    /// coarse on a low-voltage monitor), the main voltage (the aux voltage while the voltage channel
+    /// is aux) and the USB voltage, then the status byte (0x10 zero calibration, 0x30 reference
+    /// calibration) and a gain byte. A high-voltage monitor's main voltage word counts 250 uV
+    /// rather than 125 uV; the aux voltage counts 125 uV on both (hardware revision 5).
     /// </summary>
     void Observation(byte[] packet, int offset, byte status, double volts, double amps)
     {
         int zero = status == 0x30 ? Zero + Span : Zero;
-        Put16(packet, offset, status == 0 ? CurrentCounts(amps, true) : zero);
-        Put16(packet, offset + 2, status == 0 ? CurrentCounts(amps, false) : zero);
-        for (int i = 2; i < 6; i++)
-            Put16(packet, offset + 2 * i, zero);
-        Put16(packet, offset + 12, registers[Request.VoltageChannel] == 0 ? VoltageCounts(HighVoltage ? volts / 2 : volts) : 0);
+        double auxVolts = AuxVolts();
+        double[] currents = { amps, Amps(UsbVolts(), usbLoadOhms), Amps(auxVolts, auxLoadOhms) };
+        for (int i = 0; i < 6; i++)
+        {
+            bool coarse = i < 4 ? i % 2 == 0 : (i == 4) == HighVoltage;
+            Put16(packet, offset + 2 * i, status == 0 ? CurrentCounts(i / 2, currents[i / 2], coarse) : zero);
+        }
+        Put16(packet, offset + 12, VoltageCounts(registers[Request.VoltageChannel] == 0 ? (HighVoltage ? volts / 2 : volts) : auxVolts));
         Put16(packet, offset + 14, VoltageCounts(UsbVolts()));
         packet[offset + 16] = status;
     }
