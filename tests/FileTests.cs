@@ -223,6 +223,7 @@ namespace PowerTool.Tests
                 for (int i = 0; i < 50; i++)
                     writer.Write(Pt3Packet(pmapi.SampleType.measurement, 10, 600, 600, 600, 28000));
             }
+            setting.tempDirectory = Path.GetTempPath();
             setting.tempFile = "FileTests_" + Guid.NewGuid().ToString("N") + ".pt5";
 
             Open(pt3);

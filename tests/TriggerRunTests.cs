@@ -73,8 +73,11 @@ namespace PowerTool.Tests
         [Fact]
         public void TimeStopEndsTheRunAfterItsTime()
         {
-            // 500 ms is 2500 samples; the run loop takes them in batches of about 300.
-            Assert.InRange(Run("ETD500BA500"), 2500 + 500 - 800, 2500 + 500 + 800);
+            // 500 ms is 2500 samples; the run loop takes them in batches of about 300. The time is
+            // the clock's, so a loop held up by a busy machine counts fewer of them, never more.
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.InRange(Run("ETD500BA500"), 1 + 500, 2500 + 500 + 800);
+            Assert.True(watch.ElapsedMilliseconds >= 500);
         }
 
         [Fact]

@@ -644,7 +644,7 @@ namespace PowerTool
                 float voltage = 0.0f;
                 bool marker0=false, marker1=false;
                 while (sampleList.Count < count)
-                    if (ptReader.BaseStream.Position + sampleSize >= ptReader.BaseStream.Length)
+                    if (ptReader.BaseStream.Position + sampleSize > ptReader.BaseStream.Length)
                         break;
                     else
                     {
