@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
+using System.ComponentModel;
 using System.Reflection;
 using System.Windows.Forms;
 using PowerTool.Dialog;
 using Xunit;
+using SynchronizationContext = System.Threading.SynchronizationContext;
 
 namespace PowerTool.Tests
 {
@@ -15,9 +17,9 @@ namespace PowerTool.Tests
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
-        private static ConfigWindow OpenWindow()
+        private static ConfigWindow OpenWindow(string monitor = "20001")
         {
-            Fresh.Monitor();
+            Fresh.Monitor(monitor);
             return new ConfigWindow();
         }
 
@@ -119,6 +121,79 @@ namespace PowerTool.Tests
                 Assert.Equal("Invalid zero offset value: 12x", message);
                 Assert.Equal(scale, monitor.Register("MainFineScale"));
                 Assert.Equal(zeroOffset, monitor.Register("MainFineZeroOffset"));
+            }
+        }
+
+        [Fact]
+        public void ResistorCalibrateFindsTheShuntFromTheMeasuredCurrent()
+        {
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                using (ConfigWindow window = OpenWindow("30001:HV"))
+                {
+                    Call(window, "buttonDebugSetVoltage_Click", window, EventArgs.Empty);
+                    Call(window, "CoarseMainAutocalButton_Click", window, EventArgs.Empty);
+                    BackgroundWorker worker = Get<BackgroundWorker>(window, "AutoCalWorker");
+                    while (worker.IsBusy)
+                    {
+                        Application.DoEvents();
+                    }
+
+                    // 3.6 V over the 10 ohm load: the loop stops once the expected current through
+                    // load and shunt is within 0.1 / 3.6 mA of the measured one.
+                    float volts = float.Parse(Get<TextBox>(window, "VoltageTbox").Text);
+                    float milliamps = float.Parse(Get<TextBox>(window, "CurrentTbox").Text);
+                    float shunt = 1000 * volts / milliamps - 10;
+                    Assert.InRange(float.Parse(Get<TextBox>(window, "MainCoarseOffsetTbox").Text), shunt - 0.001f, shunt + 0.001f);
+                }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        [Fact]
+        public void ClosingLeavesTheScalesOnTheMonitor()
+        {
+            GlobalSetting setting = GlobalSetting.GetSettings();
+            bool factory = setting.isFactory;
+            try
+            {
+                using (ConfigWindow window = OpenWindow())
+                {
+                    SimulatedMonitor monitor = SimulatedMonitor.Get(20001);
+                    int scale = monitor.Register("MainFineScale");
+                    setting.isFactory = true;
+                    Set(window, "_CertComplete", true);
+                    Get<TextBox>(window, "MainFineScaleTbox").Text = (scale + 100).ToString();
+
+                    // A save would also print the certificate, which has no list here and reports
+                    // that in a message box; the timer closes it so the assert can tell of the save.
+                    using (Timer closer = new Timer { Interval = 100, Enabled = true })
+                    {
+                        closer.Tick += (s, e) =>
+                        {
+                            foreach (Form form in Application.OpenForms)
+                            {
+                                if (form.GetType().Name == "MessageBoxForm")
+                                {
+                                    form.Close();
+                                    return;
+                                }
+                            }
+                        };
+                        Call(window, "ConfigWindow_FormClosing", window, new FormClosingEventArgs(CloseReason.UserClosing, false));
+                    }
+
+                    Assert.Equal(scale, monitor.Register("MainFineScale"));
+                }
+            }
+            finally
+            {
+                setting.isFactory = factory;
             }
         }
     }

@@ -47,9 +47,9 @@ namespace PowerTool.Tests
                 device.CloseDevice();
             }
             device._stopping = false;
+            device.Refresh();
             if (open)
             {
-                device.Refresh();
                 Assert.True(device.OpenDevice(monitor.Split(':')[0]));
             }
             return device;

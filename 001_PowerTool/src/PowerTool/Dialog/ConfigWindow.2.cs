@@ -724,9 +724,9 @@ public partial class ConfigWindow : Form
             if (!SampleCollectorWorker.IsBusy && !SampleCollector2.IsBusy)
             {
                 SampleCollectorWorker.RunWorkerAsync(sampleTime);
-                // The thread blocks until GetSamples signals ReadFinished, which it sets after
-                // every collection.
-                Win32.WaitForSingleObject(readEventHandle[2],
+                // The thread blocks until the completed handler has processed the packets and
+                // signals event 0.
+                Win32.WaitForSingleObject(readEventHandle[0],
                     unchecked((uint)-1));
             }
 

@@ -12,7 +12,8 @@ namespace PowerTool.Dialog
         /// <summary>
         /// Runs on the UI thread once the sample collector finishes. It processes the collected
         /// packets, fills the readouts for the selected voltage channel, then re-enables the
-        /// controls and signals readEventHandle[0], which SampleCollector2_DoWork waits on.
+        /// controls and signals readEventHandle[0], which SampleLoop and SampleCollector2_DoWork
+        /// wait on.
         /// </summary>
         private void SampleCollectorWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {

@@ -384,7 +384,9 @@ namespace PowerTool.Dialog
         /// <summary>
         /// Gain of the resistor loop in autoCal. Its error is (expected - measured current) times
         /// volts / 1000, and the measured current moves with the shunt as I / R, so a full step is
-        /// shunt * load / volts^2 ohms per unit of error.
+        /// shunt * load / volts^2 ohms per unit of error. A high-voltage monitor's main and USB
+        /// currents are decoded without the shunt, so there only the expected current, volts /
+        /// (load + shunt), moves, and a full step is -(load + shunt)^2 / volts^2.
         /// </summary>
         private float resistorLoopGain(Channel channel, bool coarse)
         {
@@ -394,7 +396,10 @@ namespace PowerTool.Dialog
             float load, volts;
             float.TryParse(loadTbox.Text, out load);
             float.TryParse(DebugSetVoltageText.Text, out volts);
-            return volts > 0 ? rangeResistor(channel, coarse) * load / (volts * volts) : 0f;
+            float shunt = rangeResistor(channel, coarse);
+            if (g_device.checkHardwareModel && channel != Channel.Aux)
+                return volts > 0 ? -(load + shunt) * (load + shunt) / (volts * volts) : 0f;
+            return volts > 0 ? shunt * load / (volts * volts) : 0f;
         }
 
         /// <summary>
@@ -420,12 +425,14 @@ namespace PowerTool.Dialog
             _running = true;
             enableControls();
             PMFlashProgressBar.Value = 0;
-            AutoCalWorker.RunWorkerAsync(new object[] { channel, coarse });
+            AutoCalWorker.RunWorkerAsync(new object[] { channel, coarse, SynchronizationContext.Current });
         }
 
         /// <summary>
         /// CommonInit attaches this handler a second time, so the worker calls it twice per run;
-        /// the second call finds the result of the first and returns.
+        /// the second call finds the result of the first and returns. The window's context is set
+        /// on this thread, so the sample collector that autoCal starts completes on the window's
+        /// thread.
         /// </summary>
         private void AutoCalWorker_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -436,6 +443,7 @@ namespace PowerTool.Dialog
             object[] range = (object[])e.Argument;
             Channel channel = (Channel)range[0];
             bool coarse = (bool)range[1];
+            AsyncOperationManager.SynchronizationContext = (SynchronizationContext)range[2];
 
             TextBox loadTbox, scaleTbox, zeroOffsetTbox, resistorTbox;
             GroupBox group;
@@ -736,8 +744,7 @@ namespace PowerTool.Dialog
         }
 
         /// <summary>
-        /// The window stays open while a calibration runs. A finished certificate is saved before
-        /// closing, as before switching devices, and the sampling events are released.
+        /// The window stays open while a calibration runs; closing releases the sampling events.
         /// </summary>
         private void ConfigWindow_FormClosing(object sender, FormClosingEventArgs e)
         {
@@ -745,10 +752,6 @@ namespace PowerTool.Dialog
             {
                 e.Cancel = true;
                 return;
-            }
-            if (g_setting.isFactory && _CertComplete)
-            {
-                SaveSettingsButton_Click(this, null);
             }
             runSaveThread = false;
             for (int i = 0; i < readEventHandle.Length; i++)
