@@ -14,8 +14,7 @@ namespace PowerTool.Tests
     {
         private static Automation NewAutomation(string monitors = "20001")
         {
-            // The monitors as a start enumerates them.
-            Fresh.Monitor(monitors, open: false).Refresh();
+            Fresh.Monitor(monitors, open: false);
             GlobalSetting set = GlobalSetting.GetSettings();
             set.serialNumber = "";
             set.loadFileName = null;
