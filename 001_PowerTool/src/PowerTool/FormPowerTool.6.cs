@@ -251,6 +251,8 @@ namespace PowerTool
 
           // try to salvage the working data file
           Reconnect(false);
+          // The monitor comes back in its power-on state: the window shows its Vout as it is now.
+          UpdateVoutEnable();
           return;
         }
 
