@@ -4,8 +4,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // Device is one instance for the whole process, so no two tests may drive it at once.
@@ -103,6 +105,26 @@ namespace PowerTool.Tests
             // The register holds 16 bits, so the value does not come back.
             Assert.False(device.setDacCalLow(0x1E200));
             Assert.Equal(0xE200, device._statusPacket.dacCalLow);
+        }
+
+        [Fact]
+        public void TheSerialMenuConnectsTheChosenMonitor()
+        {
+            Device device = Fresh.Monitor("20001,20002", open: false);
+            GlobalSetting setting = GlobalSetting.GetSettings();
+            setting.serialNumber = "20001";
+            setting.tempDirectory = Path.GetTempPath();
+            setting.voutEnable = setting.startWithVout = false;
+            Assert.True(device.OpenDevice("20001"));
+            FormPowerTool form = new FormPowerTool();
+
+            // The S# drop-down as the mouse opens it, then a click on the other monitor.
+            typeof(FormPowerTool).GetMethod("FillDeviceMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false });
+            form.toolStripDropDownButtonSN.DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == "20002").PerformClick();
+
+            Assert.Equal("20002", setting.serialNumber);
+            Assert.True(device.IsOpened);
+            Assert.Equal("20002", device.SerialNumber);
         }
     }
 }
