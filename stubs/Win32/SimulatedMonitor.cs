@@ -163,8 +163,6 @@ public sealed class SimulatedMonitor
         List<SimulatedMonitor> attached = new List<SimulatedMonitor>();
         lock (monitors)
         {
-            foreach (SimulatedMonitor m in monitors.Values)
-                m.Attached = false;
             foreach (string item in text.Split(new[] { ',', ';', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] parts = item.Split(':');
@@ -177,21 +175,27 @@ public sealed class SimulatedMonitor
                 if (!monitors.TryGetValue(serial, out m) || m.HighVoltage != highVoltage)
                 {
                     if (m != null)
+                    {
+                        m.Attached = false;
                         m.Detach();
+                    }
                     monitors[serial] = m = new SimulatedMonitor(serial, highVoltage);
                 }
                 // A monitor that has just reset is off the bus for a moment, as if unplugged.
-                m.Attached = DateTime.UtcNow >= m.offBusUntil;
-                if (m.Attached)
+                if (DateTime.UtcNow >= m.offBusUntil)
                     attached.Add(m);
             }
+            // Each monitor's Attached is set once, so one that stays listed never reads as unplugged.
             // An unplugged monitor loses power, so it starts as a monitor again when plugged in.
             foreach (SimulatedMonitor m in monitors.Values)
+            {
+                m.Attached = attached.Contains(m);
                 if (!m.Attached)
                 {
                     m.Detach();
                     m.InBootloader = false;
                 }
+            }
         }
         return attached;
     }
