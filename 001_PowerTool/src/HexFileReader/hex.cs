@@ -186,6 +186,7 @@ namespace HexFileReader
 			isValid = true;
 
 			HexLine newLine = new HexLine(hexRead.ReadLine());
+			if (!newLine.IsValid()) isValid = false;
 			while (newLine.Type != RecordType.EndOfFile && hexRead.EndOfStream == false)
 			{
 				switch (newLine.Type)
@@ -281,11 +282,12 @@ namespace HexFileReader
 		{
 			try
 			{
-				// If the file cannot be created, nothing is written and no error is reported.
+				// If the file cannot be created, nothing is written and an error message is shown.
 				hexWrite = new StreamWriter(fileName);
 			}
-			catch
+			catch (Exception ex)
 			{
+				MessageBox.Show("Could not write hex file: " + ex.Message);
 				return;
 			}
 
