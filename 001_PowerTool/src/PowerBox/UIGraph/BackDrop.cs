@@ -44,17 +44,20 @@ namespace PowerBox.UIGraph
             }
             set
             {
-                // RebuildFont only creates a font when none exists, so an existing font object
-                // keeps its original size here. fontSize itself is updated.
+                // RebuildFont only creates a font when none exists, so the existing font object
+                // is dropped and rebuilt at the new size here. fontSize itself is updated.
                 if (value != fontSize)
-                    RebuildFont(fontSize, ref font);
+                {
+                    font = null;
+                    RebuildFont(value, ref font);
+                }
                 fontSize = value;
             }
         }
 
         public BackDrop(bool isVisible, Color color, float penWidth)
         {
-            borderColor = DefaultColor;
+            borderColor = color;
             borderPenWidth = penWidth;
             isBorderVisible = isVisible;
         }
@@ -105,7 +108,7 @@ namespace PowerBox.UIGraph
         {
             if (isBorderVisible)
             {
-                using (Pen pen = new Pen(DefaultColor))
+                using (Pen pen = new Pen(borderColor, borderPenWidth))
                 {
                     pen.DashStyle = borderDashStyle;
                     g.DrawRectangle(pen, rect.X, rect.Y, rect.Width, rect.Height);
