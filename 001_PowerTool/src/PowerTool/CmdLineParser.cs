@@ -320,18 +320,18 @@ namespace PowerTool
                     }
                     else if(argument.StartsWith("RUNCURRENTLIM="))
                     {
-                        // There is no culture argument here, unlike the power and VOUT parsing, so
-                        // the decimal separator follows the current culture. A parse failure is
-                        // not caught.
-                        set.runCurrentLim = float.Parse(args[i].Substring(args[i].IndexOf('=') + 1));
+                        // InvariantCulture means '.' is always the decimal separator, as for the
+                        // power and VOUT parsing. A parse failure is not caught.
+                        set.runCurrentLim = float.Parse(args[i].Substring(args[i].IndexOf('=') + 1), CultureInfo.InvariantCulture);
                         // The accepted range is 0.01 to 15.625 A inclusive. A failure prints an
-                        // error but leaves exitCode unchanged.
+                        // error and sets a command line switch exit code.
                         if (set.runCurrentLim >= 0.01f && set.runCurrentLim <= maxCurrentValue)
                         {
                             // Do nothing
                         }
                         else
                         {
+                            set.exitCode = ExitCode.CommandLineSwitchError;
                             status = false;
                             Console.WriteLine("------------------------------------------------------");
                             Console.WriteLine("    Run Current Limit parameter error!");
@@ -342,15 +342,16 @@ namespace PowerTool
                     }
                     else if (argument.StartsWith("STARTCURRENTLIM="))
                     {
-                        // This parses with the current culture and has the same 0.01 to 15.625 A
+                        // This parses with InvariantCulture and has the same 0.01 to 15.625 A
                         // range and exitCode behaviour as RUNCURRENTLIM.
-                        set.startCurrentLim = float.Parse(args[i].Substring(args[i].IndexOf('=') + 1));
+                        set.startCurrentLim = float.Parse(args[i].Substring(args[i].IndexOf('=') + 1), CultureInfo.InvariantCulture);
                         if (set.startCurrentLim >= 0.01f && set.startCurrentLim <= maxCurrentValue)
                         {
                             // Do nothing
                         }
                         else
                         {
+                            set.exitCode = ExitCode.CommandLineSwitchError;
                             status = false;
                             Console.WriteLine("------------------------------------------------------");
                             Console.WriteLine("    Power-up Current Limit parameter error!");
