@@ -915,8 +915,7 @@ namespace PowerTool
                     _statusPacket.runtimeCurrentLimit = BitConverter.ToUInt16(
                                      pmapi.PM_SendUSBPacket(this, pmapi.Operation.SetHVRunCurrentLimit, 0, 2, true), 0);
 
-                    // On HV hardware the raw value is compared with the readback. The other two
-                    // branches compare the float amps with the raw readback.
+                    // Each branch compares the raw value with the readback.
                     ret = (iValueInt == _statusPacket.runtimeCurrentLimit) ? true : false;
                 }
                 else if (checkFirmwareRevision)
@@ -925,7 +924,7 @@ namespace PowerTool
                     _statusPacket.runtimeCurrentLimit = BitConverter.ToUInt16(
                                      pmapi.PM_SendUSBPacket(this, pmapi.Operation.SetHVRunCurrentLimit, 0, 2, true), 0);
 
-                    ret = (value == _statusPacket.runtimeCurrentLimit) ? true : false;
+                    ret = (iValueInt == _statusPacket.runtimeCurrentLimit) ? true : false;
                 }
                 else
                 {
@@ -966,7 +965,7 @@ namespace PowerTool
                     }
 
                     NewStatusPacket(buf);
-                    ret = (value == _statusPacket.runtimeCurrentLimit) ? true : false;
+                    ret = (iValueInt == _statusPacket.runtimeCurrentLimit) ? true : false;
 
                 }
             }
@@ -1053,7 +1052,7 @@ namespace PowerTool
                     _statusPacket.powerupCurrentLimit = BitConverter.ToUInt16(
                                      pmapi.PM_SendUSBPacket(this, pmapi.Operation.SetHVPowerUpCurrentLimit, 0, 2, true), 0);
 
-                    ret = (value == _statusPacket.powerupCurrentLimit) ? true : false;
+                    ret = (iValueInt == _statusPacket.powerupCurrentLimit) ? true : false;
 
                 }
                 else
@@ -1092,7 +1091,7 @@ namespace PowerTool
                     }
 
                     NewStatusPacket(buf);
-                    ret = (value == _statusPacket.powerupCurrentLimit) ? true : false;
+                    ret = (iValueInt == _statusPacket.powerupCurrentLimit) ? true : false;
 
                 }
             }
@@ -2343,6 +2342,12 @@ namespace PowerTool
                     // Only the first read uses the preset _packetTimeout. Every later read uses
                     // the default timeout.
                     _packetTimeout = DEFAULT_TIMEOUT;
+
+                    if (recevieStatus < 0 || buf == null)
+                    {
+                        _runFlag = HandleError(recevieStatus);
+                        continue;
+                    }
 
                     recevieStatus = HandleReceived(ref buf);
                     if (recevieStatus < 0)
