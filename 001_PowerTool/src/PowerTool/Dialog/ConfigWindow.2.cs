@@ -109,6 +109,7 @@ public partial class ConfigWindow : Form
         _mainVoltage.Clear();
         _mainCurrent.Clear();
         _USBCurrent.Clear();
+        _USBVoltage.Clear();
         _usbADC.Clear();
         _mainRaw.Clear();
         _MainADC.Clear();
