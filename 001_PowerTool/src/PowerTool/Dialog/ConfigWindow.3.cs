@@ -85,9 +85,10 @@ namespace PowerTool.Dialog
             float scale = srcIsCoarse ? _mainCoarseScale : _mainFineScale;
             ushort refCal = srcIsCoarse ? MainRefCalCoarse : MainRefCalFine;
             ushort zeroCal = srcIsCoarse ? MainZeroCalCoarse : MainZeroCalFine;
-            // float.Parse throws on an empty or non-numeric offset box, and nothing here catches
-            // it. An exception would leave _running set and the read event unsignalled.
-            float zOff = srcIsCoarse ? float.Parse(MainCoarseZeroOffsetTbox.Text) : float.Parse(MainFineZeroOffsetTbox.Text);
+            // An empty or non-numeric offset box is read as a zero offset, so the run still
+            // completes, clears _running and signals the read event.
+            float zOff;
+            float.TryParse(srcIsCoarse ? MainCoarseZeroOffsetTbox.Text : MainFineZeroOffsetTbox.Text, out zOff);
             // The offset as typed is kept apart from the sum with zeroCal, so that the new offset
             // written back below stays relative to the user value and not to the device zero cal.
             float zOffInit = zOff;
