@@ -303,13 +303,13 @@ namespace PowerTool.Dialog
             return (UInt16)(array.Count > 0 ? (sum / array.Count) :0 );
         }
         /// <summary>
-        /// Averages the signed differences from mean; values above and below the mean cancel out.
+        /// Averages the absolute differences from mean.
         /// </summary>
         static private Int16 ArrayAbsDeviation(ref ArrayList array, Int16 mean)
         {
             ArrayList deviationArray =  new ArrayList();
             foreach (Int16 reading in array)
-                deviationArray.Add((Int16)(reading - mean));
+                deviationArray.Add((Int16)Math.Abs(reading - mean));
             return ArrayAverage(deviationArray);
             
         }
@@ -792,13 +792,14 @@ namespace PowerTool.Dialog
                         B11Scale_MAIN = 0.056f;
                         refCal = main8x ? MainRefCalCoarse : MainRefCalFine;
                         zeroCal = main8x ? MainZeroCalCoarse : MainZeroCalFine;
-                        // The zero offset is added to the averaged zero before any manual override
-                        // is applied. The overridden zeroCal is not passed to processCurrent.
+                        // The zero offset is added to the averaged zero, or to the typed zero when
+                        // the manual override is on.
                         float newOffset = main8x ? _mainCoarseZeroOffset : _mainFineZeroOffset;
                         newOffset += zeroCal;
                         if(manualVrefOnBtn.Checked){
                             refCal = UInt16.Parse(FineRefCalTbox.Text);
                             zeroCal = UInt16.Parse(FineZeroCalTbox.Text);           
+                            newOffset = (main8x ? _mainCoarseZeroOffset : _mainFineZeroOffset) + zeroCal;
                         } 
 
 
@@ -826,6 +827,7 @@ namespace PowerTool.Dialog
                             {
                                 refCal = UInt16.Parse(USBfineRefCalTbox.Text);
                                 zeroCal = UInt16.Parse(USBFineZeroCalTbox.Text);
+                                overrideOffset = (usb8x ? _usbCoarseZeroOffset : _usbFineZeroOffset) + zeroCal;
                             }
 
                             curMainPS = processCurrent(usb8x, curScale, usbCur_25, refCal, overrideOffset);
@@ -850,6 +852,7 @@ namespace PowerTool.Dialog
                             {
                                 auxRefCal = Int16.Parse(AuxRefCalTbox.Text);
                                 auxZeroCal = Int16.Parse(AuxZeroCalTbox.Text);
+                                overrideOffset = (aux8x ? _auxCoarseZeroOffset : _auxFineZeroOffset) + auxZeroCal;
                             }
 
                             curUsbPs = processCurrent(aux8x, curScale, B11Scale_AUX, resistor, auxCur_25, auxRefCal, overrideOffset);
