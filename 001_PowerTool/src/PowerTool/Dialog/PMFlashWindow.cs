@@ -163,9 +163,9 @@ namespace PowerTool.Dialog
 			
 			g_device.Refresh(false);
 			ArrayList devices = new ArrayList();
-			// More than one device in application mode cannot be told apart, so the check gives
-			// up; devices[0] below is read without first checking that the list is non-empty.
-			if (g_device.RetrieveDeviceList(ref devices) > 1)
+			// More than one device in application mode cannot be told apart, and with none there
+			// is nothing to match, so in both cases the check gives up.
+			if (g_device.RetrieveDeviceList(ref devices) != 1)
 				return false; // unknown device is plugged in
 			
 			g_device.OpenDevice((string)devices[0]);
@@ -263,6 +263,7 @@ namespace PowerTool.Dialog
 										byteIndex);
 					}
 					headers = headerEntries;
+					HeaderDetailsTbox.Text = string.Join("", headerInfo);
 					b.Close();
 					// The returned offset counts the 8 fixed bytes plus 8 bytes per entry; for
 					// example, 2 entries give 8 + 2*4*2 = 24, and LoadHex starts reading the hex
@@ -533,6 +534,8 @@ namespace PowerTool.Dialog
 
 		void bw_Write(object sender, DoWorkEventArgs e)
 		{
+			if ("Erase Failed".Equals(e.Result))
+				return;
 			PIC pic = (PIC)e.Argument;
 			UInt32 rc = bli.Write((BackgroundWorker)sender, ref pic);
 			if (1 == rc)
