@@ -173,11 +173,17 @@ public class FileExport
 		var powerFactors = new double[] { .001, 1, 1000 };
 		var voltFactors = new double[] { 1, 1000, 1000 * 1000 };
 
-	// Accumulators carried across the rows that granularity hides, one per valueFields slot.
+	// Accumulators carried across the rows that granularity hides, one per channel and valueFields slot.
 	// Averages start at 0 and are summed. Minimums start at MaxValue and maximums at MinValue, so
 	// the first real value always replaces them. They are reset after every written row.
 	double[]	revertFactor = {
 		
+		0, 0, 0,
+		double.MaxValue, double.MaxValue, double.MaxValue,
+		double.MinValue, double.MinValue, double.MinValue,
+		0, 0, 0,
+		double.MaxValue, double.MaxValue, double.MaxValue,
+		double.MinValue, double.MinValue, double.MinValue,
 		0, 0, 0,
 		double.MaxValue, double.MaxValue, double.MaxValue,
 		double.MinValue, double.MinValue, double.MinValue
@@ -390,20 +396,20 @@ public class FileExport
 					// Hidden rows feed the accumulators too, so a written minimum or maximum
 					// covers every row since the last write.
 					if (f < 3) {
-						revertFactor[f] += calValue;
+						revertFactor[c * valueFields.Length + f] += calValue;
 					} else if (f < 6) { // min
-						if (calValue < revertFactor[f])
-							revertFactor[f] = calValue;
+						if (calValue < revertFactor[c * valueFields.Length + f])
+							revertFactor[c * valueFields.Length + f] = calValue;
 					} else { // max
-						if (calValue > revertFactor[f])
-							revertFactor[f] = calValue;
+						if (calValue > revertFactor[c * valueFields.Length + f])
+							revertFactor[c * valueFields.Length + f] = calValue;
 					}
 					
 					if (hide == false) {
 					// Written minimums and maximums come from the accumulators. A written average
 					// is the current row's value, not the accumulated sum.
 					if (f >= 3)
-						calValue = revertFactor[f];
+						calValue = revertFactor[c * valueFields.Length + f];
 
 					calValue =
 					Math.Round(calValue, 4);
@@ -428,6 +434,12 @@ public class FileExport
 						if (hide == false) {
 							revertFactor = new double[] { 0,0,0,
 								double.MaxValue,double.MaxValue,double.MaxValue,
+								double.MinValue,double.MinValue,double.MinValue,
+								0,0,0,
+								double.MaxValue,double.MaxValue,double.MaxValue,
+								double.MinValue,double.MinValue,double.MinValue,
+								0,0,0,
+								double.MaxValue,double.MaxValue,double.MaxValue,
 								double.MinValue,double.MinValue,double.MinValue };
 							}
 					}
@@ -443,7 +455,7 @@ public class FileExport
 	/// Reads pointsPerSample raw pt5 points starting at filePos and folds them into obs: min, max
 	/// and an average for each channel, plus OR and AND of the markers. If any point holds an
 	/// out-of-band value, obs is marked missing. Read errors are swallowed, so a short file yields
-	/// whatever was gathered so far.
+	/// whatever was gathered so far and filePos moves to the end of the file.
 	/// </summary>
 	static void
 	GetPt5Point(
@@ -476,10 +488,10 @@ public class FileExport
 				bool bFirstSample = true;
 				// endPos is the byte just past the current point. A missing value jumps the reader
 				// there, so the remaining words of that point are skipped and the next point
-				// starts on a boundary.
-				long endPos = (filePos + pointsPerSample *
+				// starts on a boundary. It moves forward by one point on every pass of the loop.
+				long endPos = (filePos +
 					sampleSize);
-				for (int i = 0; i < pointsPerSample; i++) {
+				for (int i = 0; i < pointsPerSample; i++, endPos += sampleSize) {
 
 					if ((g_setting.captureDataMask & g_setting.chanMain) != 0) {
 						int x = g_setting.dataFile.ptReader.ReadInt32();
@@ -654,12 +666,10 @@ public class FileExport
 					// Count samples
 					obs.sampleCount++;
 					bFirstSample = false;
-					// Moves the boundary forward by one point, ready for the next pass of the
-					// loop.
-					endPos += pointsPerSample * DataFileOperator.Pt5SampleSize();
 					}
 			}	// try
 		catch {
+			filePos = g_setting.dataFile.ptReader.BaseStream.Length;
 			}	// catch
 
 		// Any missing point marks the whole observation missing. The averages and powers below are
@@ -729,10 +739,10 @@ public class FileExport
  			Channel voltageChannel = (g_device._statusPacket.leds & 8) != 0 ?
 									Channel.Aux : Channel.Main;
 			bool bFirstSample = true;
-			long endPos = (filePos + pointsPerSample *
+			long endPos = (filePos +
 				sampleSize);
 
-			for (int i = 0; i < pointsPerSample; i++) {
+			for (int i = 0; i < pointsPerSample; i++, endPos += sampleSize) {
 
 					if ((g_setting.captureDataMask & g_setting.chanMain) != 0) {
 						Int16 x = g_setting.dataFile.ptReader.ReadInt16();
@@ -908,10 +918,10 @@ public class FileExport
 					// Count samples
 					obs.sampleCount++;
 					bFirstSample = false;
-					endPos += pointsPerSample * DataFileOperator.Pt4SampleSize();
 					}
 			}	// try
 		catch {
+			filePos = g_setting.dataFile.ptReader.BaseStream.Length;
 			}	// catch
 
 		if (bMissing == true) {
@@ -973,13 +983,6 @@ public class FileExport
 			using (var writer = new BinaryWriter(File.Open(fileName,
 					FileMode.Create, FileAccess.ReadWrite,
 					FileShare.ReadWrite))) {
-				// Whole points per output sample, then the rate that results. For example, 5000 /
-				// 50 = 100, and 5000 / 100 = 50 Hz.
-				var sampleInterval = (uint)(g_setting.hwSampleRate /
-					(uint)g_setting.swSampleRate);
-				var actualSampleRate = (uint)(g_setting.hwSampleRate /
-					sampleInterval);
-
 				PowerToolBinData configSection;
 				configSection = new PowerToolBinData();
 				g_setting.dataFile.ReadConfigSectionPt4(
@@ -987,9 +990,8 @@ public class FileExport
 
 				configSection.totalCount = sampleEnd - sampleStart;
 				var captureDate = DateTime.FromBinary(configSection.captureDate);
-				// Start offset in seconds. At 50 Hz, sampleStart 1000 moves the capture time 20 s
-				// later.
-				var offset = (double)sampleStart / actualSampleRate;
+				// Start offset in seconds, counted at the hardware sample rate.
+				var offset = (double)sampleStart / g_setting.hwSampleRate;
 				var adjustedCaptureTime = captureDate.AddSeconds(offset);
 
 				configSection.captureDate = adjustedCaptureTime.ToBinary();
@@ -1003,6 +1005,7 @@ public class FileExport
 				writer.Flush();
 
 				var sampleSize = (Int32)DataFileOperator.Pt4SampleSize();
+				double mainPwrSum = 0, usbPwrSum = 0, auxPwrSum = 0;
 				long writeRemaining = (long)configSection.totalCount;
 
 				long readPosition = DataFileOperator.Pt4SampleOffset() +
@@ -1015,7 +1018,7 @@ public class FileExport
 					g_setting.dataFile.ptReader.BaseStream.Position = readPosition;
 					writer.BaseStream.Position = (long)DataFileOperator.Pt4SampleOffset();
 
-				long sampleNumber = 0;
+				long sampleNumber = (long)sampleStart;
 
 				DataFileOperator.Sample sample = new DataFileOperator.Sample();
 				DataFileOperator.PT4Sample samplex = new DataFileOperator.PT4Sample();
@@ -1047,22 +1050,28 @@ public class FileExport
 						sampleCount++;
 						if (sample.missing == true) {
 							++missingCount;
+							for (int k = 0; k < (sampleSize - 2) / 2; k++)
+								writer.Write((Int16)(-32767));
+							writer.Write((UInt16)65535);
 							} else {
 								if (sample.mainPresent == true) {
 								mainVoltSum += sample.mainVoltage;
 								mainCurrSum += sample.mainCurrent;
+								mainPwrSum += sample.mainVoltage * sample.mainCurrent;
 								writer.Write(samplex.mainCurrent);
 							}
 
 									if (sample.usbPresent == true) {
 								usbVoltSum += sample.usbVoltage;
 								usbCurrSum += sample.usbCurrent;
+								usbPwrSum += sample.usbVoltage * sample.usbCurrent;
 								writer.Write(samplex.USBCurrent);
 							}
 
 									if (sample.auxPresent == true) {
 								auxVoltSum += sample.auxVoltage;
 								auxCurrSum += sample.auxCurrent;
+								auxPwrSum += sample.auxVoltage * sample.auxCurrent;
 								writer.Write(samplex.AuxCurrent);
 							}
 								writer.Write(samplex.Voltage);
@@ -1089,15 +1098,15 @@ public class FileExport
 					writer.Write(missingCount);
 					writer.Write((Single)mainVoltSum);
 					writer.Write((Single)mainCurrSum);
-					writer.Write((Single)(mainVoltSum * mainCurrSum));
+					writer.Write((Single)mainPwrSum);
 
 					writer.Write((Single)usbVoltSum);
 					writer.Write((Single)usbCurrSum);
-					writer.Write((Single)(usbVoltSum * usbCurrSum));
+					writer.Write((Single)usbPwrSum);
 
 					writer.Write((Single)auxVoltSum);
 					writer.Write((Single)auxCurrSum);
-					writer.Write((Single)(auxVoltSum * auxCurrSum));
+					writer.Write((Single)auxPwrSum);
 				}
 				writer.Flush();
 
@@ -1129,11 +1138,6 @@ public class FileExport
 				using (var writer = new BinaryWriter(File.Open
 						(fileName, FileMode.Create, FileAccess.ReadWrite,
 						FileShare.ReadWrite))) {
-					var sampleInterval = (UInt32)(g_setting.hwSampleRate /
-						(UInt32)g_setting.swSampleRate);
-					var actualSampleRate = (UInt32)(g_setting.hwSampleRate /
-						sampleInterval);
-
 					PowerToolBinData configSection;
 					configSection = new PowerToolBinData();
 					g_setting.dataFile.ReadConfigSectionPt5(
@@ -1141,7 +1145,7 @@ public class FileExport
 
 					configSection.totalCount = sampleEnd - sampleStart;
 					var captureDate = DateTime.FromBinary(configSection.captureDate);
-					var offset = (double)sampleStart / actualSampleRate;
+					var offset = (double)sampleStart / g_setting.hwSampleRate;
 					var adjustedCaptureTime = captureDate.AddSeconds(offset);
 
 					configSection.captureDate = adjustedCaptureTime.ToBinary();
@@ -1154,6 +1158,7 @@ public class FileExport
 				writer.Flush();
 				
 				var sampleSize = (Int32)DataFileOperator.Pt5SampleSize();
+				double mainPwrSum = 0, usbPwrSum = 0, auxPwrSum = 0;
 				long writeRemaining = (long)configSection.totalCount;
 
 				long readPosition = DataFileOperator.Pt5SampleOffset() +
@@ -1164,7 +1169,7 @@ public class FileExport
 					g_setting.dataFile.ptReader.BaseStream.Position = readPosition;
 					writer.BaseStream.Position = (long)DataFileOperator.Pt5SampleOffset();
 
-				long sampleNumber = 0;
+				long sampleNumber = (long)sampleStart;
 
 				DataFileOperator.Sample sample = new DataFileOperator.Sample();
 				DataFileOperator.PT4Sample samplex = new DataFileOperator.PT4Sample();
@@ -1200,16 +1205,19 @@ public class FileExport
 								if (sample.mainPresent == true) {
 								mainVoltSum += sample.mainVoltage;
 								mainCurrSum += sample.mainCurrent;
+								mainPwrSum += sample.mainVoltage * sample.mainCurrent;
 							}
 
 									if (sample.usbPresent == true) {
 								usbVoltSum += sample.usbVoltage;
 								usbCurrSum += sample.usbCurrent;
+								usbPwrSum += sample.usbVoltage * sample.usbCurrent;
 							}
 
 									if (sample.auxPresent == true) {
 								auxVoltSum += sample.auxVoltage;
 								auxCurrSum += sample.auxCurrent;
+								auxPwrSum += sample.auxVoltage * sample.auxCurrent;
 							}
 						}	// of non-missing sample else
 
@@ -1234,15 +1242,15 @@ public class FileExport
 					writer.Write(missingCount);
 					writer.Write((Single)mainVoltSum);
 					writer.Write((Single)mainCurrSum);
-					writer.Write((Single)(mainVoltSum * mainCurrSum));
+					writer.Write((Single)mainPwrSum);
 
 					writer.Write((Single)usbVoltSum);
 					writer.Write((Single)usbCurrSum);
-					writer.Write((Single)(usbVoltSum * usbCurrSum));
+					writer.Write((Single)usbPwrSum);
 
 					writer.Write((Single)auxVoltSum);
 					writer.Write((Single)auxCurrSum);
-					writer.Write((Single)(auxVoltSum * auxCurrSum));
+					writer.Write((Single)auxPwrSum);
 				}
 				writer.Flush();
 
