@@ -778,7 +778,14 @@ namespace PowerTool
                     {
                         Reconnect(false);
                     }
-                    g_device.SetVout(Convert.ToByte(vout));
+                    try
+                    {
+                        g_device.SetVout(Convert.ToByte(vout));
+                    }
+                    catch (System.OverflowException)
+                    {
+                        Console.WriteLine("Invalid setting");
+                    }
                 }
 
                 // A computed value of zero is treated as output off: vout goes back to 3.7 V and
