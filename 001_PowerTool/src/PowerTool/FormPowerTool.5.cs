@@ -139,7 +139,7 @@ namespace PowerTool
                         if (xMin == -1)
                             xMin = ((PointSource)pointCollection[i]).X;
                         xMax = ((PointSource)pointCollection[i]).X;
-                        double avg = 0.0;
+                        double avg = 0.0, pwrVal = 0.0, curVal = 0.0;
                         // The same index i is used in the first curve and in the avg curves. This
                         // relies on all curves having the same point count and order.
                         if (uiGraph.MainPane.CurveMuster[fieldAvgPwrChanged.ToString()] != null)
@@ -147,14 +147,14 @@ namespace PowerTool
                             avg = ((PointSource)uiGraph.MainPane.CurveMuster[fieldAvgPwrChanged.ToString()].Points[i]).Y;
                             // A value above 1e20 or a missing float counts as missing. The point
                             // is skipped before count is raised, so it does not affect any
-                            // average. Sums already added for that point, such as power when
-                            // current is the missing one, stay in the totals.
+                            // average. Power and current for the point are only added to the
+                            // totals once all its values are valid.
                             if (Math.Abs(avg) > 1.0e+20 || SampleEngine.IsMissingFloat((float)avg))
                             {
                                 voltageMissingCount++;
                                 continue;
                             }
-                            avgPowerMin += avg;
+                            pwrVal = avg;
                         }
                         if (uiGraph.MainPane.CurveMuster[fieldAvgCurrChanged.ToString()] != null)
                         {
@@ -164,7 +164,7 @@ namespace PowerTool
                                 voltageMissingCount++;
                                 continue;
                             }
-                            avgCurrentMin += avg;
+                            curVal = avg;
                         }
 
                         if (uiGraph.MainPane.CurveMuster[fieldAvgVoltChanged.ToString()] != null)
@@ -177,6 +177,8 @@ namespace PowerTool
                             }
                             avgVoltage += avg;
                         }
+                        avgPowerMin += pwrVal;
+                        avgCurrentMin += curVal;
                         count++;
                     }
                 }
