@@ -375,9 +375,8 @@ namespace PowerTool
       toolStripDropDownButtonSN.Text = "S#: " + g_setting.serialNumber;
       toolStripStatusLabelCal.Text = GlobalString.GS_CALIBRATION + g_setting.calStatus.ToString();
       labelVoutEnabled.Text = g_setting.voutEnable ? "ENABLED" : "DISABLED";
-	  // When Vout is enabled, the value is formatted with a format string built from
-	  // HVmainVoltageSetting.
-	  labelVout.Text = (g_setting.voutEnable) ? g_setting.vout.ToString(g_device._statusPacket.HVmainVoltageSetting.ToString(), CultureInfo.InvariantCulture) : statusFormat(0);
+	  // When Vout is enabled, the value is shown with two decimals, as elsewhere.
+	  labelVout.Text = (g_setting.voutEnable) ? g_setting.vout.ToString("N2", CultureInfo.InvariantCulture) : statusFormat(0);
       buttonVoutDisable.Text = "Vout " + ((g_setting.voutEnable) ? "Disable" : "Enable");
     }
 
