@@ -53,7 +53,7 @@ namespace PowerTool
 							missingData = true;
 							filePos = filePosNext;
 							g_setting.dataFile.ptReader.BaseStream.Position = filePos;
-							continue;
+							break;
 						}
 						// Bit 0 is a range flag, not data: it is cleared before scaling, and when
 						// set the value is multiplied by 250. Example: raw 1001 gives 1000/1000 =
@@ -83,7 +83,7 @@ namespace PowerTool
 							missingData = true;
 							filePos = filePosNext;
 							g_setting.dataFile.ptReader.BaseStream.Position = filePos;
-							continue;
+							break;
 						}
 						bool scale250 = (scaled & 1) != 0;
 						scaled &= ~1;
@@ -108,7 +108,7 @@ namespace PowerTool
 							missingData = true;
 							filePos = filePosNext;
 							g_setting.dataFile.ptReader.BaseStream.Position = filePos;
-							continue;
+							break;
 						}
 						bool scale250 = (scaled & 1) != 0;
 						scaled &= ~1;
@@ -141,7 +141,7 @@ namespace PowerTool
 							missingData = true;
 							filePos = filePosNext;
 							g_setting.dataFile.ptReader.BaseStream.Position = filePos;
-							continue;
+							break;
 						}
 						// The two low bits carry marker flags and are masked off before converting
 						// the voltage.
@@ -225,9 +225,9 @@ namespace PowerTool
 
 					++obs.sampleCount;
 					firstSample = false;
-					// Keeps the skip target one group ahead of the current sample for the
+					// Keeps the skip target at the end of the current group for the
 					// missing-data jump.
-					filePosNext += (pointsPerSample * DataFileOperator.Pt5SampleSize());		// go to next sample
+					filePosNext = filePos + (pointsPerSample - 1 - i) * sampleSize;		// end of this group
 				}
 			} catch {}
 
@@ -864,9 +864,8 @@ namespace PowerTool
 			}
 			while (Math.Abs(delta) < 1.0 && u > 0)
 				delta *= factor[--u];
-			// With the base unit (u = 2), the condition lets u reach 3, which is beyond the names
-			// array.
-			while (Math.Abs(delta) > 1000 && u < names.Length)
+			// The base unit (u = 2) is the largest step, so u stops there.
+			while (Math.Abs(delta) > 1000 && u < names.Length-1)
 				delta /= factor[u++];
 			unit = names[u] + unit[unit.Length-1];
 		}
@@ -893,7 +892,7 @@ namespace PowerTool
 			}
 			while (Math.Abs(delta) < 1.0 && u > 0)
 				delta *= factor[--u];
-			while (Math.Abs(delta) > 1000 && u < names.Length)
+			while (Math.Abs(delta) > 1000 && u < names.Length-1)
 				delta /= factor[u++];
 			unit = names[u];			
 		}
