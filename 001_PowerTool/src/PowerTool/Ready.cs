@@ -196,9 +196,11 @@ namespace PowerTool
 			}
 
 			mybuf = null;
-			// This runs on every path, even after a failed read, so the state is Run whenever this
-			// method returns.
-			ChangeState(d, Run.Instance());
+			// The state moves to Run only when a packet arrived.
+			if (null != buf)
+			{
+				ChangeState(d, Run.Instance());
+			}
 			return result;
 
 		}
