@@ -890,10 +890,11 @@ namespace PowerTool
                     _lastMarker1 = _orMarker1;
 
                     // If the counter reaches rate-1 with no new marker, the point is discarded and
-                    // 0 is returned. _sampleCount is not reset on this path.
+                    // 0 is returned. _sampleCount is reset so the next point starts fresh.
                     if (_syncCounter >= sampleRate - 1 && !thisMarker1)
                     {
                         _lastMarker1 = false;
+                        _sampleCount = 0;
                         return 0;
                     }
                     ++_syncCounter;
@@ -1136,11 +1137,11 @@ namespace PowerTool
         static short MaxDeviation(ref ArrayList array)
         {
             short absChange = 0;
-            foreach (short volt in array)
+            foreach (int volt in array)
             {
                 // The result starts at 0, so a history of only negative values yields 0.
                 if (volt > absChange)
-                    absChange = volt;
+                    absChange = (short)volt;
             }
 
             return absChange;
@@ -1753,7 +1754,7 @@ namespace PowerTool
                                 {
                                     mainFine = m1.MainFine >= 30000;
                                     main_adc = mainFine ? m1.mainCoarse : m1.MainFine;
-                                    resistor = mainFine ? _usbResistorCoarse : _usbResistorFine;
+                                    resistor = mainFine ? _mainResistorCoarse : _mainResistorFine;
                                     float resScale = 0.05f;
                                     scale = mainFine ? 3103.4f : 35946;
                                     calRef = mainFine ? shortMainRefCalCoarse : shortMainRefCalFine;
@@ -1778,9 +1779,11 @@ namespace PowerTool
                                 if (_voltChannel == Channel.Aux)
                                 {
                                     auxFine = m1.auxFine >= 30000;
-                                    main_adc = auxFine ? m1.auxFine : m1.auxCoarse;
+                                    main_adc = auxFine ? m1.auxCoarse : m1.auxFine;
                                     resistor = auxFine ? _auxResistorCoarse : _auxResistorFine;
                                     scale = auxFine ? 0.05049f : 1.289f;
+                                    calRef = (short)(auxFine ? AuxRefCalCoarse : AuxRefCalFine);
+                                    calZero = (short)(auxFine ? AuxZeroCalCoarse : AuxZeroCalFine);
                                     scale = 0.1f / resistor * scale;
                                     auxCurrent = calculateCurrent(auxFine, scale, main_adc, calRef, calZero);
                                 }
