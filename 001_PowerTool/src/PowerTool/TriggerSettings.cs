@@ -1107,7 +1107,7 @@ namespace PowerTool
                         default:
                             break;
                     }
-                    textBStartValueNum.Text = t.start.value.ToString();
+                    textBStartValueNum.Text = t.start.value.ToString(CultureInfo.InvariantCulture);
                 }
                 if (t.start.startType == StartType.E)
                 {
@@ -1226,7 +1226,7 @@ namespace PowerTool
                             break;
                     }
 
-                    textBStopValueNum.Text = t.stop.value.ToString();
+                    textBStopValueNum.Text = t.stop.value.ToString(CultureInfo.InvariantCulture);
                 }
 
                 if (t.stop.isCaptureAfter == IsCapture.A)
