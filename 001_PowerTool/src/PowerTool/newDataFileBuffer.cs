@@ -135,11 +135,14 @@ namespace PowerTool
 		/// <param name="toBuffer"></param>
 		public void SyncCopyObject(newDataFileBuffer toBuffer)
 		{
-			// The lock is on the destination queue, and CopyTo then swaps that queue for a new
-			// list.
-			lock (toBuffer.queue)
+			// The locks are on the destination and source buffer objects, which CopyTo does not
+			// replace.
+			lock (toBuffer)
 			{
-				CopyTo(toBuffer);
+				lock (this)
+				{
+					CopyTo(toBuffer);
+				}
 			}
 		}
 
@@ -235,7 +238,7 @@ namespace PowerTool
 					newDataFilePoint dfp = (newDataFilePoint)queue[i];
 					// The entry is found by running count: with repeats {2, 3}, points 0-1 map to
 					// entry 0 and points 2-4 to entry 1.
-					if (pointIndex < count + dfp.RepeatCount)
+					if (pointIndex < count + Math.Max(1, dfp.RepeatCount))
 					{
 						entryIndex = i;
 						break;
