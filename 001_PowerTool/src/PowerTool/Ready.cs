@@ -45,7 +45,7 @@ namespace PowerTool
 		public override int ReadPacket(Device d, ref byte[] buf, int timeout)
 		{
 			var result = 0;
-			var b = new byte[128];
+			var b = new byte[BUF_MAX];
 
 			//	Read a packet from the device.
 			result = (int) pmapi.GetPacket(d._handle, b, (uint) timeout);

@@ -32,7 +32,7 @@ namespace PowerTool
 		public override int ReadPacket(Device d, ref byte[] buf, int timeout)
 		{
 			int result = 0;
-			byte[] b = new byte[128];
+			byte[] b = new byte[BUF_MAX];
 
 			//	Read a packet from the device.
 			result = (int) pmapi.GetPacket( d._handle, b, ( uint ) timeout );

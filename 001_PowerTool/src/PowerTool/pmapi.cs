@@ -370,7 +370,7 @@ namespace PowerTool
         {
             // Temporary receive buffer. It is cleared after use and the packet is returned as a
             // right-sized copy.
-            byte[] localBuf = new byte[128];
+            byte[] localBuf = new byte[BUF_MAX];
             int count = (int)pmapi.GetPacket(d._handle, localBuf, (uint)timeout);
             if (buf != null)
                 buf = null;
@@ -378,7 +378,7 @@ namespace PowerTool
             if (count > 0)
             {
                 // The first byte of a packet holds its length without counting itself, so
-                // localBuf[0]=5 gives a 6-byte packet. The 128-byte buffer limits this to 127.
+                // localBuf[0]=5 gives a 6-byte packet. The BUF_MAX buffer holds any length byte.
                 buf = new byte[localBuf[0] + 1];
                 Array.Copy(localBuf, buf, localBuf[0] + 1);
             }
