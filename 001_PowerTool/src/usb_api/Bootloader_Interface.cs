@@ -408,7 +408,7 @@ namespace usb_api
         if ((BootCommand(Commands.ReadConfig, (byte)vpic.Config.Length, addr, null, out results) != 1))
           return 5;
 
-        if (!Utils.Compare<byte>(results, vpic.Config))
+        if (!Utils.CompareConfigBytes<byte>(results, vpic.Config))
           return 5;
 
         bw.ReportProgress((int)(((float)(pos += vpic.Config.Length) / (float)len) * 100.0f), status);
