@@ -265,6 +265,7 @@ namespace usb_api
               // On timeout or wait failure the I/O is cancelled before the buffers are unpinned,
               // so the driver does not write into freed memory.
               Win32.CancelIo(handle);
+              Win32.GetOverlappedResult(handle, pinnedOverlappedHandle.AddrOfPinnedObject(), out pLength, true);
               break;
           }
         }
@@ -331,6 +332,7 @@ namespace usb_api
             default:
 
               Win32.CancelIo(handle);
+              Win32.GetOverlappedResult(handle, pinnedOverlappedHandle.AddrOfPinnedObject(), out pLength, true);
               break;
           }
         }
@@ -391,6 +393,7 @@ namespace usb_api
             case Win32.WAIT_TIMEOUT:
             default:
               Win32.CancelIo(handle);
+              Win32.GetOverlappedResult(handle, pinnedOverlappedHandle.AddrOfPinnedObject(), out pLength, true);
               break;
           }
         }
