@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace PowerTool.Tests
@@ -181,6 +182,20 @@ namespace PowerTool.Tests
             Assert.Equal(199 * 10 / 5000.0 / 60, row[0], 6);
             Assert.InRange(row[1], 349.5, 350.5);
             Assert.Equal(3.5, row[2], 3);
+            setting.dataFile.CloseFile();
+        }
+
+        [Fact]
+        public void CsvExportOfAFileWhoseLastSampleIsCutShortEnds()
+        {
+            string cut = TempName(".pt5");
+            string csv = TempName(".csv");
+            byte[] bytes = File.ReadAllBytes(captureFile);
+            File.WriteAllBytes(cut, bytes.Take(bytes.Length - 3).ToArray());
+            Open(cut);
+
+            Assert.True(Task.Run(() => form.WriteCSVFile(csv, 0, capturedCount, 10)).Wait(20000));
+            Assert.Equal((int)((capturedCount - 1 + 9) / 10), File.ReadAllLines(csv).Length - 1);
             setting.dataFile.CloseFile();
         }
 
