@@ -21,46 +21,44 @@ namespace PowerTool
 		/// </summary>
 		private void GetGraphDataFromBuffer(newDataFileBuffer buffer, newDataFileBuffer prebuffer)
 		{
-			ArrayList arrayList = new ArrayList();
-			for (int k = 0; (long)k < (long)((ulong)this.g_setting.fieldCount); k++)
+			ArrayList curvePoints = new ArrayList();
+			for (int k = 0; k < this.g_setting.fieldCount; k++)
 			{
-				arrayList.Add(new ArrayList());
+				curvePoints.Add(new ArrayList());
 			}
-			int num = (int)buffer.PointCount;
+			int pointCount = (int)buffer.PointCount;
 			if (prebuffer != null)
 			{
 				// Only the tail of prebuffer is plotted, starting at the index equal to buffer's
 				// point count. X values continue from prebuffer.Offset plus that index, each
 				// multiplied by the duration of one sample in the current time unit.
-				ulong num2 = (ulong)num + prebuffer.Offset;
-				int num3 = num;
-				while ((long)num3 < (long)prebuffer.PointCount)
+				ulong sample = (ulong)pointCount + prebuffer.Offset;
+				int index = pointCount;
+				while (index < prebuffer.PointCount)
 				{
-					newDataFilePoint point = prebuffer.GetPoint(num3);
-					for (int i = 0; (long)i < (long)((ulong)this.g_setting.fieldCount); i++)
+					newDataFilePoint point = prebuffer.GetPoint(index);
+					for (int i = 0; i < this.g_setting.fieldCount; i++)
 					{
-						((ArrayList)arrayList[i]).Add(new PointSource((double)((float)num2 * this.g_setting.RangeOfMinTime), (double)point.Point[i]));
+						((ArrayList)curvePoints[i]).Add(new PointSource((double)((float)sample * this.g_setting.RangeOfMinTime), (double)point.Point[i]));
 					}
-					num3++;
-					ulong num4 = num2;
-					num2 = checked(num4 + 1uL);
+					index++;
+					sample++;
 				}
 			}
-			ArrayList arrayList2 = Controller.GetFieldMaskUint16Array();
+			ArrayList fieldMasks = Controller.GetFieldMaskUint16Array();
 			if (buffer != null)
 			{
-				ulong num5 = 0uL + buffer.Offset;
-				int num6 = 0;
-				while ((long)num6 < (long)num)
+				ulong sample = buffer.Offset;
+				int index = 0;
+				while (index < pointCount)
 				{
-					newDataFilePoint point2 = buffer.GetPoint(num6);
-					for (int j = 0; (long)j < (long)((ulong)this.g_setting.fieldCount); j++)
+					newDataFilePoint point2 = buffer.GetPoint(index);
+					for (int j = 0; j < this.g_setting.fieldCount; j++)
 					{
-						((ArrayList)arrayList[j]).Add(new PointSource((double)((float)num5 * this.g_setting.RangeOfMinTime), (double)point2.Point[j]));
+						((ArrayList)curvePoints[j]).Add(new PointSource((double)((float)sample * this.g_setting.RangeOfMinTime), (double)point2.Point[j]));
 					}
-					num6++;
-					ulong num4 = num5;
-					num5 = checked(num4 + 1uL);
+					index++;
+					sample++;
 				}
 			}
 			this.uiGraph.MainPane.CurveMuster.Clear();
@@ -69,19 +67,19 @@ namespace PowerTool
 			Hashtable fieldMaskWidthArray = Controller.GetFieldMaskWidthArray();
 			try
 			{
-				for (int l = 0; (long)l < (long)((ulong)this.g_setting.fieldCount); l++)
+				for (int l = 0; l < this.g_setting.fieldCount; l++)
 				{
-					ushort num7 = (ushort)arrayList2[l];
-					Curve curve = this.uiGraph.MainPane.AddCurve(num7.ToString(), (ArrayList)arrayList[l], (Color)fieldMaskColorArray[num7], (DashStyle)fieldMaskStyleArray[num7], (float)fieldMaskWidthArray[num7]);
-					if (num7 == this.g_setting.fieldMinCurr || num7 == this.g_setting.fieldAvgCurr || num7 == this.g_setting.fieldMaxCurr)
+					ushort fieldMask = (ushort)fieldMasks[l];
+					Curve curve = this.uiGraph.MainPane.AddCurve(fieldMask.ToString(), (ArrayList)curvePoints[l], (Color)fieldMaskColorArray[fieldMask], (DashStyle)fieldMaskStyleArray[fieldMask], (float)fieldMaskWidthArray[fieldMask]);
+					if (fieldMask == this.g_setting.fieldMinCurr || fieldMask == this.g_setting.fieldAvgCurr || fieldMask == this.g_setting.fieldMaxCurr)
 					{
 						curve.IsYCAxis = true;
 					}
-					if (num7 == this.g_setting.fieldMinVolt || num7 == this.g_setting.fieldAvgVolt || num7 == this.g_setting.fieldMaxVolt)
+					if (fieldMask == this.g_setting.fieldMinVolt || fieldMask == this.g_setting.fieldAvgVolt || fieldMask == this.g_setting.fieldMaxVolt)
 					{
 						curve.IsYVAxis = true;
 					}
-					if (((uint)num7 & this.g_setting.chanMarker) != 0u)
+					if (((uint)fieldMask & this.g_setting.chanMarker) != 0u)
 					{
 						curve.IsYMAxis = true;
 					}
@@ -100,18 +98,18 @@ namespace PowerTool
 			{
 				this.fPixelCount = this.uiGraph.MainPane.AxisRect.Width;
 			}
-			int num = Convert.ToInt32(this.fPixelCount);
-			int num2 = 1;
+			int pixelCount = Convert.ToInt32(this.fPixelCount);
+			int samplesPerPoint = 1;
 			try
 			{
 				// Number of raw samples merged into one plotted point, so that about one point is
 				// drawn per pixel. For example, a 1000 ms span at 0.2 ms per sample across 500
 				// pixels gives 1000 / 0.2 / 500 = 10 samples per point. A failed conversion leaves
 				// it at 1.
-				num2 = Convert.ToInt32((xTimeAxis.EndPoint - xTimeAxis.StartPoint) / this.g_setting.RangeOfMinTime / (float)num);
-				if (num2 < 1)
+				samplesPerPoint = Convert.ToInt32((xTimeAxis.EndPoint - xTimeAxis.StartPoint) / this.g_setting.RangeOfMinTime / (float)pixelCount);
+				if (samplesPerPoint < 1)
 				{
-					num2 = 1;
+					samplesPerPoint = 1;
 				}
 			}
 			catch
@@ -127,38 +125,37 @@ namespace PowerTool
 			// span two buffers. They are reset only when no bucket is in progress.
 			if (this.lCountOfPoint == 0)
 			{
-				int num3 = 0;
-				while (num3 < fieldMaskUint16Array.Count)
+				int field = 0;
+				while (field < fieldMaskUint16Array.Count)
 				{
-					this.captureValue[num3] = float.PositiveInfinity;
-					this.captureCount[num3] = 0;
-					num3++;
+					this.captureValue[field] = float.PositiveInfinity;
+					this.captureCount[field] = 0;
+					field++;
 				}
 			}
 			// When the curve already holds at least one point per pixel, every point appended
 			// below is matched by removing the same number of points from the front. This keeps
 			// the curve length steady while the view scrolls.
-			bool flag = countPointNum >= num;
+			bool trimFront = countPointNum >= pixelCount;
 			if (buffer != null)
 			{
-				buffer.PointCount = buffer.PointCount;
 				// The positions arrive as absolute sample indices and become indices within this
 				// buffer. Both must be at least buffer.Offset, because the unsigned subtraction
 				// would otherwise wrap around to a huge value.
 				startPos -= buffer.Offset;
 				endPos -= buffer.Offset;
-				int num4 = 0;
-				double num5 = (double)(this.uiGraph.MainPane.XTimeAxis.EndPoint - this.uiGraph.MainPane.XTimeAxis.StartPoint);
-				ulong num6 = startPos;
-				while (num6 < endPos)
+				int pointsAdded = 0;
+				double span = (double)(this.uiGraph.MainPane.XTimeAxis.EndPoint - this.uiGraph.MainPane.XTimeAxis.StartPoint);
+				ulong index = startPos;
+				while (index < endPos)
 				{
-					ulong num7 = num6 + buffer.Offset;
-					double num8 = (double)num7 * (double)this.g_setting.RangeOfMinTime;
-					this.capturePoint = buffer.GetPoint(checked((int)num6));
+					ulong sample = index + buffer.Offset;
+					double time = (double)sample * (double)this.g_setting.RangeOfMinTime;
+					this.capturePoint = buffer.GetPoint(checked((int)index));
 					if (this.lCountOfPoint == 0)
 					{
 						int i = 0;
-						while ((long)i < (long)((ulong)this.g_setting.fieldCount))
+						while (i < this.g_setting.fieldCount)
 						{
 							this.captureValue[i] = this.capturePoint.Point[i];
 							// A value with magnitude above 1E+20 counts as an invalid sample. It
@@ -171,7 +168,7 @@ namespace PowerTool
 					else
 					{
 						int j = 0;
-						while ((long)j < (long)((ulong)this.g_setting.fieldCount))
+						while (j < this.g_setting.fieldCount)
 						{
 							if (!(Math.Abs(this.capturePoint.Point[j]) > 1E+20))
 							{
@@ -184,23 +181,23 @@ namespace PowerTool
 								}
 								else
 								{
-									ushort num9 = Convert.ToUInt16(fieldMaskUint16Array[j]);
-									if (((uint)num9 & this.g_setting.fieldMaxMask) != 0u)
+									ushort fieldMask = Convert.ToUInt16(fieldMaskUint16Array[j]);
+									if (((uint)fieldMask & this.g_setting.fieldMaxMask) != 0u)
 									{
 										this.captureValue[j] = Math.Max(this.captureValue[j], this.capturePoint.Point[j]);
 									}
-									else if (((uint)num9 & this.g_setting.fieldAvgMask) != 0u)
+									else if (((uint)fieldMask & this.g_setting.fieldAvgMask) != 0u)
 									{
 										// Average fields keep a running sum here. The sum is
 										// divided by the valid count only when the point is
 										// emitted.
 										this.captureValue[j] += this.capturePoint.Point[j];
 									}
-									else if (((uint)num9 & this.g_setting.fieldMinMask) != 0u)
+									else if (((uint)fieldMask & this.g_setting.fieldMinMask) != 0u)
 									{
 										this.captureValue[j] = Math.Min(this.captureValue[j], this.capturePoint.Point[j]);
 									}
-									else if (((uint)num9 & this.g_setting.fieldMarkerMask) != 0u)
+									else if (((uint)fieldMask & this.g_setting.fieldMarkerMask) != 0u)
 									{
 										// Marker fields are combined as a logical OR: the bucket
 										// is 1 if any sample in it was nonzero.
@@ -216,28 +213,28 @@ namespace PowerTool
 						}
 					}
 					this.lCountOfPoint += 1L;
-					// A full bucket of num2 samples has been gathered, so one point per curve is
-					// emitted and the bucket state is reset.
-					if (this.lCountOfPoint >= (long)num2)
+					// A full bucket of samplesPerPoint samples has been gathered, so one point per
+					// curve is emitted and the bucket state is reset.
+					if (this.lCountOfPoint >= (long)samplesPerPoint)
 					{
 						// The sample lies past the right edge of the visible range, so the time
-						// axis is shifted while keeping its span num5. With an empty curve the
+						// axis is shifted while keeping its span. With an empty curve the
 						// view jumps to start at this sample. Otherwise the right edge follows the
 						// sample, except while zooming during a run.
-						if ((float)num7 * this.g_setting.RangeOfMinTime > this.uiGraph.MainPane.XTimeAxis.EndPoint)
+						if ((float)sample * this.g_setting.RangeOfMinTime > this.uiGraph.MainPane.XTimeAxis.EndPoint)
 						{
 							if (countPointNum == 0)
 							{
-								this.uiGraph.MainPane.XTimeAxis.StartPoint = (float)num7 * this.g_setting.RangeOfMinTime;
-								this.uiGraph.MainPane.XTimeAxis.EndPoint = this.uiGraph.MainPane.XTimeAxis.StartPoint + num5;
+								this.uiGraph.MainPane.XTimeAxis.StartPoint = (float)sample * this.g_setting.RangeOfMinTime;
+								this.uiGraph.MainPane.XTimeAxis.EndPoint = this.uiGraph.MainPane.XTimeAxis.StartPoint + span;
 							}
 							else if (this.g_setting.runState != RunState.RunningZoomWhenRun)
 							{
-								this.uiGraph.MainPane.XTimeAxis.EndPoint = (float)num7 * this.g_setting.RangeOfMinTime;
-								this.uiGraph.MainPane.XTimeAxis.StartPoint = this.uiGraph.MainPane.XTimeAxis.EndPoint - num5;
+								this.uiGraph.MainPane.XTimeAxis.EndPoint = (float)sample * this.g_setting.RangeOfMinTime;
+								this.uiGraph.MainPane.XTimeAxis.StartPoint = this.uiGraph.MainPane.XTimeAxis.EndPoint - span;
 							}
 						}
-						num4++;
+						pointsAdded++;
 						for (int k = 0; k < fieldMaskUint16Array.Count; k++)
 						{
 							if ((Convert.ToUInt16(fieldMaskUint16Array[k]) & this.g_setting.fieldAvgMask) != 0u)
@@ -252,7 +249,7 @@ namespace PowerTool
 									Monitor.Enter(points, ref lockTaken);
 									// Math.Max(1, count) avoids dividing by zero when every sample
 									// in the bucket was invalid.
-									this.uiGraph.MainPane.CurveMuster[k].Points.Add(new PointSource(num8, (double)(this.captureValue[k] / (float)Math.Max(1, this.captureCount[k]))));
+									this.uiGraph.MainPane.CurveMuster[k].Points.Add(new PointSource(time, (double)(this.captureValue[k] / (float)Math.Max(1, this.captureCount[k]))));
 								}
 								finally
 								{
@@ -269,7 +266,7 @@ namespace PowerTool
 								try
 								{
 									Monitor.Enter(points2, ref lockTaken2);
-									this.uiGraph.MainPane.CurveMuster[k].Points.Add(new PointSource(num8, (double)this.captureValue[k]));
+									this.uiGraph.MainPane.CurveMuster[k].Points.Add(new PointSource(time, (double)this.captureValue[k]));
 								}
 								finally
 								{
@@ -289,21 +286,21 @@ namespace PowerTool
 							this.captureCount[l] = 0;
 						}
 					}
-					num6 += 1uL;
+					index += 1uL;
 				}
 				// Trimming happens only if points were actually emitted in this call, and the same
-				// num4 points are removed from every curve so all curves stay aligned.
-				if (flag && endPos > startPos && num4 != 0)
+				// pointsAdded points are removed from every curve so all curves stay aligned.
+				if (trimFront && endPos > startPos && pointsAdded != 0)
 				{
-					int num10 = 0;
-					while (num10 < fieldMaskUint16Array.Count)
+					int field = 0;
+					while (field < fieldMaskUint16Array.Count)
 					{
-						object points = this.uiGraph.MainPane.CurveMuster[num10].Points;
+						object points = this.uiGraph.MainPane.CurveMuster[field].Points;
 						bool lockTaken3 = false;
 						try
 						{
 							Monitor.Enter(points, ref lockTaken3);
-							this.uiGraph.MainPane.CurveMuster[num10].Points.RemoveRange(0, num4);
+							this.uiGraph.MainPane.CurveMuster[field].Points.RemoveRange(0, pointsAdded);
 						}
 						finally
 						{
@@ -312,7 +309,7 @@ namespace PowerTool
 								Monitor.Exit(points);
 							}
 						}
-						num10++;
+						field++;
 					}
 				}
 			}
@@ -324,60 +321,57 @@ namespace PowerTool
 		/// </summary>
 		private void GetGraphDataFromBuffer(newDataFileBuffer buffer, newDataFileBuffer preBuffer, newDataFileBuffer nxtBuffer)
 		{
-			ArrayList arrayList = new ArrayList();
-			for (int i = 0; (long)i < (long)((ulong)this.g_setting.fieldCount); i++)
+			ArrayList curvePoints = new ArrayList();
+			for (int i = 0; i < this.g_setting.fieldCount; i++)
 			{
-				arrayList.Add(new ArrayList());
+				curvePoints.Add(new ArrayList());
 			}
 			ArrayList fieldMaskUint16Array = Controller.GetFieldMaskUint16Array();
 			try
 			{
 				if (preBuffer != null)
 				{
-					ulong num = 0uL + preBuffer.Offset;
-					int num2 = 0;
-					while ((long)num2 < (long)preBuffer.PointCount)
+					ulong sample = preBuffer.Offset;
+					int index = 0;
+					while (index < preBuffer.PointCount)
 					{
-						newDataFilePoint point = preBuffer.GetPoint(num2);
-						for (int j = 0; (long)j < (long)((ulong)this.g_setting.fieldCount); j++)
+						newDataFilePoint point = preBuffer.GetPoint(index);
+						for (int j = 0; j < this.g_setting.fieldCount; j++)
 						{
-							((ArrayList)arrayList[j]).Add(new PointSource((double)((float)num * this.g_setting.RangeOfMinTime), (double)point.Point[j]));
+							((ArrayList)curvePoints[j]).Add(new PointSource((double)((float)sample * this.g_setting.RangeOfMinTime), (double)point.Point[j]));
 						}
-						num2++;
-						ulong num3 = num;
-						num = checked(num3 + 1uL);
+						index++;
+						sample++;
 					}
 				}
 				if (buffer != null)
 				{
-					ulong num4 = 0uL + buffer.Offset;
-					int num5 = 0;
-					while ((long)num5 < (long)buffer.PointCount)
+					ulong sample = buffer.Offset;
+					int index = 0;
+					while (index < buffer.PointCount)
 					{
-						newDataFilePoint point2 = buffer.GetPoint(num5);
-						for (int k = 0; (long)k < (long)((ulong)this.g_setting.fieldCount); k++)
+						newDataFilePoint point2 = buffer.GetPoint(index);
+						for (int k = 0; k < this.g_setting.fieldCount; k++)
 						{
-							((ArrayList)arrayList[k]).Add(new PointSource((double)((float)num4 * this.g_setting.RangeOfMinTime), (double)point2.Point[k]));
+							((ArrayList)curvePoints[k]).Add(new PointSource((double)((float)sample * this.g_setting.RangeOfMinTime), (double)point2.Point[k]));
 						}
-						num5++;
-						ulong num3 = num4;
-						num4 = checked(num3 + 1uL);
+						index++;
+						sample++;
 					}
 				}
 				if (nxtBuffer != null)
 				{
-					ulong num6 = 0uL + nxtBuffer.Offset;
-					int num7 = 0;
-					while ((long)num7 < (long)nxtBuffer.PointCount)
+					ulong sample = nxtBuffer.Offset;
+					int index = 0;
+					while (index < nxtBuffer.PointCount)
 					{
-						newDataFilePoint point3 = nxtBuffer.GetPoint(num7);
-						for (int l = 0; (long)l < (long)((ulong)this.g_setting.fieldCount); l++)
+						newDataFilePoint point3 = nxtBuffer.GetPoint(index);
+						for (int l = 0; l < this.g_setting.fieldCount; l++)
 						{
-							((ArrayList)arrayList[l]).Add(new PointSource((double)((float)num6 * this.g_setting.RangeOfMinTime), (double)point3.Point[l]));
+							((ArrayList)curvePoints[l]).Add(new PointSource((double)((float)sample * this.g_setting.RangeOfMinTime), (double)point3.Point[l]));
 						}
-						num7++;
-						ulong num3 = num6;
-						num6 = checked(num3 + 1uL);
+						index++;
+						sample++;
 					}
 				}
 			}
@@ -391,19 +385,19 @@ namespace PowerTool
 			Hashtable fieldMaskWidthArray = Controller.GetFieldMaskWidthArray();
 			try
 			{
-				for (int m = 0; (long)m < (long)((ulong)this.g_setting.fieldCount); m++)
+				for (int m = 0; m < this.g_setting.fieldCount; m++)
 				{
-					ushort num8 = (ushort)fieldMaskUint16Array[m];
-					Curve curve = this.uiGraph.MainPane.AddCurve(num8.ToString(), (ArrayList)arrayList[m], (Color)fieldMaskColorArray[num8], (DashStyle)fieldMaskStyleArray[num8], (float)fieldMaskWidthArray[num8]);
-					if (((uint)num8 & this.g_setting.fieldCurrMask) != 0u)
+					ushort fieldMask = (ushort)fieldMaskUint16Array[m];
+					Curve curve = this.uiGraph.MainPane.AddCurve(fieldMask.ToString(), (ArrayList)curvePoints[m], (Color)fieldMaskColorArray[fieldMask], (DashStyle)fieldMaskStyleArray[fieldMask], (float)fieldMaskWidthArray[fieldMask]);
+					if (((uint)fieldMask & this.g_setting.fieldCurrMask) != 0u)
 					{
 						curve.IsYCAxis = true;
 					}
-					if (((uint)num8 & this.g_setting.fieldVoltMask) != 0u)
+					if (((uint)fieldMask & this.g_setting.fieldVoltMask) != 0u)
 					{
 						curve.IsYVAxis = true;
 					}
-					if (((uint)num8 & this.g_setting.chanMarker) != 0u)
+					if (((uint)fieldMask & this.g_setting.chanMarker) != 0u)
 					{
 						curve.IsYMAxis = true;
 					}
@@ -441,7 +435,7 @@ namespace PowerTool
 			}
 			// The sample count is derived from the file length: (stream length - header offset) /
 			// sample size.
-			this.g_setting.selectionData.sampleCount = (ulong)((this.g_setting.dataFile.ptReader.BaseStream.Length - (long)((ulong)DataFileOperator.Pt5SampleOffset())) / (long)((ulong)DataFileOperator.Pt5SampleSize()));
+			this.g_setting.selectionData.sampleCount = (ulong)((this.g_setting.dataFile.ptReader.BaseStream.Length - DataFileOperator.Pt5SampleOffset()) / DataFileOperator.Pt5SampleSize());
 			powerToolBinData.totalCount = this.g_setting.selectionData.sampleCount;
 			this.g_setting.dataFile.WriteConfigSectionPt5(ref powerToolBinData);
 			Directory.SetCurrentDirectory(currentDirectory);
@@ -459,18 +453,18 @@ namespace PowerTool
 			// A file recovered at startup is an opened file like a New one, so it is copied too.
 			if (this.g_setting.saveState == SaveState.TempSaved ||this.g_setting.saveState == SaveState.New || this.g_setting.saveState == SaveState.Recovery)
 			{
-				string text;
+				string sourceFile;
 				if (this.g_setting.saveState != SaveState.TempSaved)
 				{
-					text = this.g_setting.dataFile.FileName;
+					sourceFile = this.g_setting.dataFile.FileName;
 				}
 				else
 				{
-					text = this.g_setting.tempDirectory + "\\" + this.g_setting.serialNumber + "\\" + this.g_setting.tempFile;
+					sourceFile = this.g_setting.tempDirectory + "\\" + this.g_setting.serialNumber + "\\" + this.g_setting.tempFile;
 				}
 				// The comparison ignores case because Windows paths are case-insensitive. Saving
 				// onto the open source file is refused.
-				if (text.ToUpper().Equals(fileName.ToUpper()))
+				if (sourceFile.ToUpper().Equals(fileName.ToUpper()))
 				{
 					if (!FormPowerTool.automationMode)
 					{
@@ -483,14 +477,14 @@ namespace PowerTool
 				{
 					if (sf == null)
 					{
-						DataFileOperator.CopyFileTo(text, fileName);
+						DataFileOperator.CopyFileTo(sourceFile, fileName);
 						// The companion file derived from each .pt5 name is copied alongside the
 						// data file, but only if it exists.
-						string text2 = DataFileOperator.cd5_from_pt5(text);
-						string text3 = DataFileOperator.cd5_from_pt5(fileName);
-						if (File.Exists(text2))
+						string sourceCd5 = DataFileOperator.cd5_from_pt5(sourceFile);
+						string targetCd5 = DataFileOperator.cd5_from_pt5(fileName);
+						if (File.Exists(sourceCd5))
 						{
-							DataFileOperator.CopyFileTo(text2, text3);
+							DataFileOperator.CopyFileTo(sourceCd5, targetCd5);
 						}
 						if (File.Exists(fileName))
 						{
@@ -499,7 +493,7 @@ namespace PowerTool
 					}
 					else
 					{
-						this.SaveFilterFile(text, fileName, sf);
+						this.SaveFilterFile(sourceFile, fileName, sf);
 						if (File.Exists(fileName))
 						{
 							this.g_setting.lastSaveDirectory = Path.GetDirectoryName(fileName);
@@ -564,11 +558,11 @@ namespace PowerTool
 			}
 			// The source is read through a separate operator. The shared data file stays open,
 			// because the graph, a later save and the export go on reading it.
-			DataFileOperator dataFileOperator = new DataFileOperator(sourceFile, FileMode.Open, false, false);
+			DataFileOperator sourceOperator = new DataFileOperator(sourceFile, FileMode.Open, false, false);
 			PowerToolBinData powerToolBinData = default(PowerToolBinData);
-			dataFileOperator.ReadConfigSectionPt5(ref powerToolBinData);
-			DataFileOperator dataFileOperator2 = new DataFileOperator(targetFile, FileMode.Create, false, false);
-			dataFileOperator2.WriteConfigSectionPt5(ref powerToolBinData);
+			sourceOperator.ReadConfigSectionPt5(ref powerToolBinData);
+			DataFileOperator targetOperator = new DataFileOperator(targetFile, FileMode.Create, false, false);
+			targetOperator.WriteConfigSectionPt5(ref powerToolBinData);
 			if (filter.rangeType == 0)
 			{
 				filter.fromValueLong = 0uL;
@@ -597,108 +591,105 @@ namespace PowerTool
 					filter.toValueLong = Convert.ToUInt64(filter.toValue / (1f / powerToolBinData.softwareRate));
 				}
 			}
-			uint num = 1u;
-			ulong num2 = 0uL;
-			ulong num3 = 0uL;
+			uint pointFactor = 1u;
+			ulong blockStart = 0uL;
+			ulong targetCount = 0uL;
 			if (filter.fromValueLong < powerToolBinData.totalCount)
 			{
 				// Reading starts at the 10000-sample block containing fromValueLong. For example,
-				// from 23456 the read starts at 20000, and num4 = 3456 is the first index used
+				// from 23456 the read starts at 20000, and blockFrom = 3456 is the first index used
 				// inside that buffer.
-				num2 = Convert.ToUInt64(Math.Truncate((double)filter.fromValueLong / 10000.0)) * 10000uL;
+				blockStart = Convert.ToUInt64(Math.Truncate((double)filter.fromValueLong / 10000.0)) * 10000uL;
 				newDataFileBuffer buffer = new newDataFileBuffer();
-				dataFileOperator.ReadSamplesBuffer(num2, buffer, num);
+				sourceOperator.ReadSamplesBuffer(blockStart, buffer, pointFactor);
 				// The number of samples to write is limited both by the requested range and by
 				// what remains in the file after the start.
-				num3 = Math.Min(filter.toValueLong - filter.fromValueLong, Math.Max(0uL, powerToolBinData.totalCount - filter.fromValueLong));
+				targetCount = Math.Min(filter.toValueLong - filter.fromValueLong, Math.Max(0uL, powerToolBinData.totalCount - filter.fromValueLong));
 				newDataFileBuffer bufferw = new newDataFileBuffer(0uL, buffer.FieldCount);
-				bool flag = false;
-				ulong num4 = filter.fromValueLong - num2;
-				ulong num5 = Math.Min((ulong)buffer.PointCount, filter.toValueLong - num2);
-				ulong num6 = 1uL;
+				bool done = false;
+				ulong blockFrom = filter.fromValueLong - blockStart;
+				ulong blockEnd = Math.Min((ulong)buffer.PointCount, filter.toValueLong - blockStart);
+				ulong step = 1uL;
 				if (filter.sampleType == SampleType.Compress)
 				{
-					// Compression keeps every num6-th sample. For example, 5000 / 500 keeps every
+					// Compression keeps every step-th sample. For example, 5000 / 500 keeps every
 					// 10th sample, and the target count shrinks by the same factor.
-					num6 = (ulong)this.g_setting.swSampleRate / (ulong)((long)filter.sampleValue);
-					num3 /= num6;
+					step = (ulong)this.g_setting.swSampleRate / (ulong)filter.sampleValue;
+					targetCount /= step;
 				}
-				int num7 = 0;
-				while (!flag)
+				int writeResult = 0;
+				while (!done)
 				{
-					ulong num8 = num4;
-					while (num8 < num5)
+					ulong index = blockFrom;
+					while (index < blockEnd)
 					{
-						bufferw.AddPoint(buffer.GetPoint((int)num8));
+						bufferw.AddPoint(buffer.GetPoint((int)index));
 						// A write buffer is full at 10000 points. A new buffer then continues at
 						// the next output offset.
-						if (bufferw.PointCount >= checked(10000uL))
+						if (bufferw.PointCount >= 10000u)
 						{
-							bufferw.PointCount = bufferw.PointCount;
-							num7 = dataFileOperator2.WriteSamplesBuffer(bufferw);
-							if (num7 != 0)
+							writeResult = targetOperator.WriteSamplesBuffer(bufferw);
+							if (writeResult != 0)
 							{
 								break;
 							}
 							bufferw = new newDataFileBuffer(bufferw.Offset + bufferw.PointCount, buffer.FieldCount);
 						}
-						num8 += num6;
+						index += step;
 					}
 					// Stops once the total written (offset + points) reaches the target count.
 					// Otherwise the next source block is read from where the previous one ended.
-					if (bufferw.PointCount + bufferw.Offset >= num3)
+					if (bufferw.PointCount + bufferw.Offset >= targetCount)
 					{
-						flag = true;
+						done = true;
 					}
 					else
 					{
 						ulong offset = buffer.Offset + (ulong)buffer.PointCount;
 						buffer = new newDataFileBuffer();
-						dataFileOperator.ReadSamplesBuffer(offset, buffer, num);
-						bufferw.PointCount = bufferw.PointCount;
-						num4 = 0uL;
+						sourceOperator.ReadSamplesBuffer(offset, buffer, pointFactor);
+						blockFrom = 0uL;
 						// In later blocks, copying stops at toValueLong, converted to an index
 						// relative to the new block, or at the end of the block.
-						num5 = Math.Min(filter.toValueLong - buffer.Offset, (ulong)buffer.PointCount);
+						blockEnd = Math.Min(filter.toValueLong - buffer.Offset, (ulong)buffer.PointCount);
 					}
 				}
-				if (num7 != 0)
+				if (writeResult != 0)
 				{
-					string text = (num7 == -1) ? "Please check avaliable disk space." : "Maximum file size on FAT32 disk is 4 Giga bytes.";
+					string message = (writeResult == -1) ? "Please check avaliable disk space." : "Maximum file size on FAT32 disk is 4 Giga bytes.";
 					if (!FormPowerTool.automationMode)
 					{
-						MessageBox.Show("Disk write error!\r\n" + text);
+						MessageBox.Show("Disk write error!\r\n" + message);
 					}
-					dataFileOperator.CloseFile();
-					dataFileOperator2.CloseFile();
+					sourceOperator.CloseFile();
+					targetOperator.CloseFile();
 					return;
 				}
-				bufferw.PointCount = bufferw.PointCount;
 				if (bufferw.PointCount > 0u)
 				{
-					num7 = dataFileOperator2.WriteSamplesBuffer(bufferw);
+					writeResult = targetOperator.WriteSamplesBuffer(bufferw);
 				}
-				if (num7 != 0)
+				if (writeResult != 0)
 				{
-					string text = (num7 == -1) ? "Please check avaliable disk space." : "Maximum file size on FAT32 disk is 4 Giga bytes.";
+					string message = (writeResult == -1) ? "Please check avaliable disk space." : "Maximum file size on FAT32 disk is 4 Giga bytes.";
 					if (!FormPowerTool.automationMode)
 					{
-						MessageBox.Show("Disk write error!\r\n" + text);
+						MessageBox.Show("Disk write error!\r\n" + message);
 					}
-					dataFileOperator.CloseFile();
-					dataFileOperator2.CloseFile();
+					sourceOperator.CloseFile();
+					targetOperator.CloseFile();
 					return;
 				}
 			}
 			// The header of the new file is rewritten with the written count and the chosen
 			// software sample rate.
-			powerToolBinData.totalCount = num3;
-			dataFileOperator2.ModifyConfigTotalCount(0uL, powerToolBinData.totalCount);
-			dataFileOperator2.ModifyConfigSWSampleRate(filter.sampleValue);
+			powerToolBinData.totalCount = targetCount;
+			targetOperator.ModifyConfigTotalCount(0uL, powerToolBinData.totalCount);
+			targetOperator.ModifyConfigSWSampleRate(filter.sampleValue);
 			// The new file's compressed companion, created empty with it, is built from its samples.
-			dataFileOperator2.pt5_to_cd5(null);
-			dataFileOperator.CloseFile();
-			dataFileOperator2.CloseFile();
+			targetOperator.pt5_to_cd5(null);
+			sourceOperator.CloseFile();
+			targetOperator.CloseFile();
 		}
 		public void LoadFile(string fileName)
 		{
@@ -747,18 +738,18 @@ namespace PowerTool
 					this.g_setting.dataFile = null;
 				}
 				FileMode fileMode = FileMode.Open;
-				string text = "";
+				string pt3FileName = "";
 				// A .pt3 file is converted into a temporary file under the serial-number folder,
 				// created fresh, and that temporary file is what gets opened.
 				if (fileName.ToLower().EndsWith(".pt3"))
 				{
-					text = fileName;
-					string text2 = this.g_setting.tempDirectory + "\\" + this.g_setting.serialNumber;
-					if (!Directory.Exists(text2))
+					pt3FileName = fileName;
+					string tempFolder = this.g_setting.tempDirectory + "\\" + this.g_setting.serialNumber;
+					if (!Directory.Exists(tempFolder))
 					{
-						Directory.CreateDirectory(text2);
+						Directory.CreateDirectory(tempFolder);
 					}
-					fileName = text2 + "\\" + this.g_setting.tempFile;
+					fileName = tempFolder + "\\" + this.g_setting.tempFile;
 					fileMode = FileMode.Create;
 				}
 				if (fileName.ToLower().EndsWith(".pt4"))
@@ -766,9 +757,9 @@ namespace PowerTool
 					pt4sampleSize = true;
 				}
 				this.g_setting.dataFile = new DataFileOperator(fileName, fileMode, true, false);
-				if (text != "")
+				if (pt3FileName != "")
 				{
-					this.g_setting.dataFile.pt3Read = File.Open(text, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+					this.g_setting.dataFile.pt3Read = File.Open(pt3FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
 					this.g_setting.dataFile.pt3Reader = new BinaryReader(this.g_setting.dataFile.pt3Read);
 					this.g_setting.dataFile.pt3_to_pt4();
 					this.g_setting.dataFile.pt3Read.Close();
@@ -778,7 +769,7 @@ namespace PowerTool
 				}
 				// A file shorter than the header only triggers a warning; loading continues and
 				// the reads below may fail into the catch.
-				if (this.g_setting.dataFile.ptReader.BaseStream.Length < checked((long)((ulong)DataFileOperator.Pt5SampleOffset())) && !FormPowerTool.automationMode)
+				if (this.g_setting.dataFile.ptReader.BaseStream.Length < DataFileOperator.Pt5SampleOffset() && !FormPowerTool.automationMode)
 				{
 					MessageBox.Show("The file is too short to be valid.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				}
@@ -793,11 +784,11 @@ namespace PowerTool
 				// and that leg has the larger voltage sum.
 				if (this.checkBLegMain.Checked && !this.checkBLegUsb.Checked && this.g_setting.selectionData.sumMainVoltage > this.g_setting.selectionData.sumUsbVoltage)
 				{
-					this.AverageStats(this.g_setting.selectionData.sumMainCurrent, this.g_setting.selectionData.sumMainVoltage, this.g_setting.selectionData.sumMainPower, (ulong)((ulong)this.g_setting.selectionData.sampleCount));
+					this.AverageStats(this.g_setting.selectionData.sumMainCurrent, this.g_setting.selectionData.sumMainVoltage, this.g_setting.selectionData.sumMainPower, this.g_setting.selectionData.sampleCount);
 				}
 				else if (!this.checkBLegMain.Checked && this.checkBLegUsb.Checked && this.g_setting.selectionData.sumMainVoltage < this.g_setting.selectionData.sumUsbVoltage)
 				{
-					this.AverageStats(this.g_setting.selectionData.sumUsbCurrent, this.g_setting.selectionData.sumUsbVoltage, this.g_setting.selectionData.sumUsbPower, (ulong)((ulong)this.g_setting.selectionData.sampleCount));
+					this.AverageStats(this.g_setting.selectionData.sumUsbCurrent, this.g_setting.selectionData.sumUsbVoltage, this.g_setting.selectionData.sumUsbPower, this.g_setting.selectionData.sampleCount);
 				}
 				this.labelCapStatsTimeUnit.Text = this.comboBUnitTime.SelectedItem.ToString();
 				this.SetCheckAll();
@@ -813,18 +804,18 @@ namespace PowerTool
 					{
 						this.g_setting.selectionData = new SelectionData();
 					}
-					string text3 = this.comboBUnitTime.SelectedItem.ToString().ToLower();
-					if (text3 != null)
+					string timeUnit = this.comboBUnitTime.SelectedItem.ToString().ToLower();
+					if (timeUnit != null)
 					{
-						if (!(text3 == "us"))
+						if (!(timeUnit == "us"))
 						{
-							if (!(text3 == "ms"))
+							if (!(timeUnit == "ms"))
 							{
-								if (!(text3 == "s"))
+								if (!(timeUnit == "s"))
 								{
-									if (!(text3 == "min"))
+									if (!(timeUnit == "min"))
 									{
-										if (text3 == "hr")
+										if (timeUnit == "hr")
 										{
 											// RangeOfMinTime is the duration of one sample in the
 											// chosen unit. For example, ms at 5000 Hz gives 1000 /
@@ -855,7 +846,7 @@ namespace PowerTool
 					// A converted .pt3 file is marked TempSaved, so a later save copies from the
 					// temporary file.
 					this.g_setting.saveState = (this.g_setting.IsRecovery ? SaveState.Recovery : SaveState.New);
-					if (text != "")
+					if (pt3FileName != "")
 					{
 						this.g_setting.saveState = SaveState.TempSaved;
 					}
@@ -888,17 +879,17 @@ namespace PowerTool
 					this.uiGraph.MainPane.CurveMuster.Clear();
 					for (int i = 0; i < fieldMaskUint16Array.Count; i++)
 					{
-						ushort num = (ushort)fieldMaskUint16Array[i];
-						Curve curve = this.uiGraph.MainPane.AddCurve(num.ToString(), (double[])null, (double[])null, (Color)fieldMaskColorArray[num], (DashStyle)fieldMaskStyleArray[num], (float)fieldMaskWidthArray[num]);
-						if (((uint)num & this.g_setting.fieldCurrMask) != 0u)
+						ushort fieldMask = (ushort)fieldMaskUint16Array[i];
+						Curve curve = this.uiGraph.MainPane.AddCurve(fieldMask.ToString(), (double[])null, (double[])null, (Color)fieldMaskColorArray[fieldMask], (DashStyle)fieldMaskStyleArray[fieldMask], (float)fieldMaskWidthArray[fieldMask]);
+						if (((uint)fieldMask & this.g_setting.fieldCurrMask) != 0u)
 						{
 							curve.IsYCAxis = true;
 						}
-						else if (((uint)num & this.g_setting.fieldVoltMask) != 0u)
+						else if (((uint)fieldMask & this.g_setting.fieldVoltMask) != 0u)
 						{
 							curve.IsYVAxis = true;
 						}
-						else if (((uint)num & this.g_setting.chanMarker) != 0u)
+						else if (((uint)fieldMask & this.g_setting.chanMarker) != 0u)
 						{
 							curve.IsYMAxis = true;
 						}
@@ -906,7 +897,7 @@ namespace PowerTool
 					this.SetCheckAll();
 					// Scale factors are picked by the unit combo index, with a negative index
 					// treated as 0. Voltage gets an extra factor of 1000.
-					float[] array = new float[]
+					float[] unitFactors = new float[]
 					{
 						0.001f,
 						1f,
@@ -922,18 +913,18 @@ namespace PowerTool
 							{
 								curve2.IsYCAxis = true;
 								int selectedIndex = this.comboBUnitCurrent.SelectedIndex;
-								curve2.UnitValueY = array[Math.Max(selectedIndex, 0)];
+								curve2.UnitValueY = unitFactors[Math.Max(selectedIndex, 0)];
 							}
 							else if (((uint)key & this.g_setting.fieldVoltMask) != 0u)
 							{
 								curve2.IsYVAxis = true;
 								int selectedIndex2 = this.comboBUnitVout.SelectedIndex;
-								curve2.UnitValueY = 1000f * array[Math.Max(selectedIndex2, 0)];
+								curve2.UnitValueY = 1000f * unitFactors[Math.Max(selectedIndex2, 0)];
 							}
 							else if (((uint)key & this.g_setting.fieldPwrMask) != 0u)
 							{
 								int selectedIndex3 = this.comboBUnitPower.SelectedIndex;
-								curve2.UnitValueY = array[Math.Max(selectedIndex3, 0)];
+								curve2.UnitValueY = unitFactors[Math.Max(selectedIndex3, 0)];
 							}
 						}
 					}
