@@ -2003,8 +2003,8 @@ namespace PowerTool
             {
                 bool dacCalHigh = this.checkDacCalHigh(this._statusPacket.dacCalHigh);
                 bool dacCalLow = this.checkDacCalLow(this._statusPacket.dacCalLow);
-                bool flag4 = this._statusPacket.hardwareModel == (byte)0x02;
-                if (!(dacCalHigh & dacCalLow) & flag4)
+                bool isHV = this._statusPacket.hardwareModel == (byte)0x02;
+                if (!(dacCalHigh & dacCalLow) & isHV)
                 {
                     popupCalibrateVoltage voltage = new popupCalibrateVoltage(this);
                     voltage.ShowDialog();
