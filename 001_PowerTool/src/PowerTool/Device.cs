@@ -518,10 +518,10 @@ namespace PowerTool
                         const UInt32 AUTO_FLUSH = 0x06;
 
                         GCHandle val = GCHandle.Alloc((ulong)10, GCHandleType.Pinned);
-                        Win32.WinUsb_SetPipePolicy(_handle, 0x81, PIPE_TRANSFER_TIMEOUT, 8, val.AddrOfPinnedObject());
+                        Win32.WinUsb_SetPipePolicy(_handle, _inPipe, PIPE_TRANSFER_TIMEOUT, 8, val.AddrOfPinnedObject());
 
-                        Win32.WinUsb_SetPipePolicy(_handle, 0x81, AUTO_CLEAR_STALL, 8, val.AddrOfPinnedObject());
-                        Win32.WinUsb_SetPipePolicy(_handle, 0x81, AUTO_FLUSH, 8, val.AddrOfPinnedObject());
+                        Win32.WinUsb_SetPipePolicy(_handle, _inPipe, AUTO_CLEAR_STALL, 8, val.AddrOfPinnedObject());
+                        Win32.WinUsb_SetPipePolicy(_handle, _inPipe, AUTO_FLUSH, 8, val.AddrOfPinnedObject());
 
                         val.Free();
 

@@ -191,7 +191,7 @@ namespace PowerTool
 				Win32.CancelIo(d._handle);
 
 				// After the cancel, the pipe is flushed so a stale transfer is not read later.
-				Win32.WinUsb_FlushPipe(d._handle, 129);
+				Win32.WinUsb_FlushPipe(d._handle, d._inPipe);
 
 			}
 

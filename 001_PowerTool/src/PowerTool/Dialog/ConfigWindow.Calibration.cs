@@ -760,8 +760,8 @@ public partial class ConfigWindow : Form
         Win32.CancelIo(g_device._handle);
         // Endpoint 0x81 is the bulk IN pipe; pending I/O is cancelled before the abort and flush
         // so reads don't finish on stale data.
-        Win32.WinUsb_AbortPipe(g_device._handle, 0x81);
-        Win32.WinUsb_FlushPipe(g_device._handle, 0x81);
+        Win32.WinUsb_AbortPipe(g_device._handle, g_device._inPipe);
+        Win32.WinUsb_FlushPipe(g_device._handle, g_device._inPipe);
 
         //Wait for some time so the pipes could be reset properly
         Thread.Sleep(20);
@@ -859,8 +859,8 @@ public partial class ConfigWindow : Form
             {
                 // The IN pipe is aborted and flushed before each step so no packet from the
                 // previous voltage is counted.
-                Win32.WinUsb_AbortPipe(g_device._handle, 0x81);
-                Win32.WinUsb_FlushPipe(g_device._handle, 0x81);
+                Win32.WinUsb_AbortPipe(g_device._handle, g_device._inPipe);
+                Win32.WinUsb_FlushPipe(g_device._handle, g_device._inPipe);
 
                 // Each step adds 0.1 V, so steps 0 through N cover start to start plus 0.1 times N
                 // inclusive; a start of 3 with 5 steps ends at 3.5 V.
