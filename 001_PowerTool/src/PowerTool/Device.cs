@@ -1173,12 +1173,12 @@ namespace PowerTool
             bool mainFlag = (voltchannel == Channel.Main);
 
             int tryCount = 0;
-            bool flag = false;
+            bool success = false;
 
             if (checkFirmwareRevision)
             {
 
-                while (!flag && tryCount < 3)
+                while (!success && tryCount < 3)
                 {
                     switch (voltchannel)
                     {
@@ -1202,7 +1202,7 @@ namespace PowerTool
 
                     }
                     _statusPacket.measurementDataset = pmapi.PM_SendUSBPacket(this, pmapi.Operation.setHVVoltageChannel, 0, 1, true)[0];
-                    flag = true;
+                    success = true;
                     _voltChannel = voltchannel;
                 }
 
@@ -1238,13 +1238,13 @@ namespace PowerTool
                         if (Protocol.GetPacketType(buf) != Protocol.PacketType.MainStatus)
                         {
                             Log.WriteError(-5);
-                            return flag;
+                            return success;
                         }
 
                         NewStatusPacket(buf);
                         // The change is confirmed from LED bit 3 in the status packet: the bit is
                         // clear when Main is selected and set when Aux is selected.
-                        flag = (mainFlag == ((_statusPacket.leds & 0x8) == 0));
+                        success = (mainFlag == ((_statusPacket.leds & 0x8) == 0));
                         break;
 
                     }
@@ -1254,7 +1254,7 @@ namespace PowerTool
                     pmapi.Unlock();
                 }
             }
-            return flag;
+            return success;
         }
 
         public bool SetUsbPassthroughMode(UsbPassthroughMode value)
@@ -1271,7 +1271,7 @@ namespace PowerTool
                 return false;
             }
 
-            bool flag = false;
+            bool success = false;
             int recevieStatus = 0;
 
             try
@@ -1284,7 +1284,7 @@ namespace PowerTool
                     {
                         _state.SetUsbPassthroughMode(this, value);
                         _statusPacket.usbPassthroughMode = (UsbPassthroughMode)pmapi.PM_SendUSBPacket(this, pmapi.Operation.setUsbPassthroughMode, 0, 1, true)[0];
-                        flag = true;
+                        success = true;
                         break;
                     }
 
@@ -1312,13 +1312,13 @@ namespace PowerTool
                     if (Protocol.GetPacketType(buf) != Protocol.PacketType.MainStatus)
                     {
                         Log.WriteError(-5);
-                        return flag;
+                        return success;
                     }
 
                     NewStatusPacket(buf);
-                    flag = (value == _statusPacket.usbPassthroughMode);
+                    success = (value == _statusPacket.usbPassthroughMode);
 
-                    if (flag)
+                    if (success)
                     {
                         // Only a confirmed mode is copied into both the current and the commanded
                         // passthrough settings.
@@ -1332,7 +1332,7 @@ namespace PowerTool
             {
                 pmapi.Unlock();
             }
-            return flag;
+            return success;
         }
 
         /// <summary>
