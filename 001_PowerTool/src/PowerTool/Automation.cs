@@ -559,10 +559,10 @@ namespace PowerTool
             	return date; }
         }
         // automation window control
-        public int Height { get { int height=0; if (E && FormPowerTool.instance != null) { height=FormPowerTool.instance.Height; } return height; } set { if (value != Height) { LogMessage("Setting Height=" + value.ToString()); if (E) { FormPowerTool.instance.Height=value; } LogMessage("Height is now " + Height.ToString()); } } }
-        public int Width { get { int width=0; if (E && FormPowerTool.instance != null) { width=FormPowerTool.instance.Width; } return width; } set { if (value != Width) { LogMessage("Setting Width=" + value.ToString()); if (E) { FormPowerTool.instance.Width = value; } LogMessage("Width is now " + value.ToString()); } } }
-        public int Left { get { int left=0; if (E && FormPowerTool.instance != null) { left=FormPowerTool.instance.Left; } return left; } set { if (value != Left) { LogMessage("Setting Left=" + value.ToString()); if (E) { FormPowerTool.instance.Left = value; } LogMessage("Left is now " + value.ToString()); } } }
-        public int Top { get { int top=0; if (E && FormPowerTool.instance != null) { top=FormPowerTool.instance.Top; } return top; } set { if (E) { FormPowerTool.instance.Top = value; } } } 
+        public int Height { get { int height=0; if (E && FormPowerTool.instance != null) { height=FormPowerTool.instance.Height; } return height; } set { if (value != Height) { LogMessage("Setting Height=" + value.ToString()); if (E && FormPowerTool.instance != null) { FormPowerTool.instance.Height=value; } LogMessage("Height is now " + Height.ToString()); } } }
+        public int Width { get { int width=0; if (E && FormPowerTool.instance != null) { width=FormPowerTool.instance.Width; } return width; } set { if (value != Width) { LogMessage("Setting Width=" + value.ToString()); if (E && FormPowerTool.instance != null) { FormPowerTool.instance.Width = value; } LogMessage("Width is now " + value.ToString()); } } }
+        public int Left { get { int left=0; if (E && FormPowerTool.instance != null) { left=FormPowerTool.instance.Left; } return left; } set { if (value != Left) { LogMessage("Setting Left=" + value.ToString()); if (E && FormPowerTool.instance != null) { FormPowerTool.instance.Left = value; } LogMessage("Left is now " + value.ToString()); } } }
+        public int Top { get { int top=0; if (E && FormPowerTool.instance != null) { top=FormPowerTool.instance.Top; } return top; } set { if (E && FormPowerTool.instance != null) { FormPowerTool.instance.Top = value; } } } 
 
         // debug logging
         public string LogFileName
@@ -805,10 +805,10 @@ namespace PowerTool
         {
             bool status=false;
             // In no-GUI mode, polling is stopped before the capture begins, and success is
-            // reported without waiting.
+            // reported without waiting once the data file is made.
             if (!_isGUI) {  _device._allowPolling=false; string sn=_setting.serialNumber;
-            	_controller.AutomationDataFile();
-            	_controller.inDefStartSampling(_device); status=true;}
+            	if (_controller.AutomationDataFile() != "") {
+            	_controller.inDefStartSampling(_device); status=true; } }
             else
             {
             	LogMessage("StartSampling(waitLimit=" + waitLimit.ToString() + ") called");

@@ -351,16 +351,12 @@ namespace PowerTool
 			// if one is missing data, we propogate the other one
 			else if (obs1.isMissing && !obs2.isMissing)
 			{
-				// Here the returned object is obs2 itself, not a copy. Raising its sampleCount
-				// changes obs2 as seen by the caller too.
-				returnVal = obs2;
+				returnVal = new CalibratedObs(obs2);
 				returnVal.sampleCount += obs1.sampleCount;
 			} // if obs1.missing
 			else if (!obs1.isMissing && obs2.isMissing)
 			{
-				// Likewise, the returned object is obs1 itself, and its sampleCount is raised in
-				// place.
-				returnVal = obs1;
+				returnVal = new CalibratedObs(obs1);
 				returnVal.sampleCount += obs2.sampleCount;
 			} // if obs2.missing
 

@@ -204,7 +204,8 @@ namespace PowerTool
 
         /// <summary>
         /// Creates a temp data file under tempDirectory\serialNumber only if no data file is open
-        /// yet, and returns the file's name. The returned name is empty when the file has no name.
+        /// yet, and returns the file's name. The returned name is empty when the file has no name
+        /// or cannot be made.
         /// </summary>
         public String AutomationDataFile()
         {
@@ -242,11 +243,12 @@ namespace PowerTool
                     if (_setting.dataFile != null)
                     {
                         _setting.dataFile.CloseFile();
+                        _setting.dataFile = null;
                     }
                 }
 
             }
-            if (_setting.dataFile.FileName != null)
+            if (_setting.dataFile != null && _setting.dataFile.FileName != null)
             {
                 rFileName = _setting.dataFile.FileName;
             }

@@ -93,6 +93,7 @@ namespace PowerTool
             {
                 CloseFile();
                 _fileName = fileName;
+                _pt4SampleSize = fileName.ToLower().EndsWith(".pt4");
                 pt5Write = System.IO.File.Open(fileName, mode, FileAccess.ReadWrite, FileShare.ReadWrite);
                 pt5Read = System.IO.File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 pt5Writer = new BinaryWriter(pt5Write);
@@ -1352,10 +1353,7 @@ namespace PowerTool
                                 missing = missing || (raw == 32769);
                                 if (!missing)
                                 {
-                                    bool bRangeX250 = ((raw & 1) != 0);
-                                    raw &= ~1;
                                     float current = raw / 1000.0f;
-                                    if (bRangeX250) current *= 250;
                                     mainAccumulatedCurrent += current;
                                     mainMinCurrent = Math.Min(mainMinCurrent, current);
                                     mainMaxCurrent = Math.Max(mainMaxCurrent, current);
@@ -1368,10 +1366,7 @@ namespace PowerTool
                                 missing = missing || (raw == 32769);
                                 if (!missing)
                                 {
-                                    bool bRangeX250 = ((raw & 1) != 0);
-                                    raw &= ~1;
                                     float current = raw / 1000.0f;
-                                    if (bRangeX250) current *= 250;
                                     usbAccumulatedCurrent += current;
                                     usbMinCurrent = Math.Min(usbMinCurrent, current);
                                     usbMaxCurrent = Math.Max(usbMaxCurrent, current);
@@ -1384,10 +1379,7 @@ namespace PowerTool
                                 missing = missing || (raw == 32769);
                                 if (!missing)
                                 {
-                                    bool bRangeX250 = ((raw & 1) != 0);
-                                    raw &= ~1;
                                     float current = raw / 1000.0f;
-                                    if (bRangeX250) current *= 250;
                                     auxAccumulatedCurrent += current;
                                     auxMinCurrent = Math.Min(auxMinCurrent, current);
                                     auxMaxCurrent = Math.Max(auxMaxCurrent, current);
@@ -1406,7 +1398,7 @@ namespace PowerTool
                                     marker1 = marker1 || (adcWord & (ushort)2) != 0;
                                     adcWord &= 0xFFFC;
 
-                                    float converted = adcWord * 62.5f / 1e6f;
+                                    float converted = adcWord * 62.5f / 1e6f * 4;
                                     switch (_voltageSelector)
                                     {
                                         case Channel.Main:
@@ -1519,15 +1511,15 @@ namespace PowerTool
 
             ushort sampleOffset = Pt5SampleOffset();
             ushort sampleSize = Pt4SampleSize();
-            // The pt4 branch uses 2-byte currents and the pt4 scaling, but the same cd5 layout
-            // rule of three values per field.
+            // The cd5 records are written as for pt5, with 4-byte currents, so a record is three
+            // pt5 samples long.
             if ((long)pointsPerPixel >= setting.compressedSampleRate && cd5Reader != null)
             {
                 uint iterations = (uint)(10000 / setting.compressedSampleRate);
                 buffer.Offset = pointIndex * MaxPointCountOfBuffer;
                 buffer.FieldCount = _setting.fieldCount;
                 buffer.PointCount = 0;
-                sampleSize *= 3;
+                sampleSize = (ushort)(Pt5SampleSize() * 3);
                 pointIndex = offset / (ulong)setting.compressedSampleRate;
                 rOffset = (long)pointIndex * (long)sampleSize;
                 if ((rOffset + sampleSize) >= cd5Read.Length)
@@ -1535,7 +1527,7 @@ namespace PowerTool
                 if (cd5Reader.BaseStream.Position != rOffset)
                     cd5Reader.BaseStream.Position = rOffset;
 
-                Int16 i16in;
+                Int32 i32in;
                 UInt16 ui16in = 0;
                 for (uint ii = 0; ii < iterations; ii++)
                 {
@@ -1548,37 +1540,22 @@ namespace PowerTool
                     if ((setting.captureDataMask & setting.chanMain) != 0)
                     {
                         //Current
-                        i16in = cd5Reader.ReadInt16();
+                        i32in = cd5Reader.ReadInt32();
                         if (!_firstread)
                         {
                             _firstread = true;
                         }
-                        missing = missing || (i16in == -32767);
+                        missing = missing || (i32in == 32769);
                         if (!missing)
-                        {
-                            bool bRangeX250 = ((i16in & 1) != 0);
-                             i16in &= ~1;
-                            mainMinCurrent = (i16in) / 1000.0f;
-                            if (bRangeX250) mainMinCurrent = mainMinCurrent * 250;
-                        }
-                        i16in = cd5Reader.ReadInt16();
-                        missing = missing || (i16in == -32767);
+                            mainMinCurrent = (i32in) / 1000.0f;
+                        i32in = cd5Reader.ReadInt32();
+                        missing = missing || (i32in == 32769);
                         if (!missing)
-                        {
-                            bool bRangeX250 = ((i16in & 1) != 0);
-                            i16in &= ~1;
-                            mainAvgCurrent = (i16in) / 1000.0f;
-                            if (bRangeX250) mainAvgCurrent *= 250;
-                        }
-                        i16in = cd5Reader.ReadInt16();
-                        missing = missing || (i16in == -32767);
+                            mainAvgCurrent = (i32in) / 1000.0f;
+                        i32in = cd5Reader.ReadInt32();
+                        missing = missing || (i32in == 32769);
                         if (!missing)
-                        {
-                            bool bRangeX250 = ((i16in & 1) != 0);
-                            i16in &= ~1;
-                            mainMaxCurrent = (i16in) / 1000.0f;
-                            if (bRangeX250) mainMaxCurrent *= 250;
-                        }
+                            mainMaxCurrent = (i32in) / 1000.0f;
                     }
 
                     float usbMinCurrent = float.PositiveInfinity;
@@ -1586,33 +1563,18 @@ namespace PowerTool
                     float usbMaxCurrent = float.PositiveInfinity;
                     if ((setting.captureDataMask & setting.chanUSB) != 0)
                     {
-                        i16in = cd5Reader.ReadInt16();
-                        missing = missing || (i16in == -32767);
+                        i32in = cd5Reader.ReadInt32();
+                        missing = missing || (i32in == 32769);
                         if (!missing)
-                        {
-                            bool bRangeX250 = ((i16in & 1) != 0);
-                            i16in &= ~1;
-                            usbMinCurrent = (i16in) / 1000.0f;
-                            if (bRangeX250) usbMinCurrent = usbMinCurrent * 250;
-                        }
-                        i16in = cd5Reader.ReadInt16();
-                        missing = missing || (i16in == -32767);
+                            usbMinCurrent = (i32in) / 1000.0f;
+                        i32in = cd5Reader.ReadInt32();
+                        missing = missing || (i32in == 32769);
                         if (!missing)
-                        {
-                            bool bRangeX250 = ((i16in & 1) != 0);
-                            i16in &= ~1;
-                            usbAvgCurrent = (i16in) / 1000.0f;
-                            if (bRangeX250) usbAvgCurrent *= 250;
-                        }
-                        i16in = cd5Reader.ReadInt16();
-                        missing = missing || (i16in == -32767);
+                            usbAvgCurrent = (i32in) / 1000.0f;
+                        i32in = cd5Reader.ReadInt32();
+                        missing = missing || (i32in == 32769);
                         if (!missing)
-                        {
-                            bool bRangeX250 = ((i16in & 1) != 0);
-                            i16in &= ~1;
-                            usbMaxCurrent = (i16in) / 1000.0f;
-                            if (bRangeX250) usbMaxCurrent *= 250;
-                        }
+                            usbMaxCurrent = (i32in) / 1000.0f;
                     }
 
                     float auxMinCurrent = float.PositiveInfinity;
@@ -1620,33 +1582,18 @@ namespace PowerTool
                     float auxMaxCurrent = float.PositiveInfinity;
                     if ((setting.captureDataMask & setting.chanAux) != 0)
                     {
-                        i16in = cd5Reader.ReadInt16();
-                        missing = missing || (i16in == -32767);
+                        i32in = cd5Reader.ReadInt32();
+                        missing = missing || (i32in == 32769);
                         if (!missing)
-                        {
-                            bool bRangeX250 = ((i16in & 1) != 0);
-                            i16in &= ~1;
-                            auxMinCurrent = (i16in) / 1000.0f;
-                            if (bRangeX250) auxMinCurrent = auxMinCurrent * 250;
-                        }
-                        i16in = cd5Reader.ReadInt16();
-                        missing = missing || (i16in == -32767);
+                            auxMinCurrent = (i32in) / 1000.0f;
+                        i32in = cd5Reader.ReadInt32();
+                        missing = missing || (i32in == 32769);
                         if (!missing)
-                        {
-                            bool bRangeX250 = ((i16in & 1) != 0);
-                            i16in &= ~1;
-                            auxAvgCurrent = (i16in) / 1000.0f;
-                            if (bRangeX250) auxAvgCurrent *= 250;
-                        }
-                        i16in = cd5Reader.ReadInt16();
-                        missing = missing || (i16in == -32767);
+                            auxAvgCurrent = (i32in) / 1000.0f;
+                        i32in = cd5Reader.ReadInt32();
+                        missing = missing || (i32in == 32769);
                         if (!missing)
-                        {
-                            bool bRangeX250 = ((i16in & 1) != 0);
-                            i16in &= ~1;
-                            auxMaxCurrent = (i16in) / 1000.0f;
-                            if (bRangeX250) auxMaxCurrent *= 250;
-                        }
+                            auxMaxCurrent = (i32in) / 1000.0f;
                     }
 
                     float minVoltage = float.PositiveInfinity;
@@ -2153,7 +2100,7 @@ namespace PowerTool
             cd5Writer.Flush();
         }
         /// <summary>
-        /// Rebuilds the whole cd5 file from the pt5 samples. The file is truncated first, then one
+        /// Rebuilds the whole cd5 file from the pt5 or pt4 samples. The file is truncated first, then one
         /// record is written per compressedSampleRate samples. A final partial bucket is still
         /// written, as one record.
         /// </summary>
@@ -2174,13 +2121,13 @@ namespace PowerTool
             cd5Writer.BaseStream.Position = 0;
             cd5Writer.BaseStream.SetLength(0); // truncate the file  
             long pos = ptReader.BaseStream.Position;
-            uint samSize = Pt5SampleSize();
+            uint samSize = _pt4SampleSize ? Pt4SampleSize() : Pt5SampleSize();
             Int64 countDone = 0;
             if (cd4obs == null)
                 cd4obs = CalibratedObs.Missing(0);
             while (pos+samSize <= finiteLength)
             {
-                ArrayList obsList = GetPt5Points(countDone, (Int64)setting.compressedSampleRate);
+                ArrayList obsList = _pt4SampleSize ? GetPt4Points(countDone, (Int64)setting.compressedSampleRate) : GetPt5Points(countDone, (Int64)setting.compressedSampleRate);
                 // The loop ends here when GetPt5Points returns nothing; it can also return null if
                 // the sample size is zero.
                 if (obsList.Count == 0)
@@ -2621,10 +2568,8 @@ namespace PowerTool
         {
             try
             {
-                uint wordsPerSample = Pt5SampleSize() / 2u;
-                // writeCount is the sample count times the words per sample, and each loop pass
-                // writes one whole sample, so this writes more samples than requested.
-                uint writeCount = sampleCount * wordsPerSample;
+                // Each loop pass writes one whole missing sample.
+                uint writeCount = sampleCount;
                 if (pt5Writer != null)
                 {
                     Int64 oldPos = pt5Writer.BaseStream.Position;
@@ -3154,11 +3099,8 @@ namespace PowerTool
                     sample.missing = sample.missing || (raw == 32769);
                     if (!sample.missing)
                     {
-                        bool b250x = (raw > 32767);
                         pt4sample.mainCurrent = ConvertToPt4Sample(raw);
-                        raw &= ~1;
                         sample.mainCurrent = (raw) / 1000.0f;
-                        if (b250x) sample.mainCurrent *= 250.0;
                     }
             }
 
@@ -3188,9 +3130,9 @@ namespace PowerTool
 
 
             UInt16 adcWord = ptReader.ReadUInt16();
-            // Multiplying by 4 converts the pt5 word scale to the pt4 scale. This also shifts the
-            // marker bits by two, so they do not keep their places.
-            pt4sample.Voltage = (UInt16)(adcWord * 4);
+            // Multiplying by 4 converts the pt5 word scale to the pt4 scale. The marker bits keep
+            // their places, a voltage past the pt4 range stays at its top, and 65535 stays missing.
+            pt4sample.Voltage = (adcWord == 65535) ? adcWord : (UInt16)(Math.Min((adcWord & 0xFFFC) * 4, 0xFFFC) | (adcWord & 3));
             sample.missing = sample.missing || (adcWord == 65535);
             if (!sample.missing)
             {
@@ -3198,7 +3140,7 @@ namespace PowerTool
                 sample.marker0 = ((adcWord & 1) != 0);
                 sample.marker1 = ((adcWord & 2) != 0);
                 adcWord = (UInt16)(adcWord & 65532);
-                double voltage = adcWord * 8 * 125.0 / 1e6;
+                double voltage = adcWord * 4 * 125.0 / 1e6;
                 if (voltSel==1)
                 {
                     sample.auxVoltage = voltage;

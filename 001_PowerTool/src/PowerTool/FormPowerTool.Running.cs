@@ -267,9 +267,9 @@ namespace PowerTool
         /// <summary>
         /// Adds up the samples the stop conditions could need and warns if the temporary file's
         /// drive might not hold them. Conditions that are zero or negative add nothing, so with no
-        /// stop limit the total requested is 0.
+        /// stop limit the total requested is 0. It returns false when the user declines to go on.
         /// </summary>
-        private void checkDiskSpaceForRunning()
+        private bool checkDiskSpaceForRunning()
         {
             long requiredSamples = 0L;
             if (g_setting.triggerSettingStruct.stop.timeNum > 0L)
@@ -287,16 +287,16 @@ namespace PowerTool
             {
                 requiredSamples += g_setting.triggerSettingStruct.stop.afterNum;
             }
-            // When the user declines, the method returns with _isRunning cleared. beginSampling
-            // still goes on with the rest of its steps afterwards.
+            // When the user declines, the method returns false and beginSampling starts nothing.
             if (!automationMode && !DataFileOperator.SufficientDiskSpace(g_setting.tempDirectory + @"\" + g_setting.serialNumber + @"\" + g_setting.tempFile, requiredSamples))
             {
                 if (MessageBox.Show("Available disk space may not be enough for capture/trigger settings!\n\nContinue anyway?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.No)
                 {
                     this._isRunning = false;
-                    return;
+                    return false;
                 }
             }
+            return true;
         }
         /// <summary>
         /// Starts the save thread and creates new capture containers. captureValue and captureCount
@@ -359,9 +359,11 @@ namespace PowerTool
                     if (g_setting.dataFile != null)
                     {
                         g_setting.dataFile.CloseFile();
+                        g_setting.dataFile = null;
                     }
                     MessageBox.Show(exception.Message);
                     this._isRunning = false;
+                    this.buttonStop_Click(null, null);
                     return;
                 }
                 this.Text = GlobalString.GS_FormTitle + " --" + g_setting.saveState.ToString() + "--";
@@ -376,8 +378,8 @@ namespace PowerTool
             }
         }
         /// <summary>
-        /// Order matters: the device is set up first, then the UI masks, the disk check, the save
-        /// thread, the controls and the graph. The capture and read thread start in startDrawGraph,
+        /// Order matters: the disk check comes first, then the device is set up, the UI masks, the
+        /// save thread, the controls and the graph. The capture and read thread start in startDrawGraph,
         /// before the data file is created.
         /// </summary>
         private void beginSampling()
@@ -392,11 +394,10 @@ namespace PowerTool
                 {
                     this.Reconnect(false);
                 }
-                else if (this.checkForVout())
+                else if (this.checkForVout() && this.checkDiskSpaceForRunning())
                 {
                     this.initDeviceForRunning();
                     this.initUIforRunning();
-                    this.checkDiskSpaceForRunning();
                     this.initSaveThreadforRunning();
                     this.EnableControls();
                     this.startDrawGraph();

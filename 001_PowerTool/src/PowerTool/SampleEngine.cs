@@ -563,7 +563,7 @@ namespace PowerTool
                 _usbFineZeroOffset = _d._statusPacket.USBFineZeroOffset;
                 _usbFineZeroOffset = checkForValidOffset(_usbFineZeroOffset, -200, 65535, 0, _d.SetUSBFineZeroOffset);
                 
-                _usbCoarseZeroOffset = _d._statusPacket.usbCoarseResistorOffset;
+                _usbCoarseZeroOffset = _d._statusPacket.USBCoarseZeroOffset;
                 _usbCoarseZeroOffset = checkForValidOffset(_usbCoarseZeroOffset, -200, 65535, 0, _d.SetUSBCoarseZeroOffset);
 
                 _auxFineZeroOffset = _d._statusPacket.AuxFineZeroOffset;

@@ -655,13 +655,13 @@ namespace PowerTool.Dialog
             {
                 if (newMainSample)
                 {
-                    refCal = (float)_mainFineOverrideRefCal;
-                    zeroCal = (float)_mainFineOverrideCalZero;
+                    refCal = (float)_mainCoarseOverrideRefCal;
+                    zeroCal = (float)_mainCoarseOverrideCalZero;
                 }
                 else
                 {
-                    refCal = (float)_mainCoarseOverrideRefCal;
-                    zeroCal = (float)_mainCoarseOverrideCalZero;
+                    refCal = (float)_mainFineOverrideRefCal;
+                    zeroCal = (float)_mainFineOverrideCalZero;
                 }
 
                 scale = (newMainSample ? _mainCoarseScale : _mainFineScale);
@@ -776,7 +776,7 @@ namespace PowerTool.Dialog
 
             if (manualVrefOnBtn.Checked)
             {
-                if (_CurrentSampleMode == SampleMode.Coarse)
+                if (newUsbCurrentSample)
                 {
                     refCal = _USBCoarseOverrideRefCal;
                     zeroCal = _USBCoarseOverrideCalZero;
