@@ -102,8 +102,32 @@ namespace PowerTool.Tests
 
         private float LoadedAverageCurrent(int point)
         {
-            int avgCurrent = Controller.GetFieldMaskUint16Array().IndexOf((ushort)(setting.chanMain | setting.fieldAvgCurr));
-            return setting.newCurBuffer.GetPoint(point).Point[avgCurrent];
+            return Average(setting.newCurBuffer, point, setting.fieldAvgCurr);
+        }
+
+        private float Average(newDataFileBuffer buffer, int point, ushort field)
+        {
+            return buffer.GetPoint(point).Point[Controller.GetFieldMaskUint16Array().IndexOf((ushort)(setting.chanMain | field))];
+        }
+
+        /// <summary>
+        /// The capture's header with every sample replaced by one stored current of 350.001 mA and
+        /// the voltage word of 3.5 V with marker 0 set.
+        /// </summary>
+        private static string OddSampleFile()
+        {
+            string fileName = TempName(".pt5");
+            byte[] head = File.ReadAllBytes(captureFile).Take((int)DataFileOperator.Pt5SampleOffset()).ToArray();
+            using (BinaryWriter writer = new BinaryWriter(File.Create(fileName)))
+            {
+                writer.Write(head);
+                for (ulong i = 0; i < capturedCount; i++)
+                {
+                    writer.Write(350001);
+                    writer.Write((ushort)(7000 | 1));
+                }
+            }
+            return fileName;
         }
 
         [Fact]
@@ -139,10 +163,76 @@ namespace PowerTool.Tests
             Open(target);
 
             Assert.Equal(end, setting.selectionData.sampleCount);
+            Assert.InRange(setting.selectionData.sumMainCurrent / end, 349.5, 350.5);
+            Assert.InRange(setting.selectionData.sumMainVoltage / end, 3.49, 3.51);
             CalibratedObs last = (CalibratedObs)Assert.Single(setting.dataFile.GetPt5Points((long)end - 1, 2));
             Assert.False(last.isMissing);
             Assert.InRange(last.avgMainCurrent, 349.5f, 350.5f);
             setting.dataFile.CloseFile();
+        }
+
+        [Fact]
+        public void StoredValuesReadTheSameOneByOneAndMerged()
+        {
+            Open(OddSampleFile());
+            DataFileOperator.Sample sample = new DataFileOperator.Sample();
+            DataFileOperator.PT4Sample pt4 = new DataFileOperator.PT4Sample();
+            setting.dataFile.GetSample(10, true, ref sample, ref pt4);
+            Assert.Equal(350.001, sample.mainCurrent, 3);
+            Assert.Equal(3.5, sample.mainVoltage, 3);
+            Assert.Equal(28000 | 1, pt4.Voltage);
+
+            // Two samples to a point when the software rate is half the hardware rate.
+            newDataFileBuffer buffer = new newDataFileBuffer();
+            setting.swSampleRate = setting.hwSampleRate / 2;
+            try
+            {
+                Assert.True(setting.dataFile.ReadBlock(0, buffer, 1));
+            }
+            finally
+            {
+                setting.swSampleRate = setting.hwSampleRate;
+            }
+            Assert.Equal(350.001f, Average(buffer, 10, setting.fieldAvgCurr), 3);
+            Assert.Equal(3.5f, Average(buffer, 10, setting.fieldAvgVolt), 3);
+            setting.dataFile.CloseFile();
+        }
+
+        [Fact]
+        public void Pt4ExportOpensWithItsValuesAlsoWhenCompressed()
+        {
+            string pt4 = TempName(".pt4");
+            Open(captureFile);
+            FileExport.WritePT4File(pt4, 0, capturedCount, setting);
+            // An empty companion, filled below as a Yes to the window's offer to compress fills it.
+            File.Create(DataFileOperator.cd5_from_pt5(DataFileOperator.pt5_from_pt4(pt4))).Close();
+            Open(pt4);
+            setting.dataFile.pt5_to_cd5(null);
+
+            newDataFileBuffer buffer = new newDataFileBuffer();
+            // From the tenth compressed record on, as a view scrolled to 0.2 s reads it.
+            Assert.True(setting.dataFile.ReadBlock(1000, buffer, (uint)setting.compressedSampleRate));
+            Assert.InRange(Average(buffer, 5, setting.fieldAvgCurr), 349.5f, 350.5f);
+            Assert.InRange(Average(buffer, 5, setting.fieldAvgVolt), 3.49f, 3.51f);
+            setting.dataFile.CloseFile();
+        }
+
+        [Fact]
+        public void MissingSamplesAreAppendedOneForEachAndLeaveTheOperandsOfASumAlone()
+        {
+            string target = TempName(".pt5");
+            File.Copy(captureFile, target);
+            DataFileOperator file = new DataFileOperator(target, FileMode.Open, false, true);
+            file.WritePt4MissingData(3);
+            file.CloseFile();
+            Assert.Equal(new FileInfo(captureFile).Length + 3 * DataFileOperator.Pt5SampleSize(), new FileInfo(target).Length);
+
+            CalibratedObs present = CalibratedObs.Missing();
+            present.SetZero();
+            present.sampleCount = 1;
+            CalibratedObs sum = CalibratedObs.Missing(3) + present;
+            Assert.Equal(4ul, sum.sampleCount);
+            Assert.Equal(1ul, present.sampleCount);
         }
 
         [Fact]
