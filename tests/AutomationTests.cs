@@ -84,6 +84,28 @@ namespace PowerTool.Tests
         }
 
         [Fact]
+        public void NoGuiStartWithoutItsTempFolderFails()
+        {
+            Automation automation = NewAutomation();
+            GlobalSetting set = GlobalSetting.GetSettings();
+            try
+            {
+                Assert.True(automation.OpenApplication(false, 60u, false));
+                Assert.True(automation.ConnectDevice(20001));
+                // A file stands where the temporary capture's folder would be made.
+                set.dataFile = null;
+                set.tempDirectory = Path.GetTempFileName();
+                Assert.False(automation.StartSampling(0u));
+                Assert.False(automation.SampleIsRunning);
+            }
+            finally
+            {
+                automation.CloseApplication(false, 10u);
+                Release();
+            }
+        }
+
+        [Fact]
         public void GuardedCallWithoutMonitorThrowsOrGivesItsDefault()
         {
             Automation automation = NewAutomation();
@@ -92,6 +114,9 @@ namespace PowerTool.Tests
                 Assert.Throws<DeviceNotConnectedException>(() => automation.PowerUpTime);
                 automation.ExceptionsAreEnabled = false;
                 Assert.Equal(0, automation.PowerUpTime);
+                // Before the window is opened there is none to size.
+                automation.Width = 800;
+                Assert.Equal(0, automation.Width);
             }
             finally
             {
