@@ -88,6 +88,39 @@ namespace PowerTool.Tests
         }
 
         [Fact]
+        public void ManualCalibrationOverrideFollowsTheRangeOfEachSample()
+        {
+            using (ConfigWindow window = OpenWindow())
+            {
+                Get<RadioButton>(window, "manualVrefOnBtn").Checked = true;
+                Set(window, "_mainFineOverrideRefCal", 30100f);
+                Set(window, "_mainFineOverrideCalZero", 100f);
+                Set(window, "_mainCoarseOverrideRefCal", 60100f);
+                Set(window, "_mainCoarseOverrideCalZero", 100f);
+                Set(window, "_USBFineOverrideRefCal", 40100f);
+                Set(window, "_USBFineOverrideCalZero", 100f);
+                Set(window, "_USBCoarseOverrideRefCal", 20100f);
+                Set(window, "_USBCoarseOverrideCalZero", 100f);
+                Set(window, "_voltChannel", Channel.USB);
+                Set(window, "_ignore", 3000);
+
+                // In the automatic sample mode a fine main reading and a coarse-flagged USB
+                // reading, each at its own range's override reference.
+                byte[] packet = new byte[8];
+                BitConverter.GetBytes((short)30100).CopyTo(packet, 0);
+                BitConverter.GetBytes((short)(20100 | 1)).CopyTo(packet, 2);
+                int offset = 0;
+                object[] args = { packet, offset };
+                typeof(ConfigWindow).GetMethod("AddMeasurementToDataPoint", Private).Invoke(window, args);
+
+                float main = (float)Get<ArrayList>(window, "_mainCurrent")[0];
+                float usb = (float)Get<ArrayList>(window, "_USBCurrent")[0];
+                Assert.Equal(0.05f / Get<float>(window, "_mainResistorFine") * Get<float>(window, "_mainFineScale") / 1000, main, 4);
+                Assert.Equal(0.05f / Get<float>(window, "_usbResistorCoarse") * Get<float>(window, "_usbCoarseScale"), usb, 4);
+            }
+        }
+
+        [Fact]
         public void ManualRefusesBadZeroOffset()
         {
             using (ConfigWindow window = OpenWindow())
