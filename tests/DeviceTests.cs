@@ -98,6 +98,20 @@ namespace PowerTool.Tests
         }
 
         [Fact]
+        public void EngineResetTakesTheUsbCoarseZeroOffsetFromItsOwnField()
+        {
+            Device device = Fresh.Monitor();
+            Assert.True(device.SetUSBCoarseZeroOffset(7));
+            device._statusPacket.usbCoarseResistorOffset = 3;
+
+            // As a data file sets up its engine.
+            SampleEngine engine = new SampleEngine(device.statusBuffer, 1, false, true, false, true);
+            engine.Reset();
+
+            Assert.Equal(7f, typeof(SampleEngine).GetField("_usbCoarseZeroOffset", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine));
+        }
+
+        [Fact]
         public void SetterFailsWhenTheReadBackDiffers()
         {
             Device device = Fresh.Monitor();
