@@ -89,6 +89,43 @@ namespace PowerTool.Tests
         }
 
         [Fact]
+        public void RunWhoseTemporaryFileCannotBeMadeStops()
+        {
+            // A file stands where the temporary capture's folder would be made.
+            setting.tempDirectory = Path.GetTempFileName();
+            SetTrigger("ATA");
+            FormPowerTool.automationMode = true;
+            // The timer closes the message box that tells of the failure.
+            using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true })
+            {
+                closer.Tick += (s, e) =>
+                {
+                    foreach (System.Windows.Forms.Form open in System.Windows.Forms.Application.OpenForms)
+                    {
+                        if (open.GetType().Name == "MessageBoxForm")
+                        {
+                            open.Close();
+                            return;
+                        }
+                    }
+                };
+                try
+                {
+                    Assert.True(form.StartRun());
+                }
+                finally
+                {
+                    FormPowerTool.automationMode = false;
+                }
+            }
+            for (Stopwatch watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 5000 && !(device.getState() is Stopped && !device._stopping); )
+                Thread.Sleep(50);
+            // As STOP ends a run: the reader thread is let go.
+            Assert.Null(setting._thread);
+            setting.saveState = SaveState.NoChange;
+        }
+
+        [Fact]
         public void ConditionStartWaitsAndKeepsTheSamplesBefore()
         {
             // Only Main Avg Pwr and Avg Curr are captured, so points hold those two values.

@@ -194,7 +194,7 @@ namespace PowerTool
         public String getFileName()
         {
             String rFileName = "";
-            if (_setting.dataFile.FileName != null)
+            if (_setting.dataFile != null && _setting.dataFile.FileName != null)
             {
                 rFileName = _setting.dataFile.FileName;
             }

@@ -359,7 +359,6 @@ namespace PowerTool
                     if (g_setting.dataFile != null)
                     {
                         g_setting.dataFile.CloseFile();
-                        g_setting.dataFile = null;
                     }
                     MessageBox.Show(exception.Message);
                     this._isRunning = false;
