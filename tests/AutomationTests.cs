@@ -97,6 +97,7 @@ namespace PowerTool.Tests
                 set.tempDirectory = Path.GetTempFileName();
                 Assert.False(automation.StartSampling(0u));
                 Assert.False(automation.SampleIsRunning);
+                Assert.True(automation.StopSampling(0u));
             }
             finally
             {

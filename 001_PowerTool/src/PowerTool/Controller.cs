@@ -344,10 +344,11 @@ namespace PowerTool
                 }
             }
             runSaveThread = false;
-            _saveThread.Join(1000);
+            if (_saveThread != null)
+                _saveThread.Join(1000);
             _saveThread = null;
             System.Threading.Thread.Sleep(1000);
-            if (!_setting.keepPower)
+            if (!_setting.keepPower && _device != null)
             {
                 if (_device.checkFirmwareRevision)
                     _device.SetHvVout(0);
