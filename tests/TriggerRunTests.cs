@@ -89,7 +89,7 @@ namespace PowerTool.Tests
         }
 
         [Fact]
-        public void RunWhoseTemporaryFileCannotBeMadeStops()
+        public void RunWhoseTemporaryFileCannotBeMadeStopsAndTheNextStarts()
         {
             // A file stands where the temporary capture's folder would be made.
             setting.tempDirectory = Path.GetTempFileName();
@@ -122,7 +122,10 @@ namespace PowerTool.Tests
                 Thread.Sleep(50);
             // As STOP ends a run: the reader thread is let go.
             Assert.Null(setting._thread);
-            setting.saveState = SaveState.NoChange;
+
+            // With the folder free again, RUN starts the next run.
+            setting.tempDirectory = Path.GetTempPath();
+            Assert.Equal(1 + 500, Run("ETEEB390A500"));
         }
 
         [Fact]

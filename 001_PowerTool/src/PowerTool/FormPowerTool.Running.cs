@@ -258,7 +258,7 @@ namespace PowerTool
             }
             // A temporary file left over from an earlier run is closed here.
             // handleDatafileFromRunning then recreates it with FileMode.Create.
-            if (g_setting.saveState == SaveState.TempSaved)
+            if (g_setting.saveState == SaveState.TempSaved && g_setting.dataFile != null)
             {
                 g_setting.dataFile.CloseFile();
                 g_setting.dataFile = null;
@@ -359,10 +359,11 @@ namespace PowerTool
                     if (g_setting.dataFile != null)
                     {
                         g_setting.dataFile.CloseFile();
+                        g_setting.dataFile = null;
                     }
+                    this.buttonStop_Click(null, null);
                     MessageBox.Show(exception.Message);
                     this._isRunning = false;
-                    this.buttonStop_Click(null, null);
                     return;
                 }
                 this.Text = GlobalString.GS_FormTitle + " --" + g_setting.saveState.ToString() + "--";
